@@ -1,0 +1,39 @@
+using System;
+
+namespace EvveVex.Executive.Base
+{
+	/// <summary>
+	/// Type of identifier
+	/// </summary>
+	public enum IdentifierType
+	{
+		/// <summary>
+		/// Identifier type code from SCSI device identification data, held in 4 bits, so 0xF is the
+		/// highest value.
+		/// </summary>
+		VendoSpecific = 0x0,
+		T10 = 0x1,
+		EUI64 = 0x2,
+		NAA = 0x3,
+		RelativeTargetPort = 0x4,
+		TargetPortGroup = 0x5,
+		LogicalUnitGroup = 0x6,
+		MD5 = 0x7,
+		ScsiName = 0x8,
+		Reserved = 0xF
+	}
+
+	/// <summary>
+	/// Identifier association
+	/// </summary>
+	public enum IdentifierAssociation
+	{
+		/// <summary>
+		/// Association code; the values listed here are kept as they are defined.
+		/// </summary>
+		LogicalUnit = 0x00,
+		TargetPort = 0x01,
+		TargetDevice = 0xA,
+		Reserved = 0xB
+	}
+}

@@ -1,0 +1,32 @@
+namespace EvveVex.CylenoPlugin
+{
+    /// <summary>
+    /// Class containing meta data about a generic export.
+    /// </summary>
+    internal sealed class GenericExport
+    {
+        /// <summary>
+        /// Private setters mean every value is fixed by the constructor.
+        /// </summary>
+        public string String1 { get; private set; }
+
+        public string String2 { get; private set; }
+
+        /// <summary>
+        /// Gets the exported lun number.
+        /// </summary>
+        public int LUNNumber { get; private set; }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="GenericExport"/> class.
+        /// </summary>
+        public GenericExport(string string1, string string2, int lunNumber)
+        {
+            // Arguments are stored as passed with no checks, so null strings and zero or negative
+            // LUN numbers are kept.
+            this.String1 = string1;
+            this.String2 = string2;
+            this.LUNNumber = lunNumber;
+        }
+    }
+}
