@@ -9,5 +9,20 @@ namespace EvveVex.Executive {
 	/// </summary>
 	public static class ExtensionMethods {
 
+		/// <summary>
+		/// True when the string is null or empty.
+		/// </summary>
+		public static bool IsNullOrEmpty(this string value)
+		{
+			return String.IsNullOrEmpty(value);
+		}
+
+		/// <summary>
+		/// True when the sequence is null or has no element.
+		/// </summary>
+		public static bool IsNullOrEmpty<T>(this IEnumerable<T> sequence)
+		{
+			return sequence == null || !sequence.Any();
+		}
 	}
 }
