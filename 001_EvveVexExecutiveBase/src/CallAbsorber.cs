@@ -126,8 +126,8 @@ namespace EvveVex.Executive.Base
             // The delay grows when calls arrive close together and shrinks the longer it has been
             // idle. Example with mMaxDelay 5000: the divisor is 25, so a call 1000 ms after the
             // last run adds (5000-1000)/25 = 160 and subtracts 1000/3 = 333, a net change of -173
-            // ms. A mMaxDelay below 200 makes the divisor 0 and throws DivideByZeroException.
-            var delayIncrement = (mMaxDelay - sinceComplete) / (mMaxDelay / 200);
+            // ms. Below 200 ms the divisor is held at 1.
+            var delayIncrement = (mMaxDelay - sinceComplete) / Math.Max(mMaxDelay / 200, 1);
             return Delay + delayIncrement - (sinceComplete / 3);
         }
 
@@ -174,9 +174,10 @@ namespace EvveVex.Executive.Base
             using (mLock.Lock)
             {
                 // Only clears a pending request and disarms the timer; an action already running
-                // is not stopped. mActive is left as is, so RunAction resets it if the timer
-                // callback was already under way.
+                // is not stopped. The disarmed timer never calls RunAction, so the absorber goes
+                // idle here, and the next Invoke arms the timer again.
                 mRequested = false;
+                mActive = false;
                 if (mTimer != null)
                     mTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }

@@ -198,9 +198,11 @@ namespace EvveVex.Executive.Base
 
         public void AddDependency(IDependable dependingOn)
         {
-            // GetRef returns null for a dependency already being disposed, so a null entry is
-            // stored and would fail on release.
-            mDependencies.Add(dependingOn.GetRef(this));
+            // GetRef returns null for a dependency already being disposed; there is no reference
+            // to release then, so nothing is stored.
+            IDependable dependency = dependingOn.GetRef(this);
+            if (dependency != null)
+                mDependencies.Add(dependency);
         }
 
         /// <summary>

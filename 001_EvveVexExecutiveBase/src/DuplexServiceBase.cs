@@ -53,7 +53,7 @@ namespace EvveVex.Executive.Base
 
 		private void OnCalled(object caller, SubscriberCalledEventArgs args)
 		{
-			mLogger.LogTrace("Callback {0}.{1}({2}) issued to {3}", args.SubscriberContext.SubscriberName, args.Message.MethodName, string.Join(", ", Array.ConvertAll(args.Message.InArgs, x => x.ToString())), args.SubscriberContext.MachineName);
+			mLogger.LogTrace("Callback {0}.{1}({2}) issued to {3}", args.SubscriberContext.SubscriberName, args.Message.MethodName, string.Join(", ", Array.ConvertAll(args.Message.InArgs, x => x != null ? x.ToString() : "null")), args.SubscriberContext.MachineName);
 		}
 
 		#region ISubscriptionService Members

@@ -407,9 +407,11 @@ namespace EvveVex.Executive.Base
                 }
             }
             List<EventData> remaining = new List<EventData>();
-            // The queue is walked over a copy because handlers fired here may call Fire and add to
-            // mEventsToFire.
-            foreach (EventData evt in mEventsToFire.ToArray())
+            // The queue is emptied and walked over a copy because handlers fired here may call
+            // Fire and add to mEventsToFire.
+            EventData[] queued = mEventsToFire.ToArray();
+            mEventsToFire.Clear();
+            foreach (EventData evt in queued)
             {
                 if (uniqueResumedTargets.ContainsKey(evt.Target))
                 {
@@ -422,10 +424,8 @@ namespace EvveVex.Executive.Base
                     remaining.Add(evt);
                 }
             }
-            mEventsToFire.Clear();
-            // The list is swapped in whole, so any event queued by a handler during the loop above
-            // is lost.
-            mEventsToFire = remaining;
+            // Events still held keep their place before any queued by a handler during the loop.
+            mEventsToFire.InsertRange(0, remaining);
         }
 
         /// <summary>

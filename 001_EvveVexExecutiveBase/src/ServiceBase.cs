@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using EvveVex.Executive.Base.Interfaces;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 
 namespace EvveVex.Executive.Base
 {
@@ -40,6 +41,13 @@ namespace EvveVex.Executive.Base
 
         protected virtual void Init()
         {
+            // Mono ignores service-behaviour attributes on the service class ([LoggingBehavior],
+            // [TrackingBehavior]); adding them to the description when absent works on both.
+            foreach (IServiceBehavior behavior in GetType().GetCustomAttributes(typeof(IServiceBehavior), true))
+            {
+                if (!mHost.Description.Behaviors.Contains(behavior.GetType()))
+                    mHost.Description.Behaviors.Add(behavior);
+            }
             mHost.Open();
         }
 

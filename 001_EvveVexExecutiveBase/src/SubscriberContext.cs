@@ -10,6 +10,7 @@ namespace EvveVex.Executive.Base
 	public class SubscriberContext
 	{
 		private const string ANONYMOUS = "anonymous";
+		private const string UNKNOWN = "unknown";
 
 		/// <summary>
 		/// A subscriber in this process.
@@ -31,18 +32,27 @@ namespace EvveVex.Executive.Base
 
 		/// <summary>
 		/// The caller of the current WCF operation. A channel without security (SecurityMode.None)
-		/// has no security context and gives an anonymous caller.
+		/// has no security context and gives an anonymous caller; a transport that does not report
+		/// the caller's address (Mono's) gives an unknown machine.
 		/// </summary>
 		public static SubscriberContext Current
 		{
 			get
 			{
 				OperationContext context = OperationContext.Current;
-				ServiceSecurityContext security = context?.ServiceSecurityContext;
+				ServiceSecurityContext security = null;
+				try
+				{
+					security = context?.ServiceSecurityContext;
+				}
+				catch (NullReferenceException)
+				{
+					// Mono throws here, where .NET gives null, when the channel has no security.
+				}
 				string name = security == null || security.IsAnonymous || security.PrimaryIdentity == null ? ANONYMOUS : security.PrimaryIdentity.Name;
 				object endpoint = null;
 				context?.IncomingMessageProperties?.TryGetValue(RemoteEndpointMessageProperty.Name, out endpoint);
-				return new SubscriberContext(name, (endpoint as RemoteEndpointMessageProperty)?.Address ?? Environment.MachineName);
+				return new SubscriberContext(name, (endpoint as RemoteEndpointMessageProperty)?.Address ?? UNKNOWN);
 			}
 		}
 	}

@@ -23,9 +23,9 @@ namespace EvveVex.Executive.Base
 		public SubscriptionService()
 		{
 			CallbackInvoker = InvokeCallback;
-			// Keyed by the callback object itself, so each callback has at most one Subscriber and
+			// Keyed by KeyOf the callback, so each callback has at most one Subscriber and
 			// repeated subscribes reuse it.
-			mSubscribers = new Dictionary<TCallback, Subscriber<TCallback>>(8);
+			mSubscribers = new Dictionary<object, Subscriber<TCallback>>(8);
 
 			mCallbackProxy = new CallbackProxy<TCallback>(this);
 			mCallbackAggregator = new CallbackAggregator<TCallback>(this);
@@ -76,7 +76,7 @@ namespace EvveVex.Executive.Base
 		/// caller already holding it.
 		/// </summary>
 		private readonly SmartLock mSubscribersLock = new SmartLock();
-		private readonly Dictionary<TCallback, Subscriber<TCallback>> mSubscribers;
+		private readonly Dictionary<object, Subscriber<TCallback>> mSubscribers;
 
 		private readonly CallbackProxy<TCallback> mCallbackProxy;
 		private readonly CallbackAggregator<TCallback> mCallbackAggregator;
@@ -155,7 +155,7 @@ namespace EvveVex.Executive.Base
 			var currentSubscriber = OperationContext.Current.GetCallbackChannel<TCallback>();
 			using (mSubscribersLock.Lock)
 			{
-				if (!mSubscribers.TryGetValue(currentSubscriber, out subscriber))
+				if (!mSubscribers.TryGetValue(KeyOf(currentSubscriber), out subscriber))
 					return;
 
 				Array.ForEach(methodNames, methodName =>
@@ -169,7 +169,7 @@ namespace EvveVex.Executive.Base
 				{
 					// Removed from the dictionary before Dispose so no new snapshot in
 					// InvokeCallback picks it up.
-					mSubscribers.Remove(currentSubscriber);
+					mSubscribers.Remove(KeyOf(currentSubscriber));
 					subscriber.Dispose();
 				}
 			}
@@ -254,7 +254,7 @@ namespace EvveVex.Executive.Base
 			Subscriber<TCallback> subscriber;
 			using (mSubscribersLock.Lock)
 			{
-				if (!mSubscribers.TryGetValue(callback, out subscriber))
+				if (!mSubscribers.TryGetValue(KeyOf(callback), out subscriber))
 					return;
 
 				RemoveSubscriber(subscriber);
@@ -295,15 +295,26 @@ namespace EvveVex.Executive.Base
 		private Subscriber<TCallback> GetOrCreateSubscriber(TCallback callback)
 		{
 			Subscriber<TCallback> subscriber;
-			if (mSubscribers.TryGetValue(callback, out subscriber))
+			if (mSubscribers.TryGetValue(KeyOf(callback), out subscriber))
 				return subscriber;
 
 			subscriber = new Subscriber<TCallback>(callback);
 			subscriber.SubscriberCalled += OnSubscriberCalled;
 			subscriber.SubscriberFaulted += OnSubscriberFaulted;
 			subscriber.SubscriberClosed += OnSubscriberClosed;
-			mSubscribers.Add(callback, subscriber);
+			mSubscribers.Add(KeyOf(callback), subscriber);
 			return subscriber;
+		}
+
+		/// <summary>
+		/// A remote callback channel is keyed by its session, a local callback by itself. Mono hands
+		/// out a new callback proxy on every call, and its proxies never compare equal; the session
+		/// is the same for all of them, on .NET and Mono alike.
+		/// </summary>
+		private static object KeyOf(TCallback callback)
+		{
+			var channel = callback as IContextChannel;
+			return channel?.SessionId ?? (object)callback;
 		}
 
 		#endregion
@@ -380,13 +391,13 @@ namespace EvveVex.Executive.Base
 				if (subscriber.Callback == null)
 					return false;
 
-				if (!mSubscribers.ContainsKey(subscriber.Callback))
+				if (!mSubscribers.ContainsKey(KeyOf(subscriber.Callback)))
 					return false;
 
 				// Clearing the bits and the queue first stops delivery through any snapshot
 				// already taken.
 				subscriber.UnsubscribeAll();
-				mSubscribers.Remove(subscriber.Callback);
+				mSubscribers.Remove(KeyOf(subscriber.Callback));
 				subscriber.Dispose();
 				return true;
 			}
