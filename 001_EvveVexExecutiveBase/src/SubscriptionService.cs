@@ -391,13 +391,16 @@ namespace EvveVex.Executive.Base
 				if (subscriber.Callback == null)
 					return false;
 
-				if (!mSubscribers.ContainsKey(KeyOf(subscriber.Callback)))
+				// Looked up by the subscriber itself: a channel that has gone may report another
+				// session than the one it was keyed by.
+				object key = mSubscribers.FirstOrDefault(entry => entry.Value == subscriber).Key;
+				if (key == null)
 					return false;
 
 				// Clearing the bits and the queue first stops delivery through any snapshot
 				// already taken.
 				subscriber.UnsubscribeAll();
-				mSubscribers.Remove(KeyOf(subscriber.Callback));
+				mSubscribers.Remove(key);
 				subscriber.Dispose();
 				return true;
 			}
