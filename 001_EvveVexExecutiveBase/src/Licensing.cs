@@ -226,7 +226,8 @@ namespace EvveVex.Executive.Base
                 return ServerDefaults;
             }
 
-            var serverDefaults = ServerDefaults;
+            // A copy, so the product's values never reach the cached ServerDefaults.
+            var serverDefaults = ServerDefaults.Clone();
 
             // Trim plus ToLower means " Parallel " and "PARALLEL" both match.
             productType = productType.Trim().ToLower();
