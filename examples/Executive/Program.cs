@@ -1,9 +1,48 @@
 using System;
+using System.IO;
+using System.Xml;
+using EvveVex.Executive.Base;
 
 static class Program
 {
 	static int Main(string[] args)
 	{
+		LicensingExample();
 		return 0;
+	}
+
+	/// <summary>
+	/// Validates a licence file (the built-in key refuses it) and parses a PowerShell argument string.
+	/// </summary>
+	static void LicensingExample()
+	{
+		string path = Path.GetTempFileName();
+		try
+		{
+			File.WriteAllText(path, "<License><Features MaxServers=\"2\" />"
+				+ "<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><SignedInfo>"
+				+ "<CanonicalizationMethod Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315\" />"
+				+ "<SignatureMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#rsa-sha1\" />"
+				+ "<Reference URI=\"\"><Transforms><Transform Algorithm=\"http://www.w3.org/2000/09/xmldsig#enveloped-signature\" /></Transforms>"
+				+ "<DigestMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#sha1\" /><DigestValue>AAAAAAAAAAAAAAAAAAAAAAAAAAA=</DigestValue></Reference>"
+				+ "</SignedInfo><SignatureValue>AAAA</SignatureValue></Signature></License>");
+			var license = new XmlDocument();
+			license.Load(path);
+			string reason;
+			bool valid = Licensing.ValidateLicense(license, out reason);
+			Console.WriteLine($"License {Path.GetFileName(path)}: valid={valid}, reason: {reason}");
+		}
+		finally
+		{
+			File.Delete(path);
+		}
+
+		string arguments = "-Name \"Pool 1\" -Servers a, b,c -Force";
+		Console.WriteLine($"Parameters of: {arguments}");
+		foreach (var parameter in PowershellUtilities.GetParameterArrayFromString(arguments))
+		{
+			var value = parameter.Value as string[];
+			Console.WriteLine($"  {parameter.Name} = {(value != null ? string.Join(" | ", value) : parameter.Value)}");
+		}
 	}
 }
