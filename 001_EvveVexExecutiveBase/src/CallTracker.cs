@@ -53,6 +53,12 @@ namespace EvveVex.Executive.Base
             /// has been stuck while performing the cleanup operations.
             /// </summary>
             MethodCompleted = 1,
+
+            /// <summary>
+            /// The phase CheckPendingCalls passes for a call that is still pending: another name
+            /// for <see cref="MethodExecuting"/>.
+            /// </summary>
+            CallPending = MethodExecuting,
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace EvveVex.Executive {
 
@@ -23,6 +24,68 @@ namespace EvveVex.Executive {
 		public static bool IsNullOrEmpty<T>(this IEnumerable<T> sequence)
 		{
 			return sequence == null || !sequence.Any();
+		}
+
+		/// <summary>
+		/// True when the string is a GUID other than the empty one.
+		/// </summary>
+		public static bool IsNonEmptyGuid(this string value)
+		{
+			Guid guid;
+			return Guid.TryParse(value, out guid) && guid != Guid.Empty;
+		}
+
+		/// <summary>
+		/// The longest start of the string that takes at most byteLimit bytes in the encoding; a
+		/// surrogate pair is never cut.
+		/// </summary>
+		public static string Limit(this string value, Encoding encoding, int byteLimit)
+		{
+			if (value == null || encoding.GetByteCount(value) <= byteLimit)
+				return value;
+
+			char[] chars = value.ToCharArray();
+			int length = 0;
+			int bytes = 0;
+			while (length < chars.Length)
+			{
+				int count = Char.IsHighSurrogate(chars[length]) && length + 1 < chars.Length ? 2 : 1;
+				bytes += encoding.GetByteCount(chars, length, count);
+				if (bytes > byteLimit)
+					break;
+				length += count;
+			}
+			return value.Substring(0, length);
+		}
+
+		/// <summary>
+		/// Splits the string into parts of at most byteLimit bytes in the encoding, borders
+		/// included: every part but the last ends with partEnd, every part but the first starts
+		/// with partStart.
+		/// </summary>
+		public static string[] Split(this string value, Encoding encoding, int byteLimit, string partEnd, string partStart)
+		{
+			var parts = new List<string>();
+			int index = 0;
+			do
+			{
+				string prefix = parts.Count > 0 ? partStart : string.Empty;
+				string rest = value.Substring(index);
+				int room = byteLimit - encoding.GetByteCount(prefix);
+				if (encoding.GetByteCount(rest) <= room)
+				{
+					parts.Add(prefix + rest);
+					break;
+				}
+
+				string part = rest.Limit(encoding, room - encoding.GetByteCount(partEnd));
+				if (part.Length == 0)
+					throw new ArgumentOutOfRangeException("byteLimit", "No character fits between the borders.");
+				parts.Add(prefix + part + partEnd);
+				index += part.Length;
+			}
+			while (index < value.Length);
+			return parts.ToArray();
 		}
 	}
 }

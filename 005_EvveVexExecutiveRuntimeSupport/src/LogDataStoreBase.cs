@@ -716,7 +716,9 @@ namespace EvveVex.Executive.RuntimeSupport
 
 				if ( !EnsureSize( messages ) )
 				{
-					return 0;
+					// A failed backup is a storage failure, not a refused message: the caller
+					// keeps the messages (the Logger drops the head of its queue on 0).
+					throw new InvalidOperationException( "The automatic backup of the storage failed." );
 				}
 
 				// Any interrupt that came in before this call is dropped, so only an interrupt

@@ -167,6 +167,8 @@ namespace EvveVex.Executive.RuntimeSupport
 			DateTime timeStamp = DateTime.UtcNow;
 			using ( sLock.Lock )
 			{
+				if ( sLogger.mPrefiltersConfiguration == null )
+					sLogger.mPrefiltersConfiguration = new LogPrefiltersConfiguration();
 				sLogger.mPrefiltersConfiguration.AddIncludeFilters( 
 					prefilters.SourceCaptions,
 					prefilters.SourceIds,
@@ -192,6 +194,8 @@ namespace EvveVex.Executive.RuntimeSupport
 			DateTime timeStamp = DateTime.UtcNow;
 			using ( sLock.Lock )
 			{
+				if ( sLogger.mPrefiltersConfiguration == null )
+					sLogger.mPrefiltersConfiguration = new LogPrefiltersConfiguration();
 				sLogger.mPrefiltersConfiguration.AddExcludeFilters( 
 					prefilters.SourceCaptions,
 					prefilters.SourceIds,
@@ -2231,7 +2235,7 @@ namespace EvveVex.Executive.RuntimeSupport
 					string fileName = sf.GetFileName();
 					builder.AppendFormat( "{0}:{1}",
 						Path.GetFileName( sf.GetFileName() ),
-						sf.GetFileLineNumber() - 1 );
+						sf.GetFileLineNumber() );
 					return builder.ToString();
 				}
 				catch { }
