@@ -1,6 +1,3 @@
-// Namespaces that files of this assembly import while holding no type of their own here:
-// PowershellUtilities imports EvveVex.Executive.Management, whose string helpers stand in the
-// shared ExtensionMethods; LicenseVersioning imports EvveVex.Executive.RuntimeSupport.
+// A namespace that PowershellUtilities imports while it holds no type of its own here:
+// its string helpers stand in the shared ExtensionMethods.
 namespace EvveVex.Executive.Management { }
-
-namespace EvveVex.Executive.RuntimeSupport { }
