@@ -43,10 +43,16 @@ namespace EvveVex.Executive.RuntimeSupport
 			ClearLockWaitState( smartLock, callDepth + 1 );
 		}
 
+		/// <summary>
+		/// Ends the current thread's wait for this lock; a lock taken meanwhile, as by the report
+		/// of a slow entry, leaves the wait in place.
+		/// </summary>
 		public static void ClearLockWaitState( SmartLockBase smartLock, int callDepth )
 		{
+			SmartLockBase waited;
 			lock ( sLock )
-				sWaits.Remove( ManagedThreadWrapper.CurrentThreadId );
+				if ( sWaits.TryGetValue( ManagedThreadWrapper.CurrentThreadId, out waited ) && waited == smartLock )
+					sWaits.Remove( ManagedThreadWrapper.CurrentThreadId );
 		}
 
 		/// <summary>The current thread has not got the lock within the first wait.</summary>
