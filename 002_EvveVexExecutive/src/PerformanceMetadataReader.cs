@@ -60,12 +60,11 @@ namespace EvveVex.Executive
 		public static Type GetPerformanceDataType(PerformanceType performanceKind)
 		{
 			Type xSourceType;
-			// Throws ArgumentException whose message is the parameter name when no exported type
-			// declares this performance kind.
+			// Throws ArgumentException when no exported type declares this performance kind.
 			if (!sEnumToPerformanceDataTypeTable.TryGetValue(performanceKind, out xSourceType))
 			{
-				String.Format("Unable to find runtime type for: {0}", performanceKind);
-				throw new ArgumentException("performanceKind");
+				throw new ArgumentException(
+					String.Format("Unable to find runtime type for: {0}", performanceKind), "performanceKind");
 			}
 			return xSourceType;
 		}
@@ -360,8 +359,8 @@ namespace EvveVex.Executive
 			PerfContractDescriptionAttribute xAttribute;
 			if (!sPerformanceDataTypeToInfoTable.TryGetValue(performanceDataType, out xAttribute))
 			{
-				String.Format("Unable to find runtime type for: {0}", performanceDataType);
-				throw new ArgumentException("performanceDataType");
+				throw new ArgumentException(
+					String.Format("Unable to find runtime type for: {0}", performanceDataType), "performanceDataType");
 			}
 
 			return xAttribute;

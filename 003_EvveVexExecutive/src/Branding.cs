@@ -235,7 +235,7 @@ namespace EvveVex.Executive
         }
         public static Icon VdiIcon
         {
-            get { return (Icon)ResourceManager.GetObject("PerfmonIcon"); }
+            get { return (Icon)ResourceManager.GetObject("VdiIcon"); }
         }
         public static Icon DcsIcon
         {

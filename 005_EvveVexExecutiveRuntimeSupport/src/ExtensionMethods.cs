@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace EvveVex.Executive {
@@ -23,6 +24,14 @@ namespace EvveVex.Executive {
 		public static bool IsNullOrEmpty<T>(this IEnumerable<T> sequence)
 		{
 			return sequence == null || !sequence.Any();
+		}
+
+		/// <summary>
+		/// String.Format with the invariant culture.
+		/// </summary>
+		public static string FormatString(this string format, params object[] args)
+		{
+			return String.Format(CultureInfo.InvariantCulture, format, args);
 		}
 	}
 }
