@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -116,6 +117,14 @@ namespace EvveVex.Executive {
 				}
 			}
 			yield return value.Substring(start);
+		}
+
+		/// <summary>
+		/// String.Format with the invariant culture.
+		/// </summary>
+		public static string FormatString(this string format, params object[] args)
+		{
+			return String.Format(CultureInfo.InvariantCulture, format, args);
 		}
 	}
 }

@@ -11,6 +11,7 @@ static class Program
 	{
 		LoggingExample();
 		LicensingExample();
+		PerformanceExample();
 
 		// The logger's pump thread keeps the process alive until the logger is closed.
 		Logger.Close();
@@ -65,5 +66,18 @@ static class Program
 			var value = parameter.Value as string[];
 			Console.WriteLine($"  {parameter.Name} = {(value != null ? string.Join(" | ", value) : parameter.Value)}");
 		}
+	}
+
+	// Two disk pool samples through the processor, and the brand's company name.
+	static void PerformanceExample()
+	{
+		var xProcessor = new PerformanceProcessor(typeof(DiskPoolPerformance), "BytesAvailable");
+		var xStart = DateTime.UtcNow;
+		xProcessor.SetSample(new DiskPoolPerformance { CollectionTime = xStart, BytesAvailable = 4000, MaxPoolBytes = 10000 });
+		xProcessor.SetSample(new DiskPoolPerformance { CollectionTime = xStart.AddSeconds(5), BytesAvailable = 3000, MaxPoolBytes = 10000 });
+		Console.WriteLine("DiskPool BytesAvailable: last {0}, min {1}, max {2}, avg {3}",
+			xProcessor.GetLast("BytesAvailable"), xProcessor.GetMin("BytesAvailable"),
+			xProcessor.GetMax("BytesAvailable"), xProcessor.GetAvg("BytesAvailable"));
+		Console.WriteLine("Company: {0}", Branding.CompanyName);
 	}
 }
