@@ -12,6 +12,11 @@ namespace EvveVex.Executive.Base
 		/// highest value.
 		/// </summary>
 		VendoSpecific = 0x0,
+		/// <summary>
+		/// A vendor-specific designator names the device without any naming authority, so it is
+		/// not unique across devices; descriptor lists skip it.
+		/// </summary>
+		DeviceIdentifier = VendoSpecific,
 		T10 = 0x1,
 		EUI64 = 0x2,
 		NAA = 0x3,

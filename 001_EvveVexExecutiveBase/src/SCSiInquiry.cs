@@ -44,7 +44,7 @@ namespace EvveVex.Executive.Base
 			byte[] data = QuerySCSIDeviceByName<byte[]>(mDeviceName, DATA_TRANSFER_LENGTH, 0x00, ConvertStandartInquiryData, false);
 			// The name sits at bytes 112..127, so shorter responses yield an empty string rather
 			// than a read past the data.
-			if (data.Length <= 128)
+			if (data.Length < 128)
 				return String.Empty;
 
 			return System.Text.Encoding.ASCII.GetString(data, 112, 16).TrimEnd(trimChars);
@@ -244,9 +244,9 @@ namespace EvveVex.Executive.Base
 			var page = new IdentificationPage();
 			Marshal.PtrToStructure(pagePtr, page);
 
-			// IdentifierDescriptors marks where the first descriptor begins (offset 4); it is used
-			// only as an offset, never as a pointer value.
-			IntPtr descriptorsPtr = (IntPtr)(pagePtr.ToInt64() + (int)Marshal.OffsetOf(typeof(IdentificationPage), "IdentifierDescriptors"));
+			// The first descriptor follows the 4-byte page header. The IntPtr marker field is
+			// pointer-aligned, so its marshalled offset is 8 in a 64-bit process.
+			IntPtr descriptorsPtr = (IntPtr)(pagePtr.ToInt64() + VPD_HEADER_LENGTH);
 
 			return GetIdentificationDescriptors(descriptorsPtr, transferLength, page.PageLength);
 		}
@@ -268,7 +268,7 @@ namespace EvveVex.Executive.Base
 					descriptor.IdentifierLength != 0)
 				{
 					var info = new DescriptorInfo{Type = descriptor.Type, Association = descriptor.Association};
-					IntPtr identifierPtr = (IntPtr)(ptr.ToInt64() + (int)Marshal.OffsetOf(typeof(IdentificationDescriptor), "Identifier"));
+					IntPtr identifierPtr = (IntPtr)(ptr.ToInt64() + VPD_HEADER_LENGTH);
 					info.IdentifierData = GetData(identifierPtr, descriptor.IdentifierLength);
 					result.Add(info);
 				}
@@ -373,10 +373,10 @@ namespace EvveVex.Executive.Base
 			}
 
 			/// <summary>
-			/// This constructor leaves the sense and data buffers null; StructureToPtr writes zeros
-			/// for null fixed arrays.
+			/// The buffers start as zeroed arrays: .NET's StructureToPtr writes zeros for a null
+			/// fixed array, but Mono's leaves the unmanaged bytes as they were.
 			/// </summary>
-			public ScsiPassThroughWithBuffers(byte target, byte cdbLen, uint dataTransferLength)
+			public ScsiPassThroughWithBuffers(byte target, byte cdbLen, uint dataTransferLength) : this()
 			{
 				spt = new ScsiPassThrough(target, cdbLen, dataTransferLength);
 			}

@@ -24,6 +24,12 @@ namespace EvveVex.Executive.Base
 		protected const byte SCSI_UNIT_ATTENTION = 0x6;
 
 		/// <summary>
+		/// Bytes before the data of a VPD page, and before the identifier of a page 0x83
+		/// descriptor.
+		/// </summary>
+		protected const int VPD_HEADER_LENGTH = 4;
+
+		/// <summary>
 		/// GOOD status; any other value is a failure or a retry candidate.
 		/// </summary>
 		protected const byte SCSI_RESULT_SUCCESS = 0x00;

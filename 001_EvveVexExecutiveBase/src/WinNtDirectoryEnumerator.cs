@@ -33,11 +33,13 @@ namespace EvveVex.Executive.Base
 		{ }
 
 		/// <summary>
-		/// With an error handler, a failure is reported and true is still returned, leaving Current
-		/// as it was, so enumeration continues past the bad entry.
+		/// With an error handler, a failure past the query is reported and true is still returned,
+		/// leaving Current as it was, so enumeration continues past the bad entry. A failure that
+		/// did not advance the scan, such as a directory that did not open, ends it.
 		/// </summary>
 		public bool MoveNext()
 		{
+			var context = mContext;
 			try
 			{
 				return MoveNextUnsafe();
@@ -56,7 +58,7 @@ namespace EvveVex.Executive.Base
 				else
 					throw;
 			}
-			return true;
+			return mContext != context;
 		}
 		private bool MoveNextUnsafe()
 		{

@@ -68,8 +68,10 @@ namespace EvveVex.Executive.Base
 		public static string CombinePaths(string path1, string path2)
 		{
 			// Exactly one separator joins the two parts, for example "\GLOBAL??\" and "\C:" give
-			// "\GLOBAL??\C:".
-			return path1.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar + path2.TrimStart(System.IO.Path.DirectorySeparatorChar);
+			// "\GLOBAL??\C:". Object names always use '\'; Path.DirectorySeparatorChar is '/'
+			// under Mono on Linux.
+			const char separator = '\\';
+			return path1.TrimEnd(separator) + separator + path2.TrimStart(separator);
 		}
 	}
 }
