@@ -469,7 +469,8 @@ EXPORT int DeviceIoControl(void *device, uint32_t code, void *in, uint32_t inSiz
 	uint32_t n;
 	spt.ScsiStatus = scsi(h, spt.Cdb, (uint8_t *)out + spt.DataBufferOffset, spt.DataTransferLength,
 	                      (uint8_t *)out + spt.SenseInfoOffset, spt.SenseInfoLength, &n);
-	spt.DataTransferLength = n;
+	if (spt.ScsiStatus == 0) /* as a driver reports an underrun; a busy or failed command keeps its request */
+		spt.DataTransferLength = n;
 	memcpy(out, &spt, sizeof spt);
 	if (returned) *returned = spt.DataBufferOffset + n;
 	set_error(0);
