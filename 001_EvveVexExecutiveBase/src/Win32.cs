@@ -146,8 +146,8 @@ namespace EvveVex.Executive.Base
 		}
 
 		/// <summary>
-		/// The name is copied into unmanaged memory the object manager reads; the callers keep it
-		/// for the life of the process.
+		/// The name is copied into unmanaged memory for the object manager to read; it is not
+		/// freed, as the callers build one per open and release nothing.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential)]
 		public struct OBJECT_ATTRIBUTES

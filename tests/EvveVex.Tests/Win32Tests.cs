@@ -44,6 +44,9 @@ namespace EvveVex.Tests
 			// A link to a link: the object manager follows both.
 			Assert.Equal(0, symlink("PhysicalDrive7", Path.Combine(root, "GLOBAL??/Disk")));
 			Environment.SetEnvironmentVariable("EVVEVEX_WIN32_ROOT", root);
+			EventHandler remove = (s, e) => { if (Directory.Exists(root)) Directory.Delete(root, true); };
+			AppDomain.CurrentDomain.DomainUnload += remove;
+			AppDomain.CurrentDomain.ProcessExit += remove;
 			return root;
 		}
 
