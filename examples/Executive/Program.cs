@@ -12,6 +12,7 @@ static class Program
 		LoggingExample();
 		LicensingExample();
 		PerformanceExample();
+		ShowWin32StandIn();
 
 		// The logger's pump thread keeps the process alive until the logger is closed.
 		Logger.Close();
@@ -79,5 +80,18 @@ static class Program
 			xProcessor.GetLast("BytesAvailable"), xProcessor.GetMin("BytesAvailable"),
 			xProcessor.GetMax("BytesAvailable"), xProcessor.GetAvg("BytesAvailable"));
 		Console.WriteLine("Company: {0}", Branding.CompanyName);
+	}
+
+	/// <summary>
+	/// The Win32 layer on the stand-in namespace: stubs/win32/standin unless EVVEVEX_WIN32_ROOT
+	/// names another folder.
+	/// </summary>
+	static void ShowWin32StandIn()
+	{
+		if (Environment.GetEnvironmentVariable("EVVEVEX_WIN32_ROOT") == null)
+			Environment.SetEnvironmentVariable("EVVEVEX_WIN32_ROOT", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/win32/standin"));
+		Console.WriteLine(@"\\.\PhysicalDrive0 serial number: " + new SCSiInquiry(0).GetSerialNumber());
+		foreach (var link in WinNtObjectManager.GetGlobalSymbolLinks())
+			Console.WriteLine("{0} -> {1}", WinNtObjectManager.CombinePaths(link.DirectoryName, link.Name), link.TargetLink);
 	}
 }
