@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
+using System.Text;
 
 namespace EvveVex.Executive {
 
@@ -90,6 +92,106 @@ namespace EvveVex.Executive {
 				.Where(contract => contract.CallbackContract != null)
 				.Select(contract => contract.CallbackContract.GetCallbackVersion())
 				.Aggregate(serviceType.GetCallbackVersion(), (max, v) => max.CompareTo(v) < 0 ? v : max);
+		}
+
+		/// <summary>
+		/// True when the string is a GUID other than the empty one.
+		/// </summary>
+		public static bool IsNonEmptyGuid(this string value)
+		{
+			Guid guid;
+			return Guid.TryParse(value, out guid) && guid != Guid.Empty;
+		}
+
+		/// <summary>
+		/// The longest start of the string that takes at most byteLimit bytes in the encoding; a
+		/// surrogate pair is never cut.
+		/// </summary>
+		public static string Limit(this string value, Encoding encoding, int byteLimit)
+		{
+			if (value == null || encoding.GetByteCount(value) <= byteLimit)
+				return value;
+
+			char[] chars = value.ToCharArray();
+			int length = 0;
+			int bytes = 0;
+			while (length < chars.Length)
+			{
+				int count = Char.IsHighSurrogate(chars[length]) && length + 1 < chars.Length ? 2 : 1;
+				bytes += encoding.GetByteCount(chars, length, count);
+				if (bytes > byteLimit)
+					break;
+				length += count;
+			}
+			return value.Substring(0, length);
+		}
+
+		/// <summary>
+		/// Splits the string into parts of at most byteLimit bytes in the encoding, borders
+		/// included: every part but the last ends with partEnd, every part but the first starts
+		/// with partStart.
+		/// </summary>
+		public static string[] Split(this string value, Encoding encoding, int byteLimit, string partEnd, string partStart)
+		{
+			var parts = new List<string>();
+			int index = 0;
+			do
+			{
+				string prefix = parts.Count > 0 ? partStart : string.Empty;
+				string rest = value.Substring(index);
+				int room = byteLimit - encoding.GetByteCount(prefix);
+				if (encoding.GetByteCount(rest) <= room)
+				{
+					parts.Add(prefix + rest);
+					break;
+				}
+
+				string part = rest.Limit(encoding, room - encoding.GetByteCount(partEnd));
+				if (part.Length == 0)
+					throw new ArgumentOutOfRangeException("byteLimit", "No character fits between the borders.");
+				parts.Add(prefix + part + partEnd);
+				index += part.Length;
+			}
+			while (index < value.Length);
+			return parts.ToArray();
+		}
+
+		/// <summary>
+		/// Removes one pair of the given quote when the string both starts and ends with it.
+		/// </summary>
+		public static string TrimMatchingQuotes(this string value, char quote)
+		{
+			if (value != null && value.Length >= 2 && value[0] == quote && value[value.Length - 1] == quote)
+			{
+				return value.Substring(1, value.Length - 2);
+			}
+			return value;
+		}
+
+		/// <summary>
+		/// Splits the string at each character for which the controller answers true; the
+		/// controller sees every character once, in order, so it may keep state (such as quotes).
+		/// </summary>
+		public static IEnumerable<string> Split(this string value, Func<char, bool> controller)
+		{
+			int start = 0;
+			for (int i = 0; i < value.Length; i++)
+			{
+				if (controller(value[i]))
+				{
+					yield return value.Substring(start, i - start);
+					start = i + 1;
+				}
+			}
+			yield return value.Substring(start);
+		}
+
+		/// <summary>
+		/// String.Format with the invariant culture.
+		/// </summary>
+		public static string FormatString(this string format, params object[] args)
+		{
+			return String.Format(CultureInfo.InvariantCulture, format, args);
 		}
 	}
 }
