@@ -13,6 +13,7 @@ static class Program
 		LicensingExample();
 		PerformanceExample();
 		ShowWin32StandIn();
+		EventsAndServices.Run();
 
 		// The logger's pump thread keeps the process alive until the logger is closed.
 		Logger.Close();
