@@ -173,13 +173,10 @@ namespace EvveVex.Executive.Base
         {
             using (mLock.Lock)
             {
-                // Only clears a pending request and disarms the timer; an action already running
-                // is not stopped. The disarmed timer never calls RunAction, so the absorber goes
-                // idle here, and the next Invoke arms the timer again.
+                // Only clears a pending request; an action already running is not stopped. The
+                // timer stays armed, so RunAction finds no request and makes the absorber idle
+                // again (a disarmed timer would leave mActive set and no action would run again).
                 mRequested = false;
-                mActive = false;
-                if (mTimer != null)
-                    mTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
