@@ -23,6 +23,11 @@ namespace EvveVex.VeeamPlugin
         public static string EvveVexMessagePrefix = "EvveVex Plugin: ";
 
         /// <summary>
+        /// The longest name the server takes for a virtual disk, snapshot or host.
+        /// </summary>
+        public const int EvveVexMaxObjectNameLength = 63;
+
+        /// <summary>
         /// Total attempts in HttpSync, not extra retries: at most five requests per call.
         /// </summary>
         private const int TIMEOUT_RETRY_COUNT = 5;

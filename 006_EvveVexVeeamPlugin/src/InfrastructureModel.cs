@@ -1866,7 +1866,7 @@ namespace EvveVex.VeeamPlugin
             SnapshotData outSnapshot;
             var resultVirtualDisk = CreateSnapshot(virtualDisk.Id, snapshotName, "VEEAM production snapshot", out outSnapshot);
             mVeeamSnapshots.Add(outSnapshot.Id, new CSnapshot(outSnapshot, virtualDisk.Id, resultVirtualDisk.Description));
-            return new CStorageSnapshot(outSnapshot, virtualDisk.Id, virtualDisk.Description);
+            return new CSnapshot(outSnapshot, virtualDisk.Id, virtualDisk.Description);
         }
         internal void DeleteProductionSnapshot(string volumeId,string snapshotId)
         {

@@ -1,4 +1,4 @@
-namespace EvveVex.CylenoPlugin
+namespace EvveVex.VeeamPlugin
 {
     /// <summary>
     /// Class containing meta data about a generic export.
