@@ -38,26 +38,18 @@ namespace System.Data.SqlServerCe
 			mInner = inner;
 		}
 
-		/// <summary>Binds a value; null is bound as a database null.</summary>
 		public SqlCeParameter AddWithValue(string parameterName, object value)
 		{
-			return new SqlCeParameter(mInner.AddWithValue(parameterName, value ?? DBNull.Value));
+			mInner.AddWithValue(parameterName, value);
+			return new SqlCeParameter();
 		}
 	}
 
+	/// <summary>A bound parameter; the store sets its values through AddWithValue only.</summary>
 	public sealed class SqlCeParameter
 	{
-		readonly SqliteParameter mInner;
-
-		internal SqlCeParameter(SqliteParameter inner)
+		internal SqlCeParameter()
 		{
-			mInner = inner;
-		}
-
-		public object Value
-		{
-			get => mInner.Value;
-			set => mInner.Value = value ?? DBNull.Value;
 		}
 	}
 }

@@ -17,8 +17,6 @@ namespace System.Data.SqlServerCe
 			Inner = new SqliteConnection("Data Source=" + GetDataSource(connectionString) + ";FailIfMissing=True;Synchronous=Off");
 		}
 
-		public ConnectionState State => Inner.State;
-
 		public void Open()
 		{
 			Run(() => Inner.Open());

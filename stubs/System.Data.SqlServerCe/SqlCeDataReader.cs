@@ -21,6 +21,8 @@ namespace System.Data.SqlServerCe
 
 		public int GetInt32(int ordinal) => mInner.GetInt32(ordinal);
 
+		public bool GetBoolean(int ordinal) => mInner.GetBoolean(ordinal);
+
 		public string GetString(int ordinal) => mInner.GetString(ordinal);
 
 		public object GetValue(int ordinal) => mInner.GetValue(ordinal);
