@@ -228,35 +228,107 @@ namespace EvveVex.Executive.RuntimeSupport
 		public LogMessage[] Messages  { get; private set; }
 	}
 
-	// Records that the store queries return; their members come with the stores.
-
 	/// <summary>A machine that contributed messages to a store.</summary>
 	[Serializable]
 	public class LoggerMachineInfo
 	{
+		public LoggerMachineInfo( string machineId, string machineName, ulong lastSequenceNumber, ulong acknowledgedSequenceNumber )
+		{
+			MachineId                  = machineId;
+			MachineName                = machineName;
+			LastSequenceNumber         = lastSequenceNumber;
+			AcknowledgedSequenceNumber = acknowledgedSequenceNumber;
+		}
+
+		public string MachineId                  { get; private set; }
+		public string MachineName                { get; private set; }
+		public ulong  LastSequenceNumber         { get; private set; }
+		/// <summary>The machine's messages up to this number are acknowledged.</summary>
+		public ulong  AcknowledgedSequenceNumber { get; private set; }
 	}
 
 	/// <summary>A message text with the number of times it was logged.</summary>
 	[Serializable]
 	public class LoggerMessageIdStatistics
 	{
+		public LoggerMessageIdStatistics( string messageText, int count )
+		{
+			MessageText = messageText;
+			Count       = count;
+		}
+
+		public string MessageText { get; private set; }
+		public int    Count       { get; private set; }
 	}
 
 	/// <summary>A time zone in force on a machine from a point in time.</summary>
 	[Serializable]
 	public class LoggerTimeZones
 	{
+		public LoggerTimeZones( DateTime utcTimeOfChange, TimeZoneInfo timeZone )
+		{
+			UtcTimeOfChange = utcTimeOfChange;
+			TimeZone        = timeZone;
+		}
+
+		public DateTime     UtcTimeOfChange { get; private set; }
+		public TimeZoneInfo TimeZone        { get; private set; }
 	}
 
-	/// <summary>A condition that selects messages in a store query.</summary>
+	/// <summary>The message fields a store query filters and sorts by.</summary>
+	public enum LogMessageField
+	{
+		TimeStamp,
+		MachineId,
+		MachineName,
+		SequenceNumber,
+		Level,
+		Visibility,
+		HighPriority,
+		MessageText,
+		UserId,
+		UserName,
+		Caller,
+	}
+
+	/// <summary>How a filter compares a field with its value.</summary>
+	public enum LogFilterOperator
+	{
+		Equal,
+		NotEqual,
+		Less,
+		Greater,
+		/// <summary>The text field holds the value.</summary>
+		Contains,
+	}
+
+	/// <summary>A condition that selects messages in a store query; a query's conditions all hold.</summary>
 	[Serializable]
 	public class LogFilterExpression
 	{
+		public LogFilterExpression( LogMessageField field, LogFilterOperator op, object value )
+		{
+			Field    = field;
+			Operator = op;
+			Value    = value;
+		}
+
+		public LogMessageField   Field    { get; private set; }
+		public LogFilterOperator Operator { get; private set; }
+		public object            Value    { get; private set; }
 	}
 
-	/// <summary>A sort order of a store query.</summary>
+	/// <summary>A sort order of a store query; the first criteria sorts first.</summary>
 	[Serializable]
 	public class LogSortCriteria
 	{
+		public LogSortCriteria( LogMessageField field, bool descending )
+		{
+			Field      = field;
+			Descending = descending;
+		}
+
+		public LogMessageField Field      { get; private set; }
+		public bool            Descending { get; private set; }
 	}
 }

@@ -146,11 +146,11 @@ namespace EvveVex.Tests
 		public readonly List<LogMessage> Sent = new List<LogMessage>();
 		public readonly List<LogStatus> Statuses = new List<LogStatus>();
 
-		public Agent(ILogDataStore store)
+		public Agent(ILogDataStore store, LogDataStoreConfiguration? configuration = null)
 		{
 			DataStore = store;
 			// A new configuration each time, so the Logger takes this agent's store.
-			DataStoreConfiguration = new LogDataStoreConfiguration(Guid.NewGuid().ToString("N"), LogDataStoreType.Stub);
+			DataStoreConfiguration = configuration ?? new LogDataStoreConfiguration(Guid.NewGuid().ToString("N"), LogDataStoreType.Stub);
 		}
 
 		public string MachineId { get; } = Guid.NewGuid().ToString("D");
