@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using EvveVex.Executive;
 using EvveVex.Executive.Base;
@@ -12,6 +14,7 @@ static class Program
 		LoggingExample();
 		LicensingExample();
 		PerformanceExample();
+		StoreExample();
 
 		// The logger's pump thread keeps the process alive until the logger is closed.
 		Logger.Close();
@@ -80,4 +83,40 @@ static class Program
 			xProcessor.GetMax("BytesAvailable"), xProcessor.GetAvg("BytesAvailable"));
 		Console.WriteLine("Company: {0}", Branding.CompanyName);
 	}
+
+	/// <summary>
+	/// Links an agent with the default store (EvveVexLog.sdf in the user's local application
+	/// data), logs two lines and reads back how many of them the store holds.
+	/// </summary>
+	static void StoreExample()
+	{
+		var start = DateTime.UtcNow.AddTicks(-1);
+		Logger.LinkLogAgent(new ExampleAgent());
+		var source = new LogSource("Example", LogSourceType.Generic, "Executive example");
+		Logger.LogInfo(source, "Stored line {0}.", 1);
+		Logger.LogWarning(source, "Stored line {0}.", 2);
+		var lines = new[]
+		{
+			new LogFilterExpression(LogMessageField.MessageText, LogFilterOperator.Equal, "Stored line {0}."),
+			new LogFilterExpression(LogMessageField.TimeStamp, LogFilterOperator.Greater, start),
+		};
+		ILogDataStore store = Logger.DataStore;
+		// The logger's pump stores the lines in the background.
+		var watch = Stopwatch.StartNew();
+		while (store.GetMessageCount(lines, false) < 2 && watch.ElapsedMilliseconds < 10000)
+			Thread.Sleep(50);
+		Console.WriteLine("Store {0}: {1} lines of this run read back, {2} messages in all",
+			store.GetFullName(), store.GetMessageCount(lines, false), store.GetMessageCount(null, false));
+	}
+}
+
+/// <summary>The example's side of the logger: one machine and the default store.</summary>
+sealed class ExampleAgent : ILogAgent
+{
+	public string MachineId => "0e8a1c52-7f39-4d5b-9a61-3c2f4b8d7e10";
+	public LogDataStoreConfiguration DataStoreConfiguration => new LogDataStoreConfiguration(null, LogDataStoreType.Default);
+	public ILogDataStore DataStore => null;
+	public Microsoft.Win32.RegistryKey GetRegistryKey() => null;
+	public bool SendLogMessages(LogMessage[] messages) => true;
+	public void SendLogStatus(LogStatus[] statusHistory) { }
 }
