@@ -108,15 +108,15 @@ static class Program
 		Console.WriteLine("Store {0}: {1} lines of this run read back, {2} messages in all",
 			store.GetFullName(), store.GetMessageCount(lines, false), store.GetMessageCount(null, false));
 	}
-}
 
-/// <summary>The example's side of the logger: one machine and the default store.</summary>
-sealed class ExampleAgent : ILogAgent
-{
-	public string MachineId => "0e8a1c52-7f39-4d5b-9a61-3c2f4b8d7e10";
-	public LogDataStoreConfiguration DataStoreConfiguration => new LogDataStoreConfiguration(null, LogDataStoreType.Default);
-	public ILogDataStore DataStore => null;
-	public Microsoft.Win32.RegistryKey GetRegistryKey() => null;
-	public bool SendLogMessages(LogMessage[] messages) => true;
-	public void SendLogStatus(LogStatus[] statusHistory) { }
+	/// <summary>The example's side of the logger: one machine and the default store.</summary>
+	sealed class ExampleAgent : ILogAgent
+	{
+		public string MachineId => "0e8a1c52-7f39-4d5b-9a61-3c2f4b8d7e10";
+		public LogDataStoreConfiguration DataStoreConfiguration => new LogDataStoreConfiguration(null, LogDataStoreType.Default);
+		public ILogDataStore DataStore => null;
+		public Microsoft.Win32.RegistryKey GetRegistryKey() => null;
+		public bool SendLogMessages(LogMessage[] messages) => true;
+		public void SendLogStatus(LogStatus[] statusHistory) { }
+	}
 }

@@ -22,11 +22,6 @@ namespace System.Data.SqlServerCe
 			Run(() => Inner.Open());
 		}
 
-		public void Close()
-		{
-			Inner.Close();
-		}
-
 		public void Dispose()
 		{
 			Inner.Dispose();

@@ -7,7 +7,6 @@ namespace System.Data.SqlServerCe
 {
 	public enum RepairOption
 	{
-		DeleteCorruptedRows,
 		RecoverAllOrFail,
 	}
 
