@@ -16,6 +16,7 @@ static class Program
 		PerformanceExample();
 		ShowWin32StandIn();
 		StoreExample();
+		EventsAndServices.Run();
 
 		// The logger's pump thread keeps the process alive until the logger is closed.
 		Logger.Close();
