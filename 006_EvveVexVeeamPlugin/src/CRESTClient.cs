@@ -537,7 +537,7 @@ namespace EvveVex.VeeamPlugin
         /// <summary>
         /// Creates one linear pass-through virtual disk with the size, sector size and Id of
         /// passThroughDisk. The server replies with an array and only its first element is
-        /// returned. An empty array or a first Id of "" is an error.
+        /// returned. An empty array or a first Id that is null or empty is an error.
         /// </summary>
         public VirtualDiskData CreateLinearPassthroughVirtualDisk(string name,
                                          string description,
@@ -559,7 +559,7 @@ namespace EvveVex.VeeamPlugin
             {
             }
 
-            if (result == null || result.Length == 0 || result[0].Id == "")
+            if (result == null || result.Length == 0 || String.IsNullOrEmpty(result[0].Id))
             {
                 errorMessage = TryGetJsonMessage(res);
                 return null;
@@ -719,7 +719,7 @@ namespace EvveVex.VeeamPlugin
 
         /// <summary>
         /// Sends a PUT on the vLUN with only Access and PreferredPath. A null reply, an unreadable
-        /// one or an Id of "" is an error.
+        /// one or an Id that is null or empty is an error.
         /// </summary>
         public VirtualLogicalUnitData SetMappingPreferences(string vLunId,
                                               LogicalUnitAccess access,
@@ -736,7 +736,7 @@ namespace EvveVex.VeeamPlugin
             try
             {
                 result = JsonConvert.DeserializeObject<VirtualLogicalUnitData>(res);
-                if (result == null || result.Id == "")
+                if (result == null || String.IsNullOrEmpty(result.Id))
                     hasError = true;
             }
             catch (Exception ex)

@@ -599,7 +599,7 @@ namespace EvveVex.VeeamPlugin
 		public IStorageNFSExport ExportBackupNFSShareSnapshot(string nfsShareSnapshotId, INFSHost nfsHost)
 		{
 			// NFS exports are not supported and nothing is logged.
-			throw new NotSupportedException("DeleteBackupNFSShareSnapshot - NFS not supported");
+			throw new NotSupportedException("ExportBackupNFSShareSnapshot - NFS not supported");
 		}
 
 		/// <summary>

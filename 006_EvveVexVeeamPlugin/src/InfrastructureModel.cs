@@ -1507,7 +1507,7 @@ namespace EvveVex.VeeamPlugin
             {
                 var updatedInitiatorPort = mRestClient.AssignPortToHost(host, initiatorPort, out errorMessage);
                 if (updatedInitiatorPort == null)
-                    throw new CStorageException("Failed to assign port {0} to host {1}, error {2}", initiatorPort.Alias, portName, errorMessage);
+                    throw new CStorageException("Failed to assign port {0} to host {1}, error {2}", initiatorPort.Alias, host.HostName, errorMessage);
                 mPorts[initiatorPort.Id.ToUpper(CultureInfo.CurrentCulture)].HostId = updatedInitiatorPort.HostId;
             }
         }
@@ -1604,9 +1604,7 @@ namespace EvveVex.VeeamPlugin
             {
                 clientHostData = RegisterHost(iscsiHost.Name, isProxyHost);
 
-                // The IQN is matched against the port Id here, but against PortName in
-                // FindIScsiHost.
-                var initiatorPort = mPorts.Values.FirstOrDefault(p => string.Compare(p.Id, iscsiHost.IQN, StringComparison.CurrentCultureIgnoreCase) == 0);
+                var initiatorPort = mPorts.Values.FirstOrDefault(p => string.Compare(p.PortName, iscsiHost.IQN, StringComparison.CurrentCultureIgnoreCase) == 0);
                 AssignPort(initiatorPort, clientHostData, iscsiHost.IQN, false);
             }
 
@@ -2030,10 +2028,9 @@ namespace EvveVex.VeeamPlugin
                             else
                             {
                                 var serveriScsiPortData = targetPort as ServeriScsiPortData;
-                                if (serveriScsiPortData.PortConfigInfo.PortalsConfig.IsNullOrEmpty())
-                                    continue; // skip port
                                 // having an array here does not seem to have any effect to the hosts that already connect to different path
-                                exports.Add(new GenericExport((string)serveriScsiPortData.PortConfigInfo.PortalsConfig[0].Address, targetPort.PortName, (int) result[0].Lun.Quad));
+                                if (!serveriScsiPortData.PortConfigInfo.PortalsConfig.IsNullOrEmpty()) // a port without portals is served but not listed
+                                    exports.Add(new GenericExport((string)serveriScsiPortData.PortConfigInfo.PortalsConfig[0].Address, targetPort.PortName, (int) result[0].Lun.Quad));
                             }
                             UpdateNewMapping(result, hostData.Id, virtualDisk.Id);
                         }
@@ -2350,7 +2347,7 @@ namespace EvveVex.VeeamPlugin
             LogicalDiskData sourceCDPBackupLD;
             if (!mLogicalDisks.TryGetValue(snapshot.SourceLogicalDiskId, out sourceCDPBackupLD))
             {
-                throw new CStorageException("Failed to delete LUN clone, Internal Error: LD Id {0} not found.", snapshot.DestinationLogicalDiskId);
+                throw new CStorageException("Failed to delete LUN clone, Internal Error: LD Id {0} not found.", snapshot.SourceLogicalDiskId);
             }
             VirtualDiskData sourceCDPBackupVD;
             if (!mVirtualDisks.TryGetValue(sourceCDPBackupLD.VirtualDiskId, out sourceCDPBackupVD))
@@ -2909,8 +2906,8 @@ namespace EvveVex.VeeamPlugin
         /// <summary>
         /// Deletes every VLUN of the snapshot's LD whose VTD initiator port id equals portId,
         /// without checking the per-call error text. It then polls the mappings for up to about 60
-        /// s until those (VTD, LUN) pairs are gone. The final RemoveOccupiedLun is keyed by portId
-        /// and does nothing when no export record uses that key.
+        /// s until those (VTD, LUN) pairs are gone. The final RemoveOccupiedLun drops the export record
+        /// of the port's host.
         /// </summary>
         private void UnexportLUNSnapshot(string lunSnapshotId, string portId)
         {
@@ -2970,7 +2967,9 @@ namespace EvveVex.VeeamPlugin
                 System.Threading.Thread.Sleep(RetrySleep);
             }
 
-            RemoveOccupiedLun(virtualDiskData.Id, portId);
+            ScsiPortData initiatorPort;
+            if (mPorts.TryGetValue(portId.ToUpper(CultureInfo.CurrentCulture), out initiatorPort) && initiatorPort.HostId != null)
+                RemoveOccupiedLun(virtualDiskData.Id, initiatorPort.HostId);
         }
 
         private string GetiSCSIHostId(IISCSIHost iscsiHost)
@@ -3105,7 +3104,7 @@ namespace EvveVex.VeeamPlugin
                 if (newSnapshotName.Length + suffix.Length > CRESTClient.EvveVexMaxObjectNameLength)
                 {
                     // trim job name
-                    var trimLength = newSnapshotName.Length - suffix.Length;
+                    var trimLength = newSnapshotName.Length + suffix.Length - CRESTClient.EvveVexMaxObjectNameLength;
                     var jobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
                     backupJobName = jobName;
                 }
