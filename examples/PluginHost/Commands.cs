@@ -5,11 +5,10 @@ using System.Linq;
 using Veeam.Backup.PublicStoragePlugin.Interaction;
 
 /// <summary>
-/// The host's part of each plugin job: connect, call the client, print the result, dispose.
-/// Arguments: &lt;port&gt; &lt;user&gt; &lt;password&gt; &lt;command&gt; [arguments] [+ &lt;command&gt; [arguments]]...
-/// Commands joined by "+" run on one connection, as the backup server runs the calls of one job;
-/// an argument "-" stands for the id the previous command returned. A host is given as its name
-/// and then its IQN, or its port WWNs.
+/// The host's part of each plugin job: connect to the storage on this machine, call the client,
+/// print the result, dispose. Commands joined by "+" run on one connection, as the backup server
+/// runs the calls of one job; an argument "-" stands for the id the previous command returned. A
+/// host is given as its name and then its IQN, or its port WWNs.
 /// </summary>
 static class Commands
 {
@@ -58,34 +57,35 @@ static class Commands
 		["nfs-clone-delete"] = (c, a) => Done(() => c.DeleteRestoreNFSShareClone(a[0])),
 	};
 
-	public static int Run(IStoragePlugin plugin, string[] args)
+	public static IEnumerable<string> Names
 	{
-		if (args.Length < 4 || !Table.ContainsKey(args[3]))
-		{
-			Console.Error.WriteLine("usage: PluginHost.exe <port> <user> <password> <command> [arguments] [+ <command> [arguments]]...");
-			Console.Error.WriteLine("commands: " + string.Join(" ", Table.Keys));
-			return 2;
-		}
+		get { return Table.Keys; }
+	}
+
+	/// <summary>
+	/// The storage commands take the connection first: &lt;port&gt; &lt;user&gt; &lt;password&gt;.
+	/// </summary>
+	public static bool TryGet(string command, out Action<IStoragePlugin, string[]> run)
+	{
+		run = Table.ContainsKey(command) ? (plugin, args) => Run(plugin, command, args) : (Action<IStoragePlugin, string[]>)null;
+		return run != null;
+	}
+
+	private static void Run(IStoragePlugin plugin, string first, string[] args)
+	{
+		if (args.Length < 3)
+			throw new ArgumentException("usage: PluginHost.exe <command> <port> <user> <password> [arguments] [+ <command> [arguments]]...");
 		string lastId = null;
-		try
+		using (var client = plugin.Connect("http://127.0.0.1", int.Parse(args[0]), new Credentials(args[1], args[2]), new ConsoleLogger()))
 		{
-			using (var client = plugin.Connect("http://127.0.0.1", int.Parse(args[0]), new Credentials(args[1], args[2]), new ConsoleLogger()))
+			var commands = string.Join(" ", new[] { first }.Concat(args.Skip(3))).Split(new[] { " + " }, StringSplitOptions.None);
+			foreach (var command in commands.Select(c => c.Split(' ').Select(a => a == "-" ? lastId : a).ToArray()))
 			{
-				var commands = string.Join(" ", args.Skip(3)).Split(new[] { " + " }, StringSplitOptions.None);
-				foreach (var command in commands.Select(c => c.Split(' ').Select(a => a == "-" ? lastId : a).ToArray()))
-				{
-					Console.WriteLine("> " + string.Join(" ", command));
-					var result = Table[command[0]](client, command.Skip(1).ToArray());
-					Print(result);
-					lastId = (string)result?.GetType().GetProperty("Id")?.GetValue(result) ?? lastId;
-				}
+				Console.WriteLine("> " + string.Join(" ", command));
+				var result = Table[command[0]](client, command.Skip(1).ToArray());
+				Print(result);
+				lastId = (string)result?.GetType().GetProperty("Id")?.GetValue(result) ?? lastId;
 			}
-			return 0;
-		}
-		catch (Exception e)
-		{
-			Console.WriteLine("error: {0}: {1}", e.GetType().Name, e.Message);
-			return 1;
 		}
 	}
 

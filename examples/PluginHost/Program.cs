@@ -10,6 +10,7 @@ using Veeam.Backup.PublicStoragePlugin.Interaction;
 /// plugin through its [PluginActivator] class and runs one command against it.
 /// Usage: PluginHost.exe [plugin.dll] [command [arguments...]]
 /// The plugin defaults to EvveVex.VeeamPlugin.dll beside this program; the command to info-plugin.
+/// The storage commands (Commands.cs) connect first: command &lt;port&gt; &lt;user&gt; &lt;password&gt; [arguments].
 /// </summary>
 static class Program
 {
@@ -31,9 +32,9 @@ static class Program
 		}
 		var command = args.Length > 0 ? args[0] : "info-plugin";
 		Action<IStoragePlugin, string[]> run;
-		if (!sCommands.TryGetValue(command, out run))
+		if (!sCommands.TryGetValue(command, out run) && !Commands.TryGet(command, out run))
 		{
-			Console.Error.WriteLine("Unknown command '{0}'. Commands: {1}", command, String.Join(", ", sCommands.Keys));
+			Console.Error.WriteLine("Unknown command '{0}'. Commands: {1}", command, String.Join(", ", sCommands.Keys.Concat(Commands.Names)));
 			return 2;
 		}
 		try

@@ -27,7 +27,6 @@ namespace StorageServer
 		private const int PortTypeIScsi = 1;
 		private const int RoleFrontend = 1;
 		private const int SubTypeStandard = 0;
-		private const int AccessReadWrite = 0;
 
 		private readonly JObject mState;
 		private readonly HttpListener mListener = new HttpListener();
@@ -232,11 +231,10 @@ namespace StorageServer
 
 		private JObject AddDisk(string name, JToken description, JToken type, JToken serverId, JObject sizeFrom)
 		{
-			var id = NewId("vd");
 			return Add("virtualdisks", new JObject
 			{
-				["Id"] = id, ["Alias"] = name, ["Caption"] = name, ["Description"] = description, ["Type"] = type, ["SubType"] = SubTypeStandard,
-				["FirstHostId"] = serverId, ["Size"] = sizeFrom["Size"], ["SectorSize"] = sizeFrom["SectorSize"], ["ScsiDeviceId"] = ScsiDeviceId(id),
+				["Id"] = NewId("vd"), ["Alias"] = name, ["Caption"] = name, ["Description"] = description, ["Type"] = type, ["SubType"] = SubTypeStandard,
+				["FirstHostId"] = serverId, ["Size"] = sizeFrom["Size"], ["SectorSize"] = sizeFrom["SectorSize"], ["ScsiDeviceId"] = Convert.ToBase64String(Guid.NewGuid().ToByteArray()),
 			});
 		}
 
@@ -306,7 +304,7 @@ namespace StorageServer
 			return Add("virtuallogicalunits", new JObject
 			{
 				["Id"] = NewId("vlun"), ["Caption"] = disk["Alias"] + " LUN " + number, ["LogicalDiskId"] = logical["Id"], ["VirtualTargetDeviceId"] = device["Id"],
-				["Lun"] = new JObject { ["Quad"] = number }, ["Access"] = AccessReadWrite, ["Preferred"] = 0,
+				["Lun"] = new JObject { ["Quad"] = number },
 			});
 		}
 
@@ -427,11 +425,6 @@ namespace StorageServer
 		private static bool IsFrontEnd(JObject port)
 		{
 			return (((int?)port["ServerPortProperties"]?["Role"] ?? 0) & RoleFrontend) != 0;
-		}
-
-		private static string ScsiDeviceId(string id)
-		{
-			return BitConverter.ToString(Encoding.ASCII.GetBytes(id.PadLeft(16, '0'))).Replace("-", "");
 		}
 
 		private JObject FindHost(string id)

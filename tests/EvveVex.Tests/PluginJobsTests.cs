@@ -168,7 +168,7 @@ namespace EvveVex.Tests
 				// LUN 0 on this path holds the volume itself; the port without portals is served but not listed.
 				var export = client.ExportBackupLUNSnapshot(snapshot.Id, Proxy()).Single();
 				Assert.Equal(new object[] { "127.0.0.1", "iqn.2000-08.com.evvevex:sds1-fe1", 1 }, new object[] { export.IPAddress, export.IQN, export.LUNNumber });
-				Assert.Contains("\"Access\":1", mStorage.State());
+				Assert.Contains("\"Access\":" + (int)EvveVex.Executive.Scsi.LogicalUnitAccess.ReadOnly, mStorage.State());
 				client.UnexportBackupLUNSnapshot(snapshot.Id, Proxy());
 				client.DeleteBackupLUNSnapshot(snapshot.Id);
 			}
