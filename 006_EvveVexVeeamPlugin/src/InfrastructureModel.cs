@@ -2906,8 +2906,8 @@ namespace EvveVex.VeeamPlugin
         /// <summary>
         /// Deletes every VLUN of the snapshot's LD whose VTD initiator port id equals portId,
         /// without checking the per-call error text. It then polls the mappings for up to about 60
-        /// s until those (VTD, LUN) pairs are gone. The final RemoveOccupiedLun drops the export record
-        /// of the port's host.
+        /// s until those (VTD, LUN) pairs are gone. RemoveOccupiedLun then drops the export record of
+        /// the port's host once no mapping of the disk to that host is left.
         /// </summary>
         private void UnexportLUNSnapshot(string lunSnapshotId, string portId)
         {
@@ -2967,8 +2967,11 @@ namespace EvveVex.VeeamPlugin
                 System.Threading.Thread.Sleep(RetrySleep);
             }
 
+            // The host's export record goes with its last mapping of the disk; an FC host unexports
+            // adapter by adapter.
             ScsiPortData initiatorPort;
-            if (mPorts.TryGetValue(portId.ToUpper(CultureInfo.CurrentCulture), out initiatorPort) && initiatorPort.HostId != null)
+            if (lunAndTargetDevices.Count > 0 && mPorts.TryGetValue(portId.ToUpper(CultureInfo.CurrentCulture), out initiatorPort) && initiatorPort.HostId != null
+                && !mVirtualLogicalUnits.Values.Any(p => p.LogicalDiskId == logicalDiskData.Id && GetVlunHost(p)?.Id == initiatorPort.HostId))
                 RemoveOccupiedLun(virtualDiskData.Id, initiatorPort.HostId);
         }
 

@@ -385,7 +385,7 @@ namespace StorageServer
 					port["HostId"] = host["Id"];
 					return port;
 			}
-			throw new Refusal("Unknown operation '{0}'", input["Operation"]);
+			throw new Refusal("Operation '{0}' is not known", input["Operation"]);
 		}
 
 		/// <summary>

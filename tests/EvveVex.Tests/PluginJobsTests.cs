@@ -103,9 +103,13 @@ namespace EvveVex.Tests
 			return new IScsiHost { Name = iqn.Split(':').Last().ToUpper(), IQN = iqn, IpAddresses = new string[0] };
 		}
 
-		private static IFibreChannelHost Esx(string wwn = "21:00:00:24:ff:4b:1c:2d")
+		/// <summary>
+		/// By default ESX1 with both its adapters; only the first is cabled to the storage.
+		/// </summary>
+		private static IFibreChannelHost Esx(params string[] wwns)
 		{
-			return new FcHost { Name = "esx1", Adapters = new IFibreChannelAdapter[] { new FcAdapter { NodeWWN = "", PortWWN = wwn } } };
+			wwns = wwns.Length > 0 ? wwns : new[] { "21:00:00:24:ff:4b:1c:2d", "21000024ff4b1c2e" };
+			return new FcHost { Name = "esx1", Adapters = wwns.Select(w => (IFibreChannelAdapter)new FcAdapter { NodeWWN = "", PortWWN = w }).ToArray() };
 		}
 
 		/// <summary>
