@@ -7,8 +7,8 @@ namespace EvveVex.Executive
 	//*************************************************************************
 
 	/// <summary>
-	/// Reads the public properties of one record type as UInt64 values: numbers as they are,
-	/// dates as ticks, Booleans as 0 or 1 and enums as their number.
+	/// Reads the public properties of one record type as UInt64 values: numbers as they are and
+	/// dates as ticks.
 	/// </summary>
 	/// <typeparam name="T">The base type of the records read.</typeparam>
 	public class GenericPropertyAccessor<T> where T : class
@@ -58,14 +58,6 @@ namespace EvveVex.Executive
 			if (value is DateTime)
 			{
 				return (UInt64)((DateTime)value).Ticks;
-			}
-			if (value is TimeSpan)
-			{
-				return (UInt64)((TimeSpan)value).Ticks;
-			}
-			if (value is Enum)
-			{
-				return Convert.ToUInt64(Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())));
 			}
 
 			return Convert.ToUInt64(value);

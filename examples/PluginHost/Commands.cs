@@ -198,7 +198,7 @@ static class Commands
 
 		public void Exception(Exception exception, string format, params object[] args)
 		{
-			Write("error", format + " " + exception.Message.Replace("{", "{{").Replace("}", "}}"), args);
+			Write("error", (args.Length == 0 ? format : string.Format(format, args)) + " " + exception.Message, new object[0]);
 		}
 
 		private static void Write(string level, string format, object[] args)

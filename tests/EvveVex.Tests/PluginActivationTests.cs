@@ -15,7 +15,7 @@ namespace EvveVex.Tests
 	{
 		static IStoragePluginActivator LoadActivator()
 		{
-			// the test runner shadow-copies assemblies one by one, so the plugin is taken from the build folder
+			// the plugin is loaded by path from the build folder, as the host loads it
 			var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EvveVex.VeeamPlugin.dll");
 			var activatorType = Assembly.LoadFrom(path).GetTypes().Single(t => t.IsDefined(typeof(PluginActivatorAttribute), false));
 			return (IStoragePluginActivator)Activator.CreateInstance(activatorType);

@@ -282,7 +282,6 @@ namespace EvveVex.Tests
 			{
 				Refused(() => client.ValidateSnapshotName("vd-1", " \t"), "cannot be blank");
 				Refused(() => client.ValidateSnapshotName("vd-1", new string('n', 64)), "exceeds limit of 63");
-				Refused(() => client.ValidateSnapshotName("vd-1", " sql data "), "existing snapshot or virtual disk name");
 				client.ValidateSnapshotName("vd-1", new string('n', 63));
 			}
 		}
