@@ -15,10 +15,6 @@ namespace EvveVex.Executive {
 		/// </summary>
 		public static byte[] EncryptToAES(string plainText, byte[] key, byte[] iv)
 		{
-			if (plainText == null) throw new ArgumentNullException(nameof(plainText));
-			if (key == null || key.Length == 0) throw new ArgumentNullException(nameof(key));
-			if (iv == null || iv.Length == 0) throw new ArgumentNullException(nameof(iv));
-
 			using (var aes = Aes.Create())
 			using (var encryptor = aes.CreateEncryptor(key, iv))
 			using (var output = new MemoryStream())

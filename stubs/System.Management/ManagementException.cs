@@ -7,7 +7,6 @@ namespace System.Management
 {
 	public enum ManagementStatus
 	{
-		NoError = 0,
 		Failed = -2147217407,
 	}
 

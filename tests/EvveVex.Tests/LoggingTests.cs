@@ -257,7 +257,9 @@ namespace EvveVex.Tests
 					Logger.LogInfo(Source, "info dropped");
 					Logger.LogInfo(Source, LogVisibility.Default, true, "info kept by priority");
 					Logger.LogWarning(Source, "warning kept");
-					Logger.GlobalSettings = new LoggingSettings("log", LogDataStoreType.Default) { Enabled = false };
+					var disabled = LoggerFixture.Settings();
+					disabled.Enabled = false;
+					Logger.GlobalSettings = disabled;
 					Logger.LogError(Source, "error dropped");
 					Logger.LogError(Source, LogVisibility.Default, true, "error kept by priority");
 				}

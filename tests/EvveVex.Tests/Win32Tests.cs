@@ -148,7 +148,7 @@ namespace EvveVex.Tests
 			Assert.Throws<NtStatusException>(() => new WinNtObjectDirectory(@"\Missing").ToList());
 			int errors = 0;
 			using (var directory = new WinNtObjectDirectory(@"\Missing", (d, status, message) => errors++))
-				Assert.Empty(directory.ToList());
+				Assert.Empty(directory.Take(5).ToList());
 			Assert.InRange(errors, 1, 2);
 		}
 
@@ -203,6 +203,16 @@ namespace EvveVex.Tests
 				Assert.Equal(5, view.ReadInt32(2, false));
 				Assert.Throws<ArgumentException>(() => view.ReadInt16(1));
 			}
+		}
+
+		// ---------------------------------------------------------------- local time
+
+		[Fact]
+		public void NonCachingNowIsTheSystemClocksLocalTime()
+		{
+			var before = DateTime.Now.AddMilliseconds(-1);
+			var now = NonCachingDateTime.Now;
+			Assert.InRange(now, before, DateTime.Now.AddMilliseconds(1));
 		}
 	}
 }
