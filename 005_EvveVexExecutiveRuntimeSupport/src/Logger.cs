@@ -1880,10 +1880,10 @@ namespace EvveVex.Executive.RuntimeSupport
 			if ( isStorageFailed )
 			{
 				// previous logging storage may be corrupted or undefined in configuration file, so we simply create a new storage
-				StringBuilder sb = new StringBuilder( dataStoreConfiguration.StorageName );
+				StringBuilder sb = new StringBuilder( Path.Combine( dataStoreConfiguration.BaseFolder, dataStoreConfiguration.StorageName ) );
 				// When storage has failed, a fresh store with a timestamp and a RECOVERED suffix
-				// is created, so the remaining messages are not written into a store that may be
-				// corrupt.
+				// is created beside it, so the remaining messages are not written into a store that
+				// may be corrupt.
 				sb.Append( DateTime.Now.ToString( "_yyyy_MM_dd_HH_mm_ss" ) );
 				sb.Append('_');
 				sb.Append( STORAGE_RECOVER_SUFFIX );
