@@ -13,8 +13,11 @@ namespace System.Data.SqlServerCe
 		public SqlCeConnection(string connectionString)
 		{
 			// The real engine writes its changes to disk on a flush interval, not at each
-			// statement; Synchronous=Off is SQLite's nearest match.
-			Inner = new SqliteConnection("Data Source=" + GetDataSource(connectionString) + ";FailIfMissing=True;Synchronous=Off");
+			// statement; Synchronous=Off is SQLite's nearest match. Enlist=False: Mono.Data.Sqlite
+			// joins Transaction.Current on Open, and under Mono a thread that has opened a WCF
+			// NetTcpBinding host or channel factory keeps an ambient transaction that never ends, so
+			// the store's statements, each meant to be committed as it runs, would all be rolled back.
+			Inner = new SqliteConnection("Data Source=" + GetDataSource(connectionString) + ";FailIfMissing=True;Synchronous=Off;Enlist=False");
 		}
 
 		public void Open()
