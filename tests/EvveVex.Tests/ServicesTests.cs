@@ -132,9 +132,16 @@ namespace EvveVex.Tests
 					service.Broadcast.Sport("four");
 					Assert.Equal("sport four", reader.Next());
 
+					// A one-way send into the aborted connection still succeeds until the server has
+					// seen it close, and only a failed send drops the subscriber: broadcast until one fails.
 					((ICommunicationObject)channel).Abort();
-					service.Broadcast.Sport("five");
-					Assert.True(SpinWait.SpinUntil(() => capture.Snapshot().Any(line => line.Contains("faulted")), 5000));
+					Func<bool> faulted = () => capture.Snapshot().Any(line => line.Contains("faulted"));
+					for (int i = 0; i < 300 && !faulted(); i++)
+					{
+						service.Broadcast.Sport("five");
+						SpinWait.SpinUntil(faulted, 100);
+					}
+					Assert.True(faulted());
 					service.Broadcast.Sport("six");
 					Thread.Sleep(200);
 					Assert.Single(capture.Snapshot(), line => line.Contains("faulted"));
