@@ -171,10 +171,12 @@ namespace EvveVex.Executive.Base
                 if (mCompleted)
                     throw new InvalidOperationException("The AsyncResult has been already completed!");
 
-                mCompleted = true;
-
+                // Set last: IsCompleted is read without the lock, so a reader that sees it true
+                // must also see Result and Error.
                 Result = result;
                 Error = exception;
+
+                mCompleted = true;
 
                 // The callback is copied under the lock but invoked after it is released, so a
                 // callback that reads AsyncWaitHandle or calls EndOperation cannot deadlock on
