@@ -96,8 +96,9 @@ static class Commands
 			Console.WriteLine(Describe(result));
 		else if (!list.Cast<object>().Any())
 			Console.WriteLine("(none)");
-		foreach (var item in list == null || result is string ? new object[0] : list.Cast<object>())
-			Console.WriteLine(Describe(item));
+		else
+			foreach (var item in list)
+				Console.WriteLine(Describe(item));
 	}
 
 	private static string Describe(object value)
