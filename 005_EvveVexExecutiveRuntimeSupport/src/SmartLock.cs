@@ -184,7 +184,7 @@ namespace EvveVex.Executive.RuntimeSupport {
 						Monitor.Enter(mLockObject);
 					}
 					catch (ThreadInterruptedException) {
-						ConcurrencyMonitor.LockReleased(this, callDepth + 1);
+						ConcurrencyMonitor.ClearLockWaitState(this, callDepth + 1);
 						throw;
 					}
 					catch {

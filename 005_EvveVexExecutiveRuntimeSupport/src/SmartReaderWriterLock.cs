@@ -87,9 +87,8 @@ namespace EvveVex.Executive.RuntimeSupport {
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		bool TryEnterReadLockImpl(int callDepth)
 		{
-			// Despite its name this overload waits without limit and skips the slow-entry
-			// reporting and deadlock check of EnterReadLockImpl.
-			if (!mLock.TryEnterReadLock(Timeout.Infinite)) {
+			// A zero-wait attempt, as SmartLock.TryEnter: it fails at once while a writer holds the lock.
+			if (!mLock.TryEnterReadLock(0)) {
 				return false;
 			}
 
@@ -157,7 +156,7 @@ namespace EvveVex.Executive.RuntimeSupport {
 						mLock.EnterReadLock();
 					}
 					catch (ThreadInterruptedException) {
-						ConcurrencyMonitor.LockReleased(this, callDepth + 1);
+						ConcurrencyMonitor.ClearLockWaitState(this, callDepth + 1);
 						throw;
 					}
 					catch {
@@ -210,8 +209,8 @@ namespace EvveVex.Executive.RuntimeSupport {
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		bool TryEnterWriteLockImpl(int callDepth)
 		{
-			// Waits without limit and bypasses the staged timeout reporting of EnterWriteLockImpl.
-			if (!mLock.TryEnterWriteLock(Timeout.Infinite)) {
+			// A zero-wait attempt: it fails at once while any other thread holds the lock.
+			if (!mLock.TryEnterWriteLock(0)) {
 				return false;
 			}
 
@@ -278,7 +277,7 @@ namespace EvveVex.Executive.RuntimeSupport {
 						mLock.EnterWriteLock();
 					}
 					catch (ThreadInterruptedException) {
-						ConcurrencyMonitor.LockReleased(this, callDepth + 1);
+						ConcurrencyMonitor.ClearLockWaitState(this, callDepth + 1);
 						throw;
 					}
 					catch {

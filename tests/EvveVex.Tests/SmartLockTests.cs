@@ -15,7 +15,7 @@ namespace EvveVex.Tests
 			T result = default(T);
 			var thread = new Thread(() => result = action());
 			thread.Start();
-			thread.Join();
+			Assert.True(thread.Join(30000), "the call on the other thread did not return");
 			return result;
 		}
 
@@ -54,11 +54,13 @@ namespace EvveVex.Tests
 			{
 				Assert.True(OnOtherThread(() => { if (!rwLock.TryEnterReadLock(100)) return false; rwLock.ExitReadLock(); return true; }));
 				Assert.False(OnOtherThread(() => rwLock.TryEnterWriteLock(100)));
+				Assert.False(OnOtherThread(() => rwLock.TryEnterWriteLock()));
 			}
 			using (rwLock.WriteLock)
 			{
 				Assert.True(rwLock.HeldByCurrentThread());
 				Assert.False(OnOtherThread(() => rwLock.TryEnterReadLock(100)));
+				Assert.False(OnOtherThread(() => rwLock.TryEnterReadLock()));
 			}
 			Assert.True(OnOtherThread(() => { if (!rwLock.TryEnterWriteLock(100)) return false; rwLock.ExitWriteLock(); return true; }));
 		}
