@@ -581,7 +581,7 @@ namespace EvveVex.Executive.RuntimeSupport
 
 		/// <summary>
 		/// Forces this storage to be immediately closed, backed up, and a new empty storage created,
-		/// no matter how big it is. If the storage is closed, stale, or broken, no action is performed.
+		/// no matter how big it is. A closed, stale, or broken storage is backed up by the given name.
 		/// </summary>
 		/// <param name="folderName">Name of the folder.</param>
 		/// <param name="storageName">Name of the storage file.</param>
@@ -595,6 +595,7 @@ namespace EvveVex.Executive.RuntimeSupport
 				// The acknowledged number is 0, so the new storage records nothing for this
 				// machine as acknowledged.
 				var si = new ServerInfo( localMachineId, localMachineName, lastSequenceNumber, 0UL );
+				CloseInternal( true );
 				BackupUnsafe( folderName, storageName, new ServerInfo[] { si } );
 			}
 		}
@@ -768,9 +769,9 @@ namespace EvveVex.Executive.RuntimeSupport
 
 				if ( !EnsureSize( messages ) )
 				{
-					// The batch is rejected as a whole when the size check fails; the empty result
-					// here means nothing was attempted, not that everything succeeded.
-					return new LogMessage[ 0 ];
+					// The batch is rejected as a whole when the size check fails, so every message
+					// is returned as failed.
+					return messages;
 				}
 
 				List<LogMessage> failedMessages = new List<LogMessage>( messages.Length );
