@@ -628,9 +628,9 @@ namespace EvveVex.Executive.RuntimeSupport
 			}
 
 			// A backup store is created only after a failure. When storage is healthy, Backup
-			// above is the only action taken.
+			// above is the only action taken, and it has succeeded.
 			if (!storageFailed)
-				return false;	// no need for backup
+				return true;
 
 			LogDataStoreConfiguration logDataStoreConfiguration = GetGlobalStorageConfiguration();
 
@@ -652,11 +652,16 @@ namespace EvveVex.Executive.RuntimeSupport
 				return false;
 			}
 
+			ILogDataStore oldLogDataStore = null;
 			using (sLock.Lock)
 			{
+				oldLogDataStore = sLogger.mDataStore;
 				sLogger.mDataStore = logDataStore;
 				sLogger.mDataStoreConfiguration = logDataStoreConfiguration;
 			}
+
+			if (oldLogDataStore != null)
+				oldLogDataStore.Dispose();
 
 			return true;
 		}
@@ -1647,13 +1652,14 @@ namespace EvveVex.Executive.RuntimeSupport
 				string logStringId = messageStringId != null ? messageStringId : Logger.NULL_STRING;
 
 				// Each failing message id is reported to the emergency log only once. This keeps a
-				// log call that fails repeatedly from flooding that log. The set is read and
-				// written without the lock.
-				if ( !mFailedLogs.Contains( logStringId ) )
-				{
-					EmergencyLogs.Log( "Exception when performing a log with ID: {0}\r\n{1}", logStringId, e );
-					mFailedLogs.Add( logStringId );
-				}
+				// log call that fails repeatedly from flooding that log. The set is guarded by its
+				// own lock, as several threads may fail at once.
+				lock ( mFailedLogs )
+					if ( !mFailedLogs.Contains( logStringId ) )
+					{
+						EmergencyLogs.Log( "Exception when performing a log with ID: {0}\r\n{1}", logStringId, e );
+						mFailedLogs.Add( logStringId );
+					}
 			}
 		}
 
