@@ -337,9 +337,13 @@ namespace EvveVex.VeeamPlugin
                     mHttpClient.DefaultRequestHeaders.Add("Authorization", "Basic " + credentials.Username + " " + credentials.Password);
                     GetSimple<ServerHostData[]>("servers", out result);
                 }
+                else if (String.IsNullOrEmpty(result))
+                    result = ex.Message;
             }
-            // The out value is written to result even when GetSimple throws, so any other failure
-            // of the first test still leaves its text here and is raised as a CStorageException.
+            // The out value is written to result even when GetSimple throws, and a failure thrown
+            // before it is written (server unreachable, credentials rejected, a 500 on every
+            // attempt) leaves its message, so any other failure of the first test is raised as a
+            // CStorageException.
             if (!String.IsNullOrEmpty(result))
                 throw new CStorageException("Error connecting to storage URL {0}, error: {1}",
                                             mUrlRoot, result);

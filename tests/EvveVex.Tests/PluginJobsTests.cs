@@ -261,9 +261,13 @@ namespace EvveVex.Tests
 		}
 
 		[Fact]
-		public void BadLoginIsRefused()
+		public void BadLoginIsRefusedAndAnOpenClientKeepsWorking()
 		{
-			Refused(() => mStorage.Connect("wrong"), "Authorization failed");
+			using (var client = mStorage.Connect())
+			{
+				Refused(() => mStorage.Connect("wrong"), "Authorization failed");
+				Assert.Equal(2, client.GetVolumes().Count());
+			}
 		}
 
 		[Fact]
