@@ -517,6 +517,8 @@ namespace EvveVex.VeeamPlugin
                         if (retry <= 0)
                             throw new CStorageException(EvveVexMessagePrefix + "Error from REST {0}", result);
                     }
+                    else
+                        result = String.Format(" HttpSync: URL {0}, method {1}, Error {2}.", urlCommand, method.ToString(), e.Message);
                 }
 
                 if (!needRetry)
