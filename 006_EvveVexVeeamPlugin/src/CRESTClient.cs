@@ -409,10 +409,10 @@ namespace EvveVex.VeeamPlugin
         }
 
         /// <summary>
-        /// Logs the full request body at info level once per call, before the first attempt.
-        /// Headers are not logged.
+        /// Logs the full request body at info level once per call, before the first attempt, and
+        /// returns it. Headers are not logged.
         /// </summary>
-        void UltimateLogCommand(string url, HttpMethods method, HttpContent content)
+        string UltimateLogCommand(string url, HttpMethods method, HttpContent content)
         {
             string contentString = "";
             if (content != null)
@@ -420,6 +420,7 @@ namespace EvveVex.VeeamPlugin
                 contentString = Task.Run(async () => await content.ReadAsStringAsync()).GetAwaiter().GetResult();
             }
             mLogger.Message(EStoragePluginLogLevels.SPL_INFO, EvveVexMessagePrefix + "REST call: url: {0}, method: {1}, content: {2}", url, method, contentString);
+            return contentString;
         }
 
         void UltimateLogResult(string url, string result)
@@ -439,7 +440,7 @@ namespace EvveVex.VeeamPlugin
             HttpResponseMessage response = null;
             var retry = TIMEOUT_RETRY_COUNT;
             var url = mUrlRoot + mBaseRestURL + mRestVersion + urlCommand;
-            UltimateLogCommand(url, method, content);
+            var body = UltimateLogCommand(url, method, content);
             // The post-decrement gives five attempts. Inside the body retry runs 4, 3, 2, 1, 0, so
             // "retry <= 0" is true only on the fifth attempt.
             while (retry-- > 0)
@@ -454,11 +455,13 @@ namespace EvveVex.VeeamPlugin
                     {
                         // Task.Run starts the async call on the thread pool before blocking, so
                         // the awaited continuation does not need the caller's synchronization
-                        // context.
-                        task = Task.Run(async () => await mHttpClient.PostAsync(url, content));
+                        // context. The .NET Framework's HttpClient disposes the content it has sent
+                        // (Mono's does not), so each attempt sends a fresh StringContent of the body,
+                        // as the callers build theirs.
+                        task = Task.Run(async () => await mHttpClient.PostAsync(url, new StringContent(body)));
                     }
                     if (method == HttpMethods.Put)
-                        task = Task.Run(async () => await mHttpClient.PutAsync(url, content));
+                        task = Task.Run(async () => await mHttpClient.PutAsync(url, new StringContent(body)));
                     if (method == HttpMethods.Delete)
                         task = Task.Run(async () => await mHttpClient.DeleteAsync(url));
                     if (method == HttpMethods.Get)
