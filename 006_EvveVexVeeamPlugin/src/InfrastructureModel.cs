@@ -1174,18 +1174,19 @@ namespace EvveVex.VeeamPlugin
         private DiskPoolData GetPoolWithMostSpace(string serverId)
         {
             // Ties keep the first pool seen. Comparing bytes lets 10.4 GB beat 10.1 GB, where
-            // whole-GB values would tie.
+            // whole-GB values would tie. A pool without a performance entry (failed, or an empty
+            // result) is kept only while no pool with one is seen.
             var allPoolsOnServer = mPools.Values.Where(p => p.ServerId == serverId).ToList();
             DiskPoolData bestPool = null;
             foreach (var pool in allPoolsOnServer)
             {
-                if (bestPool == null)
+                if (bestPool == null || !mPoolPerformanceData.ContainsKey(bestPool.Id))
                 {
                     bestPool = pool;
                 }
                 else
                 {
-                    if (mPoolPerformanceData[bestPool.Id].BytesAvailable < mPoolPerformanceData[pool.Id].BytesAvailable)
+                    if (mPoolPerformanceData.ContainsKey(pool.Id) && mPoolPerformanceData[bestPool.Id].BytesAvailable < mPoolPerformanceData[pool.Id].BytesAvailable)
                     {
                         bestPool = pool;
                     }

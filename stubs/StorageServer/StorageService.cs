@@ -121,7 +121,8 @@ namespace StorageServer
 			{
 				case "GET performance/id":
 					var pool = Find("pools", id);
-					return Json(new JArray(new JObject { ["BytesAvailable"] = pool["BytesAvailable"], ["MaxPoolBytes"] = pool["MaxPoolBytes"] }));
+					// A pool without counters in the seed reports none, as a pool may that has no performance data yet.
+					return Json(pool["MaxPoolBytes"] == null ? new JArray() : new JArray(new JObject { ["BytesAvailable"] = pool["BytesAvailable"], ["MaxPoolBytes"] = pool["MaxPoolBytes"] }));
 				case "GET users":
 					return Json(new JArray(List("users").Select(u => { var copy = (JObject)u.DeepClone(); copy.Remove("Password"); return copy; })));
 				case "POST snapshots":

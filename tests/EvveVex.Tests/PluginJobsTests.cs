@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
 using Veeam.Backup.PublicStoragePlugin.Interaction;
 using Xunit;
 
@@ -16,13 +17,25 @@ namespace EvveVex.Tests
 		public readonly int Port;
 		private readonly StorageServer.StorageService mService;
 
-		public StorageFixture()
+		public StorageFixture() : this(seed => { })
+		{
+		}
+
+		/// <summary>
+		/// A stand-in of its own, from the seed as edited.
+		/// </summary>
+		internal StorageFixture(Action<JObject> edit)
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			mService = new StorageServer.StorageService(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json"));
+			var seed = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json")));
+			edit(seed);
+			var file = Path.GetTempFileName();
+			File.WriteAllText(file, seed.ToString());
+			mService = new StorageServer.StorageService(file);
+			File.Delete(file);
 			mService.Start(Port);
 		}
 
@@ -268,6 +281,14 @@ namespace EvveVex.Tests
 				Refused(() => mStorage.Connect("wrong"), "Authorization failed");
 				Assert.Equal(2, client.GetVolumes().Count());
 			}
+		}
+
+		[Fact]
+		public void BackupSnapshotGoesToAPoolThatReportsItsSpace()
+		{
+			using (var storage = new StorageFixture(seed => ((JObject)seed["pools"][0]).Remove("MaxPoolBytes")))
+			using (var client = storage.Connect())
+				client.DeleteBackupLUNSnapshot(client.CreateBackupLUNSnapshot(client.GetLUN("vd-1"), "Nightly").Id);
 		}
 
 		[Fact]
