@@ -2225,8 +2225,8 @@ namespace EvveVex.VeeamPlugin
             // is the pt there already?
             // find the pt
             var passthroughLDs = mLogicalDisks.Values.Where(p => p is PassThroughLogicalDiskData && ((PassThroughLogicalDiskData)p).PhysicalDiskId == evveVexDisk.Id).ToList();
-            // PTVD is set both when an existing passthrough VD is reused and when one is created,
-            // so the catch below deletes it in either case.
+            // PTVD is set both when an existing passthrough VD is reused and when one is created;
+            // the catch below deletes it only when it was created here.
             VirtualDiskData PTVD = null;
             CLUNClone lunClone = null;
             try
@@ -2274,12 +2274,13 @@ namespace EvveVex.VeeamPlugin
             }
             catch (CStorageException) // all cases
             {
-                // On a CStorageException, the passthrough VD is deleted and the snapshot VD is
-                // unserved from its first host. Other exception types pass through without this
-                // cleanup.
-                if (PTVD != null)
+                // On a CStorageException, the passthrough VD and the loopback made by this call
+                // are removed; ones that already existed stay for the clones that use them. Other
+                // exception types pass through without this cleanup.
+                if (PTVD != null && !passthroughLDs.Any())
                     DeleteVirtualDisk(PTVD);
-                UnserveFromHost(virtualDisk, mServers[virtualDisk.FirstHostId]); // physical disk exists only is served
+                if (!loopbackVDs.Any())
+                    UnserveFromHost(virtualDisk, server); // physical disk exists only is served
                 throw;
             }
       
