@@ -378,10 +378,12 @@ namespace EvveVex.VeeamPlugin
                     // source VD instead of as a plain snapshot.
                     if (isPassthrough != null)
                     {
-                        var sourcePhysicalDisk = mPhysicalDiskData[isPassthrough.PhysicalDiskId] as EvveVexDiskData;
-                        if (sourcePhysicalDisk != null && sourcePhysicalDisk.VirtualDiskId != null)
+                        PhysicalDiskData sourcePhysicalDiskData;
+                        mPhysicalDiskData.TryGetValue(isPassthrough.PhysicalDiskId, out sourcePhysicalDiskData);
+                        var sourcePhysicalDisk = sourcePhysicalDiskData as EvveVexDiskData;
+                        VirtualDiskData passthroughFromVD;
+                        if (sourcePhysicalDisk != null && sourcePhysicalDisk.VirtualDiskId != null && mVirtualDisks.TryGetValue(sourcePhysicalDisk.VirtualDiskId, out passthroughFromVD))
                         {
-                            var passthroughFromVD = mVirtualDisks[sourcePhysicalDisk.VirtualDiskId];
                             if (passthroughFromVD.FirstHostId == isPassthrough.ServerHostId || passthroughFromVD.SecondHostId == isPassthrough.ServerHostId)
                             {
                                 var passthroughFromLD = mLogicalDisks.Values.FirstOrDefault(p => p.VirtualDiskId == passthroughFromVD.Id);
@@ -589,11 +591,11 @@ namespace EvveVex.VeeamPlugin
             // refresh snapshot that is not immediately visible. Retry until snapshot LD is present or timeout 1 second
             int retryCount = 10;
             // At most 10 fetches with a 1 s sleep after each miss, so up to about 10 s. The loop
-            // waits for the snapshot's SourceLogicalDiskId and gives up silently.
+            // waits for the snapshot's DestinationLogicalDiskId and gives up silently.
             while (retryCount-- > 0)
             {
                 UpdateVirtualAndLogicalDisksFromRest();
-                if (mLogicalDisks.ContainsKey(snapshot.SourceLogicalDiskId))
+                if (mLogicalDisks.ContainsKey(snapshot.DestinationLogicalDiskId))
                     break;
                 System.Threading.Thread.Sleep(1000); //wait a sec and continue
             }
@@ -1351,7 +1353,7 @@ namespace EvveVex.VeeamPlugin
                     // only returned targeted ports
                     if (((iscsiPort as ServerScsiPortData).ServerPortProperties.Role & PortRole.Frontend) != 0)
                     {
-                        if (iscsiPort.PortConfigInfo.PortalsConfig != null)
+                        if (!iscsiPort.PortConfigInfo.PortalsConfig.IsNullOrEmpty())
                             targets.Add((string)iscsiPort.PortConfigInfo.PortalsConfig[0].Address);
                     }
 
@@ -2635,11 +2637,14 @@ namespace EvveVex.VeeamPlugin
             // only delete our snapshots
             foreach (var snapshot in mSnapshots.Values.ToList())
             {
+                LogicalDiskData destinationLD, sourceLD;
+                if (!mLogicalDisks.TryGetValue(snapshot.DestinationLogicalDiskId, out destinationLD) || !mLogicalDisks.TryGetValue(snapshot.SourceLogicalDiskId, out sourceLD))
+                    continue; // gone with a snapshot or clone deleted earlier in this sweep
                 VirtualDiskData destinationVD;
-                if (mVirtualDisks.TryGetValue(mLogicalDisks[snapshot.DestinationLogicalDiskId].VirtualDiskId, out destinationVD) && CheckOwnership(destinationVD.Id))
+                if (mVirtualDisks.TryGetValue(destinationLD.VirtualDiskId, out destinationVD) && CheckOwnership(destinationVD.Id))
                 {
                     VirtualDiskData sourceVD;
-                    if (!mVirtualDisks.TryGetValue(mLogicalDisks[snapshot.SourceLogicalDiskId].VirtualDiskId, out sourceVD)) // this may not exist for snapshots of CDP backup sides for image describing rollback points
+                    if (!mVirtualDisks.TryGetValue(sourceLD.VirtualDiskId, out sourceVD)) // this may not exist for snapshots of CDP backup sides for image describing rollback points
                     {
                         // This throw is outside the try below, so it ends the whole sweep rather
                         // than only this snapshot.
@@ -2984,7 +2989,7 @@ namespace EvveVex.VeeamPlugin
 
         /// <summary>
         /// A client host is tried before a server; null is returned when the VTD or port is not
-        /// cached.
+        /// cached or the port has no host.
         /// </summary>
         private HostData GetVlunHost(VirtualLogicalUnitData vlun)
         {
@@ -2992,7 +2997,7 @@ namespace EvveVex.VeeamPlugin
             if (!mVirtualTargetDevices.TryGetValue(vlun.VirtualTargetDeviceId, out virtualTargetDeviceData))
                 return null;
             ScsiPortData portData;
-            if (!mPorts.TryGetValue(virtualTargetDeviceData.InitiatorPortId.ToUpper(), out portData))
+            if (!mPorts.TryGetValue(virtualTargetDeviceData.InitiatorPortId.ToUpper(), out portData) || portData.HostId == null)
                 return null;
             ClientHostData client;
             if (mClients.TryGetValue(portData.HostId, out client))
