@@ -337,9 +337,13 @@ namespace EvveVex.VeeamPlugin
                     mHttpClient.DefaultRequestHeaders.Add("Authorization", "Basic " + credentials.Username + " " + credentials.Password);
                     GetSimple<ServerHostData[]>("servers", out result);
                 }
+                else if (String.IsNullOrEmpty(result))
+                    result = ex.Message;
             }
-            // The out value is written to result even when GetSimple throws, so any other failure
-            // of the first test still leaves its text here and is raised as a CStorageException.
+            // The out value is written to result even when GetSimple throws, and a failure thrown
+            // before it is written (server unreachable, credentials rejected, a 500 on every
+            // attempt) leaves its message, so any other failure of the first test is raised as a
+            // CStorageException.
             if (!String.IsNullOrEmpty(result))
                 throw new CStorageException("Error connecting to storage URL {0}, error: {1}",
                                             mUrlRoot, result);
@@ -405,10 +409,10 @@ namespace EvveVex.VeeamPlugin
         }
 
         /// <summary>
-        /// Logs the full request body at info level once per call, before the first attempt.
-        /// Headers are not logged.
+        /// Logs the full request body at info level once per call, before the first attempt, and
+        /// returns it. Headers are not logged.
         /// </summary>
-        void UltimateLogCommand(string url, HttpMethods method, HttpContent content)
+        string UltimateLogCommand(string url, HttpMethods method, HttpContent content)
         {
             string contentString = "";
             if (content != null)
@@ -416,6 +420,7 @@ namespace EvveVex.VeeamPlugin
                 contentString = Task.Run(async () => await content.ReadAsStringAsync()).GetAwaiter().GetResult();
             }
             mLogger.Message(EStoragePluginLogLevels.SPL_INFO, EvveVexMessagePrefix + "REST call: url: {0}, method: {1}, content: {2}", url, method, contentString);
+            return contentString;
         }
 
         void UltimateLogResult(string url, string result)
@@ -435,7 +440,7 @@ namespace EvveVex.VeeamPlugin
             HttpResponseMessage response = null;
             var retry = TIMEOUT_RETRY_COUNT;
             var url = mUrlRoot + mBaseRestURL + mRestVersion + urlCommand;
-            UltimateLogCommand(url, method, content);
+            var body = UltimateLogCommand(url, method, content);
             // The post-decrement gives five attempts. Inside the body retry runs 4, 3, 2, 1, 0, so
             // "retry <= 0" is true only on the fifth attempt.
             while (retry-- > 0)
@@ -450,11 +455,13 @@ namespace EvveVex.VeeamPlugin
                     {
                         // Task.Run starts the async call on the thread pool before blocking, so
                         // the awaited continuation does not need the caller's synchronization
-                        // context.
-                        task = Task.Run(async () => await mHttpClient.PostAsync(url, content));
+                        // context. The .NET Framework's HttpClient disposes the content it has sent
+                        // (Mono's does not), so each attempt sends a fresh StringContent of the body,
+                        // as the callers build theirs.
+                        task = Task.Run(async () => await mHttpClient.PostAsync(url, new StringContent(body)));
                     }
                     if (method == HttpMethods.Put)
-                        task = Task.Run(async () => await mHttpClient.PutAsync(url, content));
+                        task = Task.Run(async () => await mHttpClient.PutAsync(url, new StringContent(body)));
                     if (method == HttpMethods.Delete)
                         task = Task.Run(async () => await mHttpClient.DeleteAsync(url));
                     if (method == HttpMethods.Get)
@@ -513,6 +520,8 @@ namespace EvveVex.VeeamPlugin
                         if (retry <= 0)
                             throw new CStorageException(EvveVexMessagePrefix + "Error from REST {0}", result);
                     }
+                    else
+                        result = String.Format(" HttpSync: URL {0}, method {1}, Error {2}.", urlCommand, method.ToString(), e.Message);
                 }
 
                 if (!needRetry)

@@ -378,10 +378,12 @@ namespace EvveVex.VeeamPlugin
                     // source VD instead of as a plain snapshot.
                     if (isPassthrough != null)
                     {
-                        var sourcePhysicalDisk = mPhysicalDiskData[isPassthrough.PhysicalDiskId] as EvveVexDiskData;
-                        if (sourcePhysicalDisk != null && sourcePhysicalDisk.VirtualDiskId != null)
+                        PhysicalDiskData sourcePhysicalDiskData;
+                        mPhysicalDiskData.TryGetValue(isPassthrough.PhysicalDiskId, out sourcePhysicalDiskData);
+                        var sourcePhysicalDisk = sourcePhysicalDiskData as EvveVexDiskData;
+                        VirtualDiskData passthroughFromVD;
+                        if (sourcePhysicalDisk != null && sourcePhysicalDisk.VirtualDiskId != null && mVirtualDisks.TryGetValue(sourcePhysicalDisk.VirtualDiskId, out passthroughFromVD))
                         {
-                            var passthroughFromVD = mVirtualDisks[sourcePhysicalDisk.VirtualDiskId];
                             if (passthroughFromVD.FirstHostId == isPassthrough.ServerHostId || passthroughFromVD.SecondHostId == isPassthrough.ServerHostId)
                             {
                                 var passthroughFromLD = mLogicalDisks.Values.FirstOrDefault(p => p.VirtualDiskId == passthroughFromVD.Id);
@@ -589,11 +591,11 @@ namespace EvveVex.VeeamPlugin
             // refresh snapshot that is not immediately visible. Retry until snapshot LD is present or timeout 1 second
             int retryCount = 10;
             // At most 10 fetches with a 1 s sleep after each miss, so up to about 10 s. The loop
-            // waits for the snapshot's SourceLogicalDiskId and gives up silently.
+            // waits for the snapshot's DestinationLogicalDiskId and gives up silently.
             while (retryCount-- > 0)
             {
                 UpdateVirtualAndLogicalDisksFromRest();
-                if (mLogicalDisks.ContainsKey(snapshot.SourceLogicalDiskId))
+                if (mLogicalDisks.ContainsKey(snapshot.DestinationLogicalDiskId))
                     break;
                 System.Threading.Thread.Sleep(1000); //wait a sec and continue
             }
@@ -1174,18 +1176,19 @@ namespace EvveVex.VeeamPlugin
         private DiskPoolData GetPoolWithMostSpace(string serverId)
         {
             // Ties keep the first pool seen. Comparing bytes lets 10.4 GB beat 10.1 GB, where
-            // whole-GB values would tie.
+            // whole-GB values would tie. A pool without a performance entry (failed, or an empty
+            // result) is kept only while no pool with one is seen.
             var allPoolsOnServer = mPools.Values.Where(p => p.ServerId == serverId).ToList();
             DiskPoolData bestPool = null;
             foreach (var pool in allPoolsOnServer)
             {
-                if (bestPool == null)
+                if (bestPool == null || !mPoolPerformanceData.ContainsKey(bestPool.Id))
                 {
                     bestPool = pool;
                 }
                 else
                 {
-                    if (mPoolPerformanceData[bestPool.Id].BytesAvailable < mPoolPerformanceData[pool.Id].BytesAvailable)
+                    if (mPoolPerformanceData.ContainsKey(pool.Id) && mPoolPerformanceData[bestPool.Id].BytesAvailable < mPoolPerformanceData[pool.Id].BytesAvailable)
                     {
                         bestPool = pool;
                     }
@@ -1350,7 +1353,7 @@ namespace EvveVex.VeeamPlugin
                     // only returned targeted ports
                     if (((iscsiPort as ServerScsiPortData).ServerPortProperties.Role & PortRole.Frontend) != 0)
                     {
-                        if (iscsiPort.PortConfigInfo.PortalsConfig != null)
+                        if (!iscsiPort.PortConfigInfo.PortalsConfig.IsNullOrEmpty())
                             targets.Add((string)iscsiPort.PortConfigInfo.PortalsConfig[0].Address);
                     }
 
@@ -2224,8 +2227,8 @@ namespace EvveVex.VeeamPlugin
             // is the pt there already?
             // find the pt
             var passthroughLDs = mLogicalDisks.Values.Where(p => p is PassThroughLogicalDiskData && ((PassThroughLogicalDiskData)p).PhysicalDiskId == evveVexDisk.Id).ToList();
-            // PTVD is set both when an existing passthrough VD is reused and when one is created,
-            // so the catch below deletes it in either case.
+            // PTVD is set both when an existing passthrough VD is reused and when one is created;
+            // the catch below deletes it only when it was created here.
             VirtualDiskData PTVD = null;
             CLUNClone lunClone = null;
             try
@@ -2273,12 +2276,13 @@ namespace EvveVex.VeeamPlugin
             }
             catch (CStorageException) // all cases
             {
-                // On a CStorageException, the passthrough VD is deleted and the snapshot VD is
-                // unserved from its first host. Other exception types pass through without this
-                // cleanup.
-                if (PTVD != null)
+                // On a CStorageException, the passthrough VD and the loopback made by this call
+                // are removed; ones that already existed stay for the clones that use them. Other
+                // exception types pass through without this cleanup.
+                if (PTVD != null && !passthroughLDs.Any())
                     DeleteVirtualDisk(PTVD);
-                UnserveFromHost(virtualDisk, mServers[virtualDisk.FirstHostId]); // physical disk exists only is served
+                if (!loopbackVDs.Any())
+                    UnserveFromHost(virtualDisk, server); // physical disk exists only is served
                 throw;
             }
       
@@ -2633,11 +2637,14 @@ namespace EvveVex.VeeamPlugin
             // only delete our snapshots
             foreach (var snapshot in mSnapshots.Values.ToList())
             {
+                LogicalDiskData destinationLD, sourceLD;
+                if (!mLogicalDisks.TryGetValue(snapshot.DestinationLogicalDiskId, out destinationLD) || !mLogicalDisks.TryGetValue(snapshot.SourceLogicalDiskId, out sourceLD))
+                    continue; // gone with a snapshot or clone deleted earlier in this sweep
                 VirtualDiskData destinationVD;
-                if (mVirtualDisks.TryGetValue(mLogicalDisks[snapshot.DestinationLogicalDiskId].VirtualDiskId, out destinationVD) && CheckOwnership(destinationVD.Id))
+                if (mVirtualDisks.TryGetValue(destinationLD.VirtualDiskId, out destinationVD) && CheckOwnership(destinationVD.Id))
                 {
                     VirtualDiskData sourceVD;
-                    if (!mVirtualDisks.TryGetValue(mLogicalDisks[snapshot.SourceLogicalDiskId].VirtualDiskId, out sourceVD)) // this may not exist for snapshots of CDP backup sides for image describing rollback points
+                    if (!mVirtualDisks.TryGetValue(sourceLD.VirtualDiskId, out sourceVD)) // this may not exist for snapshots of CDP backup sides for image describing rollback points
                     {
                         // This throw is outside the try below, so it ends the whole sweep rather
                         // than only this snapshot.
@@ -2982,7 +2989,7 @@ namespace EvveVex.VeeamPlugin
 
         /// <summary>
         /// A client host is tried before a server; null is returned when the VTD or port is not
-        /// cached.
+        /// cached or the port has no host.
         /// </summary>
         private HostData GetVlunHost(VirtualLogicalUnitData vlun)
         {
@@ -2990,7 +2997,7 @@ namespace EvveVex.VeeamPlugin
             if (!mVirtualTargetDevices.TryGetValue(vlun.VirtualTargetDeviceId, out virtualTargetDeviceData))
                 return null;
             ScsiPortData portData;
-            if (!mPorts.TryGetValue(virtualTargetDeviceData.InitiatorPortId.ToUpper(), out portData))
+            if (!mPorts.TryGetValue(virtualTargetDeviceData.InitiatorPortId.ToUpper(), out portData) || portData.HostId == null)
                 return null;
             ClientHostData client;
             if (mClients.TryGetValue(portData.HostId, out client))
