@@ -309,8 +309,8 @@ namespace EvveVex.Executive.Base
         private readonly List<Threshold<AsyncThresholdHandlerDelegate>> mAsyncThresholds = new List<Threshold<AsyncThresholdHandlerDelegate>>();
 
         /// <summary>
-        /// Shared by the Mark* calls, the Add* calls and the watchdog check, so handlers invoked
-        /// from CheckPendingCalls run while this lock is held.
+        /// Shared by the Mark* calls, the Add* calls and the watchdog check; no handler runs while
+        /// it is held.
         /// </summary>
         private readonly SmartLock mLock = new SmartLock();
         #endregion //InternalData
@@ -594,12 +594,13 @@ namespace EvveVex.Executive.Base
         }
 
         /// <summary>
-        /// Runs on the watchdog thread. Handlers are invoked inside the lock, so a handler that
-        /// calls back into this tracker on another thread deadlocks, and every Mark* call waits
-        /// until the handlers return.
+        /// Runs on the watchdog thread. The thresholds hit are collected under the lock and their
+        /// handlers invoked after it is released, so a handler that blocks or waits on a tracked
+        /// thread holds up no Mark* call.
         /// </summary>
         private bool CheckPendingCalls()
         {
+            var hits = new List<Action>();
             using (mLock.Lock)
             {
                 // Get current timestamp
@@ -613,7 +614,7 @@ namespace EvveVex.Executive.Base
                     Threshold<ThresholdHandlerDelegate> hitThreshold;
                     if (IsTimeoutTriggered(entry, mThresholds, timeElapsed, out hitThreshold))
                     {
-                        InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds);
+                        hits.Add(() => InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds));
                     }
                 }
 
@@ -630,11 +631,12 @@ namespace EvveVex.Executive.Base
                         Threshold<AsyncThresholdHandlerDelegate> hitThreshold;
                         if (IsTimeoutTriggered(entry, mAsyncThresholds, timeElapsed, out hitThreshold))
                         {
-                            InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds);
+                            hits.Add(() => InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds));
                         }
                     }
                 }
             }
+            hits.ForEach(hit => hit());
 
             // Keep monitoring.
             return true;

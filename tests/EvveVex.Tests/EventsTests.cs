@@ -267,5 +267,31 @@ namespace EvveVex.Tests
 				tracker.Dispose();
 			}
 		}
+
+		[Fact]
+		public void CallTrackerHandlerDoesNotHoldUpCallsOnOtherThreads()
+		{
+			var tracker = new CallTracker(TimeSpan.FromMilliseconds(20), (object p, out string operation, out string inputs) => { operation = (string)p; inputs = ""; }, 50);
+			bool otherCallEnded = false;
+			// A handler that waits for a call on another thread, as one that reconnects would.
+			tracker.AddThresholdHandler(1, (op, input, delay, thread, stack, phase) =>
+			{
+				if (phase != CallTracker.CallPhaseType.MethodExecuting)
+					return;
+				var other = new Thread(() => { tracker.MarkCallBegin("Other"); tracker.MarkCallEnd(); });
+				other.Start();
+				otherCallEnded = other.Join(2000);
+			});
+			try
+			{
+				tracker.MarkCallBegin("Stuck");
+				Assert.True(WaitFor(() => otherCallEnded));
+				tracker.MarkCallEnd();
+			}
+			finally
+			{
+				tracker.Dispose();
+			}
+		}
 	}
 }
