@@ -336,11 +336,19 @@ namespace EvveVex.Executive.Base
                         }
                     }
                     // Callbacks run outside mPublicLock, so a slow subscriber does not block
-                    // InvokeCallback callers.
+                    // InvokeCallback callers. A call that throws is logged, and the calls after it
+                    // and the reset of mCallExecuting below still happen.
                     while (calls.Count > 0)
                     {
                         var message = calls.Dequeue();
-                        mCallbackInvoker(message);
+                        try
+                        {
+                            mCallbackInvoker(message);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogError(ex);
+                        }
                     }
                     using (mPublicLock.Lock)
                     {

@@ -172,18 +172,22 @@ namespace EvveVex.Tests
 		}
 
 		[Fact]
-		public void AggregatedCallbacksMergeUpToTheirSizeLimit()
+		public void AggregatedCallbacksMergeUpToTheirSizeLimitAndKeepComingAfterAHandlerThrows()
 		{
 			using (var service = new SubscriptionService<INews>())
 			{
 				var reader = new NewsReader();
 				service.Subscribe(reader, "Batch", "Headline");
+				int called = 0;
+				service.SubscriberCalled += (s, e) => { if (Interlocked.Increment(ref called) == 1) throw new InvalidOperationException(); };
 				service.Callback.Batch(new[] { 1, 2 });
 				service.Callback.Batch(new[] { 3 });
 				service.Callback.Batch(new[] { 4, 5 });
 				Assert.Equal(0, reader.Got.Count);
 				Assert.Equal("batch 1,2,3", reader.Next());
 				Assert.Equal("batch 4,5", reader.Next());
+				service.Callback.Batch(new[] { 6 });
+				Assert.Equal("batch 6", reader.Next());
 			}
 		}
 
