@@ -121,7 +121,8 @@ namespace EvveVex.Executive.Base
         /// <returns>Text report on active references object has.</returns>
         public string GetActiveReferencesReport(bool detailed)
         {
-            return mActiveReferenceReport.GetActiveReferencesReport(detailed);
+            lock (mActiveReferenceReport)
+                return mActiveReferenceReport.GetActiveReferencesReport(detailed);
         }
 
         /// <summary>
@@ -159,18 +160,23 @@ namespace EvveVex.Executive.Base
         /// </summary>
         public void Dispose()
         {
-            // Repeated or nested Dispose calls are ignored once disposal has started or ended.
-            if (!IsAlive) return;
-            // While references are held, disposal is only marked; the last ReleaseRef completes
-            // it.
-            if (mRefCount > 0)
+            // The reference report's lock also guards the count and the state, so a Dispose and a
+            // ReleaseRef on other threads neither both run the disposal nor both leave it pending.
+            lock (mActiveReferenceReport)
             {
-                mDisposeState = DisposeState.DisposePending;
-                return;
+                // Repeated or nested Dispose calls are ignored once disposal has started or ended.
+                if (!IsAlive) return;
+                // While references are held, disposal is only marked; the last ReleaseRef completes
+                // it.
+                if (mRefCount > 0)
+                {
+                    mDisposeState = DisposeState.DisposePending;
+                    return;
+                }
+                // The state is set before handlers and Cleanup run, so GetRef returns null and any
+                // re-entrant Dispose returns at once.
+                mDisposeState = DisposeState.Disposing;
             }
-            // The state is set before handlers and Cleanup run, so GetRef returns null and any
-            // re-entrant Dispose returns at once.
-            mDisposeState = DisposeState.Disposing;
             if (Disposing != null)
             {
                 Disposing(this, null);
@@ -215,9 +221,12 @@ namespace EvveVex.Executive.Base
         {
             // A DisposePending object still hands out references, which postpones its disposal
             // further.
-            if (!IsAlive) return null;
-            mActiveReferenceReport.AddReferenceInfo(token);
-            ++mRefCount;
+            lock (mActiveReferenceReport)
+            {
+                if (!IsAlive) return null;
+                mActiveReferenceReport.AddReferenceInfo(token);
+                ++mRefCount;
+            }
             return this;
         }
 
@@ -227,10 +236,14 @@ namespace EvveVex.Executive.Base
         /// </summary>
         public void ReleaseRef(object token)
         {
-            mActiveReferenceReport.RemoveReferenceInfo(token);
             // A release that brings the count to zero completes a pending dispose in this call, on
-            // the releasing thread.
-            if (--mRefCount == 0 && IsDisposePending) Dispose();            
+            // the releasing thread, once the lock is released.
+            lock (mActiveReferenceReport)
+            {
+                mActiveReferenceReport.RemoveReferenceInfo(token);
+                if (--mRefCount != 0 || !IsDisposePending) return;
+            }
+            Dispose();
         }
 
         /// <summary>

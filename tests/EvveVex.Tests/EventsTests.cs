@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using EvveVex.Executive.Base;
 using Xunit;
 
@@ -186,6 +188,26 @@ namespace EvveVex.Tests
 			late.AddDependency(dependency);
 			late.Dispose();
 			Assert.True(late.IsDisposed);
+		}
+
+		[Fact]
+		public void ReferencesTakenOnManyThreadsAreAllCountedAndThePendingDisposeRunsOnce()
+		{
+			var shared = new Resource();
+			using (shared.SelfReferenceScope)
+			{
+				shared.Dispose();
+				var workers = Enumerable.Range(0, 4).Select(n => Task.Run(() =>
+				{
+					for (int i = 0; i < 2000; i++)
+						using (shared.SelfReferenceScope) { }
+				})).ToArray();
+				Assert.True(Task.WaitAll(workers, 60000));
+				Assert.Equal(1, shared.RefCount);
+				Assert.True(shared.IsDisposePending);
+			}
+			Assert.True(shared.IsDisposed);
+			Assert.Equal(1, shared.Cleanups);
 		}
 
 		[Fact]
