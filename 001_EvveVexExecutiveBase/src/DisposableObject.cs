@@ -298,10 +298,9 @@ namespace EvveVex.Executive.Base
             /// </summary>
             public SelfReferenceToken(DisposableObject parent)
             {
-                mParent = parent;
                 // The token passes itself as the reference key, so its own Dispose releases
-                // exactly this entry.
-                mParent.GetRef(this);
+                // exactly this entry. A parent already disposing gives no reference and is not kept.
+                mParent = (DisposableObject)parent.GetRef(this);
             }
 
             /// <summary>
@@ -310,7 +309,8 @@ namespace EvveVex.Executive.Base
             /// </summary>
             public void Dispose()
             {
-                mParent.ReleaseRef(this);
+                if (mParent != null)
+                    mParent.ReleaseRef(this);
             }
         }
     }
