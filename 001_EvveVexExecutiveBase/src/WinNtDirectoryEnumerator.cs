@@ -33,9 +33,9 @@ namespace EvveVex.Executive.Base
 		{ }
 
 		/// <summary>
-		/// With an error handler, a failure past the query is reported and true is still returned,
-		/// leaving Current as it was, so enumeration continues past the bad entry. A failure that
-		/// did not advance the scan, such as a directory that did not open, ends it.
+		/// With an error handler, a failure past the query is reported and the bad entry skipped,
+		/// so enumeration continues with the next one. A failure that did not advance the scan,
+		/// such as a directory that did not open, ends it.
 		/// </summary>
 		public bool MoveNext()
 		{
@@ -58,7 +58,7 @@ namespace EvveVex.Executive.Base
 				else
 					throw;
 			}
-			return mContext != context;
+			return mContext != context && MoveNext();
 		}
 		private bool MoveNextUnsafe()
 		{

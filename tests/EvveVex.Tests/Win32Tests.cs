@@ -143,6 +143,20 @@ namespace EvveVex.Tests
 		}
 
 		[Fact]
+		public void EntryThatCannotBeReadIsReportedAndSkipped()
+		{
+			Directory.CreateDirectory(Path.Combine(Root, "Links"));
+			Assert.Equal(0, symlink("../Device/Busy", Path.Combine(Root, "Links/a")));
+			// A target longer than the 1024-byte buffer fails its query.
+			Assert.Equal(0, symlink(@"\" + new string('x', 600), Path.Combine(Root, "Links/b")));
+			Assert.Equal(0, symlink("../Device/Busy", Path.Combine(Root, "Links/c")));
+			int errors = 0;
+			using (var directory = new WinNtObjectDirectory(@"\Links", (d, status, message) => errors++))
+				Assert.Equal(new[] { "a", "c" }, directory.Select(o => o.Name).ToArray());
+			Assert.Equal(1, errors);
+		}
+
+		[Fact]
 		public void DirectoryThatDoesNotOpenIsReported()
 		{
 			Assert.Throws<NtStatusException>(() => new WinNtObjectDirectory(@"\Missing").ToList());
