@@ -34,11 +34,11 @@ namespace EvveVex.Executive.Base
 	public enum IdentifierAssociation
 	{
 		/// <summary>
-		/// Association code; the values listed here are kept as they are defined.
+		/// Association code, the 2-bit field of a device identification descriptor.
 		/// </summary>
 		LogicalUnit = 0x00,
 		TargetPort = 0x01,
-		TargetDevice = 0xA,
-		Reserved = 0xB
+		TargetDevice = 0x2,
+		Reserved = 0x3
 	}
 }

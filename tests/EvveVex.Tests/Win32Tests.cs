@@ -36,7 +36,7 @@ namespace EvveVex.Tests
 			}
 			File.WriteAllLines(Path.Combine(root, "Device/Harddisk7/DR7.inquiry"), new[] {
 				"vendor=EVVEVEX", "product=TEST DISK", "serial=SN-7", "host=host-name-16-ch", "token=secret token",
-				"id=0 0 0102", "id=3 0 600a0b8000112233", "id=7 0 aabb", "id=1 1 4556" });
+				"id=0 0 0102", "id=3 0 600a0b8000112233", "id=7 0 aabb", "id=1 1 4556", "id=2 2 0a0b" });
 			File.WriteAllBytes(Path.Combine(root, "Device/Busy"), new byte[512]);
 			File.WriteAllLines(Path.Combine(root, "Device/Busy.inquiry"), new[] { "serial=BUSY", "busy=1" });
 			Assert.Equal(0, symlink("../Device/Harddisk7/DR7", Path.Combine(root, "GLOBAL??/PhysicalDrive7")));
@@ -71,10 +71,11 @@ namespace EvveVex.Tests
 		public void DescriptorsSkipVendorSpecificAndReservedTypes()
 		{
 			var descriptors = new SCSiInquiry(@"\\.\Disk").GetDescriptors();
-			Assert.Equal(new[] { IdentifierType.NAA, IdentifierType.T10 }, descriptors.Select(d => d.Type).ToArray());
+			Assert.Equal(new[] { IdentifierType.NAA, IdentifierType.T10, IdentifierType.EUI64 }, descriptors.Select(d => d.Type).ToArray());
 			Assert.Equal(new byte[] { 0x60, 0x0a, 0x0b, 0x80, 0x00, 0x11, 0x22, 0x33 }, descriptors[0].IdentifierData);
 			Assert.Equal(IdentifierAssociation.TargetPort, descriptors[1].Association);
 			Assert.Equal(new byte[] { 0x45, 0x56 }, descriptors[1].IdentifierData);
+			Assert.Equal(IdentifierAssociation.TargetDevice, descriptors[2].Association);
 		}
 
 		[Fact]
