@@ -311,7 +311,7 @@ namespace EvveVex.Executive.Base
 
 			public const byte SCSI_CHECK_CONDITION = 2;
 			public const byte SCSI_BUSY = 8;
-			public const byte SCSI_QUEUE_FULL = 24;
+			public const byte SCSI_QUEUE_FULL = 40;
 			public const byte ILLEGAL_REQUEST = 5;
 			public const byte UNIT_ATTENTION = 6;
 

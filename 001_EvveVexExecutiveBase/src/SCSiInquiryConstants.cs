@@ -14,7 +14,7 @@ namespace EvveVex.Executive.Base
 		
 		protected const byte SCSI_CHECK_CONDITION = 2;
 		protected const byte SCSI_BUSY = 0x8;
-		protected const byte SCSI_QUEUE_FULL = 0x18;
+		protected const byte SCSI_QUEUE_FULL = 0x28;
 
 		/// <summary>
 		/// Six-byte CDB form used for INQUIRY.

@@ -9,8 +9,9 @@
  *   are devices, or type objects in \ObjectTypes. Names are matched ignoring case.
  * - A device file is a stand-in disk: the file holds its data (sparse), and "<name>.inquiry"
  *   beside it its identity, one "key=value" a line: vendor, product, revision, serial, host,
- *   token, id=<type> <association> <hex bytes> (one line per designator) and busy=<n> (the
- *   first n commands on each handle answer BUSY). Hidden files and *.inquiry are not objects.
+ *   token, id=<type> <association> <hex bytes> (one line per designator) and busy=<n> [status]
+ *   (the first n commands on each handle answer BUSY, or the status given in decimal). Hidden
+ *   files and *.inquiry are not objects.
  * - CreateFile takes "\\.\X" or "\\?\X" as \GLOBAL??\X, and any other name as a Linux path.
  * - Named file mappings live in /dev/shm as "evvevex.<name>" (a file, or a symlink to the
  *   mapped file), so another process opening the same name maps the same bytes. The name goes
@@ -329,7 +330,7 @@ EXPORT uint32_t GetLastError(void) { return last_error; }
 struct disk {
 	char vendor[9], product[17], revision[5], serial[256], host[17], token[256];
 	struct { int type, association, length; uint8_t value[255]; } ids[16];
-	int count, busy;
+	int count, busy, status;
 };
 
 static void read_disk(const char *path, struct disk *d)
@@ -345,7 +346,7 @@ static void read_disk(const char *path, struct disk *d)
 		*v++ = 0;
 #define FIELD(k) if (!strcmp(line, #k)) snprintf(d->k, sizeof d->k, "%s", v);
 		FIELD(vendor) FIELD(product) FIELD(revision) FIELD(serial) FIELD(host) FIELD(token)
-		if (!strcmp(line, "busy")) d->busy = atoi(v);
+		if (!strcmp(line, "busy") && sscanf(v, "%d %d", &d->busy, &d->status) < 2) d->status = 8;
 		int at = 0;
 		if (!strcmp(line, "id") && d->count < 16 &&
 		    sscanf(v, "%d %d %n", &d->ids[d->count].type, &d->ids[d->count].association, &at) == 2) {
@@ -382,7 +383,7 @@ static int scsi(struct handle *h, const uint8_t *cdb, uint8_t *data, uint32_t le
 	read_disk(h->path, &d);
 	*n = 0;
 	if (h->commands++ < d.busy)
-		return 8;
+		return d.status;
 	if (cdb[0] == 0x12) {
 		allocation = cdb[3] << 8 | cdb[4];
 		if (!(cdb[1] & 1) && cdb[2] == 0) {

@@ -41,6 +41,11 @@ namespace EvveVex.Tests
 			File.WriteAllLines(Path.Combine(root, "Device/Busy.inquiry"), new[] { "serial=BUSY", "busy=1" });
 			Assert.Equal(0, symlink("../Device/Harddisk7/DR7", Path.Combine(root, "GLOBAL??/PhysicalDrive7")));
 			Assert.Equal(0, symlink("../Device/Busy", Path.Combine(root, "GLOBAL??/Busy")));
+			// Disks that answer their first command with TASK SET FULL (0x28) or RESERVATION CONFLICT (0x18).
+			File.WriteAllBytes(Path.Combine(root, "GLOBAL??/Full"), new byte[512]);
+			File.WriteAllLines(Path.Combine(root, "GLOBAL??/Full.inquiry"), new[] { "serial=FULL", "busy=1 40" });
+			File.WriteAllBytes(Path.Combine(root, "GLOBAL??/Reserved"), new byte[512]);
+			File.WriteAllLines(Path.Combine(root, "GLOBAL??/Reserved.inquiry"), new[] { "serial=RESERVED", "busy=1 24" });
 			// A link to a link: the object manager follows both.
 			Assert.Equal(0, symlink("PhysicalDrive7", Path.Combine(root, "GLOBAL??/Disk")));
 			Environment.SetEnvironmentVariable("EVVEVEX_WIN32_ROOT", root);
@@ -79,9 +84,11 @@ namespace EvveVex.Tests
 		}
 
 		[Fact]
-		public void BusyDiskIsAskedAgain()
+		public void BusyOrFullDiskIsAskedAgainButAReservationConflictIsNot()
 		{
 			Assert.Equal("BUSY", new SCSiInquiry(@"\\.\Busy").GetSerialNumber());
+			Assert.Equal("FULL", new SCSiInquiry(@"\\.\Full").GetSerialNumber());
+			Assert.Throws<Exception>(() => new SCSiInquiry(@"\\.\Reserved").GetSerialNumber());
 		}
 
 		[Fact]
