@@ -183,6 +183,10 @@ namespace EvveVex.Executive.Base
                     // because the IAsyncResult is its key. If InvokeBegin throws, no async entry
                     // is created, and only the synchronous Begin segment is closed by the finally.
                     MarkAsyncOperationBegin( operationName, parameterString, result );
+                    // An operation already complete may have had InvokeEnd run on another thread
+                    // before the entry existed; the entry is closed here so it does not stay.
+                    if( result.IsCompleted )
+                        MarkAsyncOperationEnd( result );
                     return result;
                 }
                 finally
