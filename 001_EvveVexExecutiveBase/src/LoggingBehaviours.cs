@@ -29,14 +29,18 @@ namespace EvveVex.Executive.Base {
 					foreach (var op in endpoint.Contract.Operations) {
 
 						var attrs = new List<object>();
-						// Operations without a synchronous method are checked on End then Begin.
-						// Only the first attribute found counts.
+						// Operations without a synchronous method are checked on End then Begin, and
+						// task-based ones on their task method. Only the first attribute found counts.
+						// TaskMethod comes last: Mono does not implement it (it throws) and describes a
+						// task-based operation by its SyncMethod.
 						if (op.SyncMethod != null)
 							attrs.AddRange(op.SyncMethod.GetCustomAttributes(typeof(LogOperationAttribute), false));
-						else {
+						else if (op.BeginMethod != null) {
 							attrs.AddRange(op.EndMethod.GetCustomAttributes(typeof(LogOperationAttribute), false));
 							attrs.AddRange(op.BeginMethod.GetCustomAttributes(typeof(LogOperationAttribute), false));
 						}
+						else
+							attrs.AddRange(op.TaskMethod.GetCustomAttributes(typeof(LogOperationAttribute), false));
 
 						// An operation with no LogOperationAttribute is logged by default.
 						bool enableLogging = (attrs.Count == 0 || ((LogOperationAttribute)attrs[0]).Enabled);
