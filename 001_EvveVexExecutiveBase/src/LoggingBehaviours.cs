@@ -47,7 +47,7 @@ namespace EvveVex.Executive.Base {
 						if (enableLogging) {
 							var logOp = op.Behaviors.Find<LogOperationBehavior>();
 							if (logOp != null)
-								break;	// if a LogOperationBehavior is set, we can quit as all operations in endpoint are already set
+								continue;	// already set, by an earlier endpoint of the contract or an attribute on the method
 							else
 								op.Behaviors.Add(new LogOperationBehavior());
 						}
