@@ -312,9 +312,9 @@ namespace EvveVex.Executive.Base
 
 			using (mMessageQueueLock.Lock)
 			{
-				// Checked under the queue lock so nothing is enqueued after Dispose cleared the
-				// queue.
-				if (mIsDisposed)
+				// Checked under the queue lock so nothing is enqueued after Dispose or Unsubscribe
+				// cleared the queue.
+				if (mIsDisposed || !mSubscribedMethods[sCallbackMethods[msg.MethodName].Index])
 					return;
 
 				mMessageQueue.Enqueue(msg);
