@@ -420,7 +420,10 @@ namespace EvveVex.Executive.Base
 				mCallbackAggregator.Dispose();
 
 				foreach (var subscriber in mSubscribers.Values)
+				{
 					subscriber.UnsubscribeAll();
+					subscriber.Dispose();
+				}
 
 				mSubscribers.Clear();
 			}
