@@ -48,7 +48,10 @@ namespace EvveVex.Executive.Base
 			var target = new Win32.UNICODE_STRING(1024);
 			var status = Win32.NtQuerySymbolicLinkObject(linkHandle, ref target, out retLength);
 			if (!NtStatus.NT_SUCCESS(status))
+			{
+				target.Dispose();
 				throw new NtStatusException(status, string.Format("Could not query the target of symbolic link {0} - status = 0x{1:X}.", linkName, status));
+			}
 			// The native string buffer is released after it has been converted to a managed
 			// string.
 			using (target)
