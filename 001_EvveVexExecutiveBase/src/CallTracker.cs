@@ -137,8 +137,7 @@ namespace EvveVex.Executive.Base
             /// </summary>
             internal readonly uint TimeCreated;
             /// <summary>
-            /// The elapsed-time mark for the next check. The tick math is in milliseconds, so this
-            /// is compared against milliseconds even though the constructor documents seconds. -1
+            /// The elapsed-time mark for the next check, in milliseconds like the tick math. -1
             /// means nothing is left to fire.
             /// </summary>
             internal int NextTimeout;
@@ -195,7 +194,7 @@ namespace EvveVex.Executive.Base
             /// other operation contexts.</param>
             /// <param name="paramConverter">An object used to convert the parameters into
             /// a human readable operation and input</param>
-            /// <param name="thresholdTimeout">A timeout in seconds.</param>
+            /// <param name="thresholdTimeout">A timeout in milliseconds.</param>
             internal OperationContext(object parameters, T key, ParamConverterDelegate paramConverter, int thresholdTimeout)
             {
                 // Captured when the context is created, that is, inside the lock of MarkCallBegin
@@ -323,7 +322,7 @@ namespace EvveVex.Executive.Base
         /// whether there is some call in the pending list</param>
         /// <param name="paramConverter">An object having a connvert method
         /// to convert the parametrs in call methods to a human readable string.</param>
-        /// <param name="baseThresholdTimeout">The default timeout that we want
+        /// <param name="baseThresholdTimeout">The default timeout, in milliseconds, that we want
         /// to raise an error</param>
         /// <exception cref="System.ArgumentException">The threshold timeout must be greater than 0;baseThresholdTimeout</exception>
         public CallTracker(TimeSpan checkInterval, ParamConverterDelegate paramConverter, int baseThresholdTimeout)

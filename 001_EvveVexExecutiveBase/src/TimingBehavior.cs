@@ -80,9 +80,10 @@ namespace EvveVex.Executive.Base
 
             static TrackingOperationInvoker()
             {
-                // Synchronous handlers fire at 1s (trace), then 6s and 12s (warning with stack
-                // trace). Async handlers start later, at 3s, 12s and 24s, because async operations
-                // are expected to stay open longer while no thread is blocked.
+                // The values are multiples of the 10 s base. Synchronous handlers fire at 10 s
+                // (trace), then 60 s and 120 s (warning with stack trace). Async handlers start
+                // later, at 30 s, 120 s and 240 s, because async operations are expected to stay
+                // open longer while no thread is blocked.
                 AddThresholdHandler( 1, OnThresholdLowLevel );
                 AddThresholdHandler( 6, OnThresholdHighLevel );
                 AddThresholdHandler( 12, OnThresholdHighLevel );
