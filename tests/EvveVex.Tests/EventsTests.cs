@@ -191,18 +191,19 @@ namespace EvveVex.Tests
 		}
 
 		[Fact]
-		public void ReferencesTakenOnManyThreadsAreAllCountedAndThePendingDisposeRunsOnce()
+		public async Task ReferencesTakenOnManyThreadsAreAllCountedAndThePendingDisposeRunsOnce()
 		{
 			var shared = new Resource();
 			using (shared.SelfReferenceScope)
 			{
 				shared.Dispose();
-				var workers = Enumerable.Range(0, 4).Select(n => Task.Run(() =>
+				var workers = Task.WhenAll(Enumerable.Range(0, 4).Select(n => Task.Run(() =>
 				{
 					for (int i = 0; i < 2000; i++)
 						using (shared.SelfReferenceScope) { }
-				})).ToArray();
-				Assert.True(Task.WaitAll(workers, 60000));
+				})));
+				Assert.Same(workers, await Task.WhenAny(workers, Task.Delay(60000)));
+				await workers;
 				Assert.Equal(1, shared.RefCount);
 				Assert.True(shared.IsDisposePending);
 			}
