@@ -137,8 +137,7 @@ namespace EvveVex.Executive.Base
             /// </summary>
             internal readonly uint TimeCreated;
             /// <summary>
-            /// The elapsed-time mark for the next check. The tick math is in milliseconds, so this
-            /// is compared against milliseconds even though the constructor documents seconds. -1
+            /// The elapsed-time mark for the next check, in milliseconds like the tick math. -1
             /// means nothing is left to fire.
             /// </summary>
             internal int NextTimeout;
@@ -195,7 +194,7 @@ namespace EvveVex.Executive.Base
             /// other operation contexts.</param>
             /// <param name="paramConverter">An object used to convert the parameters into
             /// a human readable operation and input</param>
-            /// <param name="thresholdTimeout">A timeout in seconds.</param>
+            /// <param name="thresholdTimeout">A timeout in milliseconds.</param>
             internal OperationContext(object parameters, T key, ParamConverterDelegate paramConverter, int thresholdTimeout)
             {
                 // Captured when the context is created, that is, inside the lock of MarkCallBegin
@@ -309,8 +308,8 @@ namespace EvveVex.Executive.Base
         private readonly List<Threshold<AsyncThresholdHandlerDelegate>> mAsyncThresholds = new List<Threshold<AsyncThresholdHandlerDelegate>>();
 
         /// <summary>
-        /// Shared by the Mark* calls, the Add* calls and the watchdog check, so handlers invoked
-        /// from CheckPendingCalls run while this lock is held.
+        /// Shared by the Mark* calls, the Add* calls and the watchdog check; no handler runs while
+        /// it is held.
         /// </summary>
         private readonly SmartLock mLock = new SmartLock();
         #endregion //InternalData
@@ -323,7 +322,7 @@ namespace EvveVex.Executive.Base
         /// whether there is some call in the pending list</param>
         /// <param name="paramConverter">An object having a connvert method
         /// to convert the parametrs in call methods to a human readable string.</param>
-        /// <param name="baseThresholdTimeout">The default timeout that we want
+        /// <param name="baseThresholdTimeout">The default timeout, in milliseconds, that we want
         /// to raise an error</param>
         /// <exception cref="System.ArgumentException">The threshold timeout must be greater than 0;baseThresholdTimeout</exception>
         public CallTracker(TimeSpan checkInterval, ParamConverterDelegate paramConverter, int baseThresholdTimeout)
@@ -594,12 +593,13 @@ namespace EvveVex.Executive.Base
         }
 
         /// <summary>
-        /// Runs on the watchdog thread. Handlers are invoked inside the lock, so a handler that
-        /// calls back into this tracker on another thread deadlocks, and every Mark* call waits
-        /// until the handlers return.
+        /// Runs on the watchdog thread. The thresholds hit are collected under the lock and their
+        /// handlers invoked after it is released, so a handler that blocks or waits on a tracked
+        /// thread holds up no Mark* call.
         /// </summary>
         private bool CheckPendingCalls()
         {
+            var hits = new List<Action>();
             using (mLock.Lock)
             {
                 // Get current timestamp
@@ -613,7 +613,7 @@ namespace EvveVex.Executive.Base
                     Threshold<ThresholdHandlerDelegate> hitThreshold;
                     if (IsTimeoutTriggered(entry, mThresholds, timeElapsed, out hitThreshold))
                     {
-                        InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds);
+                        hits.Add(() => InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds));
                     }
                 }
 
@@ -630,11 +630,12 @@ namespace EvveVex.Executive.Base
                         Threshold<AsyncThresholdHandlerDelegate> hitThreshold;
                         if (IsTimeoutTriggered(entry, mAsyncThresholds, timeElapsed, out hitThreshold))
                         {
-                            InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds);
+                            hits.Add(() => InvokeThresholdHandler(entry, hitThreshold, (int)TimeSpan.FromMilliseconds(timeElapsed).TotalSeconds));
                         }
                     }
                 }
             }
+            hits.ForEach(hit => hit());
 
             // Keep monitoring.
             return true;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using EvveVex.Executive.Base;
 using Xunit;
 
@@ -189,6 +191,27 @@ namespace EvveVex.Tests
 		}
 
 		[Fact]
+		public async Task ReferencesTakenOnManyThreadsAreAllCountedAndThePendingDisposeRunsOnce()
+		{
+			var shared = new Resource();
+			using (shared.SelfReferenceScope)
+			{
+				shared.Dispose();
+				var workers = Task.WhenAll(Enumerable.Range(0, 4).Select(n => Task.Run(() =>
+				{
+					for (int i = 0; i < 2000; i++)
+						using (shared.SelfReferenceScope) { }
+				})));
+				Assert.Same(workers, await Task.WhenAny(workers, Task.Delay(60000)));
+				await workers;
+				Assert.Equal(1, shared.RefCount);
+				Assert.True(shared.IsDisposePending);
+			}
+			Assert.True(shared.IsDisposed);
+			Assert.Equal(1, shared.Cleanups);
+		}
+
+		[Fact]
 		public void AsyncResultsCompleteOrFailOnceAndEndOperationHandsOnTheOutcome()
 		{
 			IAsyncResult seen = null;
@@ -261,6 +284,32 @@ namespace EvveVex.Tests
 				Thread.Sleep(100);
 				got.Sort(StringComparer.Ordinal);
 				Assert.Equal(new[] { "Open x2 pending True", "Stuck x1 pending True", "Stuck x3 completed True", "Stuck x3 pending True" }, got);
+			}
+			finally
+			{
+				tracker.Dispose();
+			}
+		}
+
+		[Fact]
+		public void CallTrackerHandlerDoesNotHoldUpCallsOnOtherThreads()
+		{
+			var tracker = new CallTracker(TimeSpan.FromMilliseconds(20), (object p, out string operation, out string inputs) => { operation = (string)p; inputs = ""; }, 50);
+			bool otherCallEnded = false;
+			// A handler that waits for a call on another thread, as one that reconnects would.
+			tracker.AddThresholdHandler(1, (op, input, delay, thread, stack, phase) =>
+			{
+				if (phase != CallTracker.CallPhaseType.MethodExecuting)
+					return;
+				var other = new Thread(() => { tracker.MarkCallBegin("Other"); tracker.MarkCallEnd(); });
+				other.Start();
+				otherCallEnded = other.Join(2000);
+			});
+			try
+			{
+				tracker.MarkCallBegin("Stuck");
+				Assert.True(WaitFor(() => otherCallEnded));
+				tracker.MarkCallEnd();
 			}
 			finally
 			{

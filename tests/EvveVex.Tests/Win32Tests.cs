@@ -36,11 +36,16 @@ namespace EvveVex.Tests
 			}
 			File.WriteAllLines(Path.Combine(root, "Device/Harddisk7/DR7.inquiry"), new[] {
 				"vendor=EVVEVEX", "product=TEST DISK", "serial=SN-7", "host=host-name-16-ch", "token=secret token",
-				"id=0 0 0102", "id=3 0 600a0b8000112233", "id=7 0 aabb", "id=1 1 4556" });
+				"id=0 0 0102", "id=3 0 600a0b8000112233", "id=7 0 aabb", "id=1 1 4556", "id=2 2 0a0b" });
 			File.WriteAllBytes(Path.Combine(root, "Device/Busy"), new byte[512]);
 			File.WriteAllLines(Path.Combine(root, "Device/Busy.inquiry"), new[] { "serial=BUSY", "busy=1" });
 			Assert.Equal(0, symlink("../Device/Harddisk7/DR7", Path.Combine(root, "GLOBAL??/PhysicalDrive7")));
 			Assert.Equal(0, symlink("../Device/Busy", Path.Combine(root, "GLOBAL??/Busy")));
+			// Disks that answer their first command with TASK SET FULL (0x28) or RESERVATION CONFLICT (0x18).
+			File.WriteAllBytes(Path.Combine(root, "GLOBAL??/Full"), new byte[512]);
+			File.WriteAllLines(Path.Combine(root, "GLOBAL??/Full.inquiry"), new[] { "serial=FULL", "busy=1 40" });
+			File.WriteAllBytes(Path.Combine(root, "GLOBAL??/Reserved"), new byte[512]);
+			File.WriteAllLines(Path.Combine(root, "GLOBAL??/Reserved.inquiry"), new[] { "serial=RESERVED", "busy=1 24" });
 			// A link to a link: the object manager follows both.
 			Assert.Equal(0, symlink("PhysicalDrive7", Path.Combine(root, "GLOBAL??/Disk")));
 			Environment.SetEnvironmentVariable("EVVEVEX_WIN32_ROOT", root);
@@ -71,16 +76,19 @@ namespace EvveVex.Tests
 		public void DescriptorsSkipVendorSpecificAndReservedTypes()
 		{
 			var descriptors = new SCSiInquiry(@"\\.\Disk").GetDescriptors();
-			Assert.Equal(new[] { IdentifierType.NAA, IdentifierType.T10 }, descriptors.Select(d => d.Type).ToArray());
+			Assert.Equal(new[] { IdentifierType.NAA, IdentifierType.T10, IdentifierType.EUI64 }, descriptors.Select(d => d.Type).ToArray());
 			Assert.Equal(new byte[] { 0x60, 0x0a, 0x0b, 0x80, 0x00, 0x11, 0x22, 0x33 }, descriptors[0].IdentifierData);
 			Assert.Equal(IdentifierAssociation.TargetPort, descriptors[1].Association);
 			Assert.Equal(new byte[] { 0x45, 0x56 }, descriptors[1].IdentifierData);
+			Assert.Equal(IdentifierAssociation.TargetDevice, descriptors[2].Association);
 		}
 
 		[Fact]
-		public void BusyDiskIsAskedAgain()
+		public void BusyOrFullDiskIsAskedAgainButAReservationConflictIsNot()
 		{
 			Assert.Equal("BUSY", new SCSiInquiry(@"\\.\Busy").GetSerialNumber());
+			Assert.Equal("FULL", new SCSiInquiry(@"\\.\Full").GetSerialNumber());
+			Assert.Throws<Exception>(() => new SCSiInquiry(@"\\.\Reserved").GetSerialNumber());
 		}
 
 		[Fact]
@@ -140,6 +148,20 @@ namespace EvveVex.Tests
 				Assert.Equal(@"\device", entries["Harddisk7"].DirectoryName);
 				Assert.Equal(2, entries.Count);
 			}
+		}
+
+		[Fact]
+		public void EntryThatCannotBeReadIsReportedAndSkipped()
+		{
+			Directory.CreateDirectory(Path.Combine(Root, "Links"));
+			Assert.Equal(0, symlink("../Device/Busy", Path.Combine(Root, "Links/a")));
+			// A target longer than the 1024-byte buffer fails its query.
+			Assert.Equal(0, symlink(@"\" + new string('x', 600), Path.Combine(Root, "Links/b")));
+			Assert.Equal(0, symlink("../Device/Busy", Path.Combine(Root, "Links/c")));
+			int errors = 0;
+			using (var directory = new WinNtObjectDirectory(@"\Links", (d, status, message) => errors++))
+				Assert.Equal(new[] { "a", "c" }, directory.Select(o => o.Name).ToArray());
+			Assert.Equal(1, errors);
 		}
 
 		[Fact]
