@@ -1145,14 +1145,14 @@ namespace EvveVex.Executive.RuntimeSupport
 
 		private static int  Test_ClearMessagesInTheQueue()
 		{
-			int num = 0;
+			int count = 0;
 			using ( sLock.Lock )
 			{
-				num = sLogger.mMessagesList.Count;
+				count = sLogger.mMessagesList.Count;
 				sLogger.mMessagesList.Clear();
 			}
 
-			return num;
+			return count;
 		}
 
 		private void ThreadPump( object obj )
@@ -1624,15 +1624,15 @@ namespace EvveVex.Executive.RuntimeSupport
 
 			for ( int i = 0; i < queueMessages.Count; i++ )
 			{
-				LogMessage message0 = queueMessages[i];
+				LogMessage queuedMessage = queueMessages[i];
 				// The number is incremented before it is assigned, so the first message gets last
 				// + 1, and on return sequenceNumber holds the highest number assigned.
 				sequenceNumber++;
 				LogMessage message = LogMessageSupport.CreateLogMessage(
-					message0.TimeStamp, machineId, machineName, sequenceNumber,
-					message0.Level, message0.Visibility, message0.HighPriority,
-					message0.MessageText, message0.MessageData, message0.UserId, message0.UserName,
-					message0.Caller, message0.Sources );
+					queuedMessage.TimeStamp, machineId, machineName, sequenceNumber,
+					queuedMessage.Level, queuedMessage.Visibility, queuedMessage.HighPriority,
+					queuedMessage.MessageText, queuedMessage.MessageData, queuedMessage.UserId, queuedMessage.UserName,
+					queuedMessage.Caller, queuedMessage.Sources );
 
 				messages[i] = message;
 			}
@@ -1914,8 +1914,7 @@ namespace EvveVex.Executive.RuntimeSupport
 				string basekey = configurationReader.GetApplicationSetting( SERVER_SUPPORT_RESOURCE, BASE_REGISTRY_KEY_SETTING );
 				using ( RegistryKey key = Registry.LocalMachine.OpenSubKey( basekey, true ) )
 				{
-					string var = (string) key.GetValue( SERVER_ID_REGISTRY_VALUE );
-					return var;
+					return (string) key.GetValue( SERVER_ID_REGISTRY_VALUE );
 				}
 			}
 			catch
@@ -2238,7 +2237,6 @@ namespace EvveVex.Executive.RuntimeSupport
 				{
 					StackFrame sf = new StackFrame( externalStackDepth + 1, true );
 					StringBuilder builder = new StringBuilder();
-					string fileName = sf.GetFileName();
 					builder.AppendFormat( "{0}:{1}",
 						Path.GetFileName( sf.GetFileName() ),
 						sf.GetFileLineNumber() );
