@@ -350,13 +350,13 @@ namespace EvveVex.Executive.RuntimeSupport {
 			SmartLockState state = this.GetState();
 
 			if (state != null && state.HoldingThreadsCopy != null) {
-				foreach (KeyValuePair<long, LockHolderInfo> superLock in this.GetState().HoldingThreadsCopy) {
-					holdingThreads += string.Format("\n     ThreadId - {0} : LockInfo - {1}", superLock.Key, superLock.Value);
+				foreach (KeyValuePair<long, LockHolderInfo> holder in this.GetState().HoldingThreadsCopy) {
+					holdingThreads += string.Format("\n     ThreadId - {0} : LockInfo - {1}", holder.Key, holder.Value);
 				}
 			}
 			if (state != null && state.ReportedTimeoutsCopy != null) {
-				foreach (long lockID in this.GetState().ReportedTimeoutsCopy) {
-					holdingTimeouts += string.Format("\n     ThreadId - {0} - Timed Out.", lockID.ToString());
+				foreach (long threadId in this.GetState().ReportedTimeoutsCopy) {
+					holdingTimeouts += string.Format("\n     ThreadId - {0} - Timed Out.", threadId.ToString());
 				}
 			}
 
