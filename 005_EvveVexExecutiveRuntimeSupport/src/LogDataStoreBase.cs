@@ -1544,7 +1544,7 @@ namespace EvveVex.Executive.RuntimeSupport
 				argsMemStream.Write( arg, 0, arg.Length );
 				for ( Int32 i = 1; i < args.Length; i++ )
 				{
-					argsMemStream.WriteByte( (Byte)0 );
+					argsMemStream.WriteByte( 0 );
 					arg = StringToUTF8ByteArray( args[ i ] );
 					argsMemStream.Write( arg, 0, arg.Length );
 				}
