@@ -51,7 +51,7 @@ namespace EvveVex.Executive.Base
             /// <returns>Returns true if instances are equal; false otherwise <see cref="EventManager.Endpoint" />.</returns>
             public bool Equals(Endpoint other)
             {
-                // Targets are compared by reference. No GetHashCode override is shown, so
+                // Targets are compared by reference. Endpoint has no GetHashCode override, so
                 // dictionary lookups rely on the default struct hashing.
                 return (this.Target == other.Target &&
                         this.EventName == other.EventName);

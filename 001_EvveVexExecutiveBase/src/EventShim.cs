@@ -94,8 +94,8 @@ namespace EvveVex.Executive.Base
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         public virtual void HandleEvent(Object sender, EventArgs e)
         {
-            // Raise is an extension method defined elsewhere. EventArrived is null once every
-            // handler has been removed.
+            // Raise is the RuntimeSupport extension method, which does nothing for a null
+            // handler. EventArrived is null once every handler has been removed.
             EventArrived.Raise(sender, e);
         }
 
