@@ -152,28 +152,28 @@ namespace EvveVex.Executive.Base
         public void LogInfo(Exception e)
         {
             if (mLoggingSource != null)
-                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(1, GetAllSources(null), string.Empty, e);
+                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(ADDITIONAL_STACK_FRAME, GetAllSources(null), string.Empty, e);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogInfo(string messagePrefix, Exception e)
         {
             if (mLoggingSource != null)
-                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(1, GetAllSources(null), messagePrefix, e);
+                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(ADDITIONAL_STACK_FRAME, GetAllSources(null), messagePrefix, e);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogInfo(LogSource additionalSource, string messagePrefix, Exception e)
         {
             if (mLoggingSource != null)
-                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(1, GetAllSources(new LogSource[] { additionalSource }), messagePrefix, e);
+                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(ADDITIONAL_STACK_FRAME, GetAllSources(new LogSource[] { additionalSource }), messagePrefix, e);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogInfo(LogSource[] additionalSources, string messagePrefix, Exception e)
         {
             if (mLoggingSource != null)
-                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(1, GetAllSources(additionalSources), messagePrefix, e);
+                EvveVex.Executive.RuntimeSupport.Logger.LogInfo(ADDITIONAL_STACK_FRAME, GetAllSources(additionalSources), messagePrefix, e);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
