@@ -31,7 +31,7 @@ namespace EvveVex.Executive.Base
 		{
 			// Vital product data page 0xdd with EVPD set; the page is read straight into a fixed
 			// 128-byte token array.
-			SecurityTokenPage page = QuerySCSIDeviceByName<SecurityTokenPage>(mDeviceName, DATA_TRANSFER_LENGTH, 0xdd, ConvertSimplePage<SecurityTokenPage>, true);
+			SecurityTokenPage page = QuerySCSIDeviceByName<SecurityTokenPage>(mDeviceName, DATA_TRANSFER_LENGTH, SecurityTokenPage.PAGE_CODE, ConvertSimplePage<SecurityTokenPage>, true);
 
 			// Trailing NUL padding is removed; embedded NULs stay in the string.
 			return System.Text.Encoding.ASCII.GetString(page.SecurityToken).TrimEnd(trimChars);
@@ -41,7 +41,7 @@ namespace EvveVex.Executive.Base
 		{
 			// Standard inquiry (EVPD clear, page 0), returned as raw bytes sized by the device's
 			// additional length.
-			byte[] data = QuerySCSIDeviceByName<byte[]>(mDeviceName, DATA_TRANSFER_LENGTH, 0x00, ConvertStandartInquiryData, false);
+			byte[] data = QuerySCSIDeviceByName<byte[]>(mDeviceName, DATA_TRANSFER_LENGTH, StandardInquiryPage.PAGE_CODE, ConvertStandartInquiryData, false);
 			// The name sits at bytes 112..127, so shorter responses yield an empty string rather
 			// than a read past the data.
 			if (data.Length < 128)
@@ -52,7 +52,7 @@ namespace EvveVex.Executive.Base
 
 		public string GetSerialNumber()
 		{
-			SerialNumberPage page = QuerySCSIDeviceByName<SerialNumberPage>(mDeviceName, DATA_TRANSFER_LENGTH, 0x80, ConvertSimplePage<SerialNumberPage>, true);
+			SerialNumberPage page = QuerySCSIDeviceByName<SerialNumberPage>(mDeviceName, DATA_TRANSFER_LENGTH, SerialNumberPage.PAGE_CODE, ConvertSimplePage<SerialNumberPage>, true);
 
 			return System.Text.Encoding.ASCII.GetString(page.SerialNumber).TrimEnd(trimChars);
 		}
@@ -60,7 +60,7 @@ namespace EvveVex.Executive.Base
 		public DescriptorInfo[] GetDescriptors()
 		{
 			// Page 0x83; only descriptors with a known type and non-zero length are returned.
-			return QuerySCSIDeviceByName<DescriptorInfo[]>(mDeviceName, DATA_TRANSFER_LENGTH, 0x83, ConvertDescriptors, true);
+			return QuerySCSIDeviceByName<DescriptorInfo[]>(mDeviceName, DATA_TRANSFER_LENGTH, IdentificationPage.PAGE_CODE, ConvertDescriptors, true);
 		}
 
 		/// <summary>
@@ -273,7 +273,7 @@ namespace EvveVex.Executive.Base
 					result.Add(info);
 				}
 				// Advances by header (4) plus identifier length, e.g. length 16 moves 20 bytes.
-				ptr = (IntPtr)(ptr.ToInt64() + descriptor.IdentifierLength + 4) ;
+				ptr = (IntPtr)(ptr.ToInt64() + descriptor.IdentifierLength + VPD_HEADER_LENGTH) ;
 				
 				totalRead = (int)(ptr.ToInt64() - descriptorsPtr.ToInt64());
 			} 
