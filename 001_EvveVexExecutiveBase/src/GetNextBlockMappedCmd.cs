@@ -103,7 +103,7 @@ namespace EvveVex.Executive.Base
         private ScsiPassThroughWithBuffers CreateDcCommand(ulong offset)
         {
             // Get the direction of the command here, the opcode will be the same in both cases.
-            var command = new ScsiPassThroughWithBuffers(DCS_IOCTL_DATAOUT, 16, 255);
+            var command = new ScsiPassThroughWithBuffers(DCS_IOCTL_DATAOUT, 16, DATA_TRANSFER_LENGTH);
 
             // Set parameters
             byte[] CDB = new byte[16];
