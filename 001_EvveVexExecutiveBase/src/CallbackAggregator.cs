@@ -287,7 +287,7 @@ namespace EvveVex.Executive.Base
         {
             Int64 currentTicks = DateTime.Now.Ticks;
             // A due time already in the past gives a delay of zero, so the timer fires at once.
-            Int64 dueTicks = Convert.ToInt64(0);
+            Int64 dueTicks = 0;
             if (mSmallestCallbackDueTicks > currentTicks)
             {
                 // Ticks are converted to milliseconds for Timer.Change; for example 5,000,000
@@ -316,11 +316,11 @@ namespace EvveVex.Executive.Base
             do
             {                    
                 // Only one thread delivers at a time; mCallExecuting acts as the guard flag.
-                if (Interlocked.CompareExchange(ref mCallExecuting, Convert.ToInt64(1), Convert.ToInt64(0)) == 0)
+                if (Interlocked.CompareExchange(ref mCallExecuting, 1L, 0L) == 0)
                 {
                     // The request flag is cleared before collecting, so any timer tick that
                     // arrives during delivery sets it again and forces another pass.
-                    Interlocked.Exchange(ref mCallRequested, Convert.ToInt64(0));
+                    Interlocked.Exchange(ref mCallRequested, 0L);
 
                     var calls = new Queue<MethodCallMessageWrapper>();
                     using (mPublicLock.Lock)
@@ -366,7 +366,7 @@ namespace EvveVex.Executive.Base
                         }
                     }
 
-                    Interlocked.Exchange(ref mCallExecuting, Convert.ToInt64(0));
+                    Interlocked.Exchange(ref mCallExecuting, 0L);
                     // The loop repeats only if another tick came in while this pass ran; otherwise
                     // that tick's work would be lost.
                     if (Interlocked.Read(ref mCallRequested) != 1) break;                   
@@ -375,7 +375,7 @@ namespace EvveVex.Executive.Base
                 {
                     // A tick that finds delivery in progress leaves a request for the running
                     // thread; it loops again only if that thread has already finished.
-                    Interlocked.Exchange(ref mCallRequested, Convert.ToInt64(1));
+                    Interlocked.Exchange(ref mCallRequested, 1L);
                     if (Interlocked.Read(ref mCallExecuting) != 0) break;
                 }                
             } while (true);
