@@ -170,14 +170,14 @@ namespace EvveVex.Executive.Base
 			uint maxSize_h = (uint)(mapLength >> 32);
 			uint maxSize_l = (uint)(mapLength & UInt32.MaxValue);
 
-			IntPtr mMappedFile = Win32.CreateFileMapping(fileHandle, IntPtr.Zero, mapProtection, maxSize_h, maxSize_l,
+			IntPtr mappingHandle = Win32.CreateFileMapping(fileHandle, IntPtr.Zero, mapProtection, maxSize_h, maxSize_l,
 											  mappingName);
-			if (mMappedFile == IntPtr.Zero)
+			if (mappingHandle == IntPtr.Zero)
 			{
 				int error = Win32.GetLastError();
 				throw new InvalidOperationException("CreateFileMapping failed with error " + error);
 			}
-			return mMappedFile;
+			return mappingHandle;
 		}
 	}
 }
