@@ -212,8 +212,8 @@ namespace EvveVex.Executive.Base
 			// not fault.
 			if ((info.State & (uint)Win32.AllocationType.RESERVE)  != 0)
 			{
-				IntPtr tmp = Win32.VirtualAlloc(view, (UIntPtr)regionSize,  Win32.AllocationType.COMMIT, GetPageAccess(desiredAccess));
-				if (tmp == IntPtr.Zero)
+				IntPtr committed = Win32.VirtualAlloc(view, (UIntPtr)regionSize,  Win32.AllocationType.COMMIT, GetPageAccess(desiredAccess));
+				if (committed == IntPtr.Zero)
 				{
 					int error = Win32.GetLastError();
 					throw new InvalidOperationException("VirtualAlloc failed with error " + error); 
