@@ -173,10 +173,10 @@ namespace EvveVex.Executive.Base
         /// <param name="a">Argument object for the event</param>
         private void SingleFire(Endpoint endPoint, object sender, EventArgs a)
         {
-            BaseEvent parked;
-            if (mSubscribers.TryGetValue(endPoint, out parked))
+            BaseEvent subscribers;
+            if (mSubscribers.TryGetValue(endPoint, out subscribers))
             {
-                parked.Fire(sender, a);
+                subscribers.Fire(sender, a);
             }
         }
 
@@ -308,9 +308,9 @@ namespace EvveVex.Executive.Base
         /// <remarks>Event subscribers should call <see cref="Unsubscribe"/> in order to release event subscription.</remarks>
         public void Subscribe(object target, string eventName, EventHandler handler)
         {
-            BaseEvent parked;
+            BaseEvent subscribers;
             Endpoint endpoint = new Endpoint(target, eventName);
-            if (mSubscribers.TryGetValue(endpoint, out parked) == false)
+            if (mSubscribers.TryGetValue(endpoint, out subscribers) == false)
             {
                 // A Type may be passed as the target to subscribe for all instances of that type.
                 Type targetType = endpoint.Target as Type;
@@ -318,11 +318,11 @@ namespace EvveVex.Executive.Base
                 {
                     targetType = endpoint.Target.GetType();
                 }
-                parked = new BaseEvent(String.Format("{0}.{1}", targetType.Name, eventName));
+                subscribers = new BaseEvent(String.Format("{0}.{1}", targetType.Name, eventName));
 
-                mSubscribers.Add(endpoint, parked);
+                mSubscribers.Add(endpoint, subscribers);
             }
-            parked.Add(handler);
+            subscribers.Add(handler);
 
             // Adding the shim on every Subscribe attaches one handler per call; Unsubscribe
             // removes one per call.
@@ -358,11 +358,11 @@ namespace EvveVex.Executive.Base
         public void Unsubscribe(object target, string eventName, EventHandler handler)
         {
             Endpoint endpoint = new Endpoint(target, eventName);
-            BaseEvent parked;
-            if (mSubscribers.TryGetValue(endpoint, out parked))
+            BaseEvent subscribers;
+            if (mSubscribers.TryGetValue(endpoint, out subscribers))
             {
-                parked.Remove(handler);
-                if (parked.Count == 0)
+                subscribers.Remove(handler);
+                if (subscribers.Count == 0)
                 {
                     mSubscribers.Remove(endpoint);
                 }
