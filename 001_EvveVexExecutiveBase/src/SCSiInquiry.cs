@@ -185,7 +185,7 @@ namespace EvveVex.Executive.Base
 
 			var result = new ScsiPassThroughWithBuffers(SCSI_IOCTL_DATA_IN, SCSI_IOCTL_CDBLEN, dataTransferLength);
 
-			result.spt.Cdb[0] = SCSCIP_INQUIRY_OPERATION_CODE;
+			result.spt.Cdb[0] = SCSIOP_INQUIRY;
 			result.spt.Cdb[1] = (byte)(inPage ? 1 : 0);
 			result.spt.Cdb[2] = code;
 			// With a 6-byte CDB, bytes 3 and 4 carry the big-endian allocation length, e.g. 255

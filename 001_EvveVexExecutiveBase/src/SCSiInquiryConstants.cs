@@ -10,7 +10,7 @@ namespace EvveVex.Executive.Base
 		protected const byte SECURITY_TOKEN_LENGTH = 128;
 
 		protected const byte SCSI_IOCTL_DATA_IN = 1;
-		protected const byte SCSCIP_INQUIRY_OPERATION_CODE = 0x12;
+		protected const byte SCSIOP_INQUIRY = 0x12;
 		
 		protected const byte SCSI_CHECK_CONDITION = 2;
 		protected const byte SCSI_BUSY = 0x8;
