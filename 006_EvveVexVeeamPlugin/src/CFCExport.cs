@@ -36,13 +36,13 @@ namespace EvveVex.VeeamPlugin
 		}
 
 		/// <summary>
-		/// For FC, GenericExport.String1 carries the node WWN and String2 the port WWN.
+		/// For FC, GenericExport.NodeAddress carries the node WWN and PortName the port WWN.
 		/// CiSCSIExport reads the same fields as the IP address and the IQN.
 		/// </summary>
 		public CFCExport (GenericExport genericExport)
 		{
-			NodeWWN   = genericExport.String1;
-			PortWWN   = genericExport.String2;
+			NodeWWN   = genericExport.NodeAddress;
+			PortWWN   = genericExport.PortName;
 			LUNNumber = genericExport.LUNNumber;
 		}
 	}

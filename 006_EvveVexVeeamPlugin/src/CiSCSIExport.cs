@@ -28,10 +28,10 @@ namespace EvveVex.VeeamPlugin
 		/// <param name="genericExport">Contains IP-address, IQN string, LUN number.</param>
 		public CiSCSIExport(GenericExport genericExport)
 		{
-			// String1 maps to the IP address and String2 to the IQN; the same fields carry WWNs
+			// NodeAddress maps to the IP address and PortName to the IQN; the same fields carry WWNs
 			// when CFCExport reads them.
-			IPAddress = genericExport.String1;
-			IQN       = genericExport.String2;
+			IPAddress = genericExport.NodeAddress;
+			IQN       = genericExport.PortName;
 			LUNNumber = genericExport.LUNNumber;
 		}
 	}

@@ -8,9 +8,9 @@ namespace EvveVex.VeeamPlugin
         /// <summary>
         /// Private setters mean every value is fixed by the constructor.
         /// </summary>
-        public string String1 { get; private set; }
+        public string NodeAddress { get; private set; }
 
-        public string String2 { get; private set; }
+        public string PortName { get; private set; }
 
         /// <summary>
         /// Gets the exported lun number.
@@ -20,12 +20,12 @@ namespace EvveVex.VeeamPlugin
         /// <summary>
         /// Initializes a new instance of the <see cref="GenericExport"/> class.
         /// </summary>
-        public GenericExport(string string1, string string2, int lunNumber)
+        public GenericExport(string nodeAddress, string portName, int lunNumber)
         {
             // Arguments are stored as passed with no checks, so null strings and zero or negative
             // LUN numbers are kept.
-            this.String1 = string1;
-            this.String2 = string2;
+            this.NodeAddress = nodeAddress;
+            this.PortName = portName;
             this.LUNNumber = lunNumber;
         }
     }
