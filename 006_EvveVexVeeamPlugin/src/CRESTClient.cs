@@ -217,7 +217,7 @@ namespace EvveVex.VeeamPlugin
                 Name = name;
                 Description = description;
                 Size = physicalDisk.Size.ToString();
-                SectorSize = (String)physicalDisk.SectorSize;
+                SectorSize = physicalDisk.SectorSize;
                 PhysicalDisk = physicalDisk.Id;
                 Type = VirtualDiskType.Linear;
                 Count = 1;
@@ -673,7 +673,7 @@ namespace EvveVex.VeeamPlugin
             {
             }
 
-            if (result != null && (result as HostData).HostName != null)
+            if (result != null && result.HostName != null)
                 return result;
             errorMessage = TryGetJsonMessage(res);
             return null;

@@ -1351,10 +1351,10 @@ namespace EvveVex.VeeamPlugin
                 foreach (ServeriScsiPortData iscsiPort in iscsiPorts)
                 {
                     // only returned targeted ports
-                    if (((iscsiPort as ServerScsiPortData).ServerPortProperties.Role & PortRole.Frontend) != 0)
+                    if ((iscsiPort.ServerPortProperties.Role & PortRole.Frontend) != 0)
                     {
                         if (!iscsiPort.PortConfigInfo.PortalsConfig.IsNullOrEmpty())
-                            targets.Add((string)iscsiPort.PortConfigInfo.PortalsConfig[0].Address);
+                            targets.Add(iscsiPort.PortConfigInfo.PortalsConfig[0].Address);
                     }
 
                 }
@@ -1454,7 +1454,7 @@ namespace EvveVex.VeeamPlugin
             {
                 foreach (var port in mPorts.Values)
                 {
-                    if (port is FcPortData && port.PortType == ScsiPortType.FibreChannel && string.Compare(((FcPortData)port).PortName, adapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0)
+                    if (port is FcPortData && port.PortType == ScsiPortType.FibreChannel && string.Compare(port.PortName, adapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0)
                     {
                         if (!string.IsNullOrEmpty(port.HostId))
                             return mClients[port.HostId];
@@ -2033,7 +2033,7 @@ namespace EvveVex.VeeamPlugin
                                 var serveriScsiPortData = targetPort as ServeriScsiPortData;
                                 // having an array here does not seem to have any effect to the hosts that already connect to different path
                                 if (!serveriScsiPortData.PortConfigInfo.PortalsConfig.IsNullOrEmpty()) // a port without portals is served but not listed
-                                    exports.Add(new GenericExport((string)serveriScsiPortData.PortConfigInfo.PortalsConfig[0].Address, targetPort.PortName, (int) result[0].Lun.Quad));
+                                    exports.Add(new GenericExport(serveriScsiPortData.PortConfigInfo.PortalsConfig[0].Address, targetPort.PortName, (int) result[0].Lun.Quad));
                             }
                             UpdateNewMapping(result, hostData.Id, virtualDisk.Id);
                         }
@@ -2088,7 +2088,7 @@ namespace EvveVex.VeeamPlugin
             var clientHostData = FindFcHost(fcHost);
             if (clientHostData == null)
             {
-                throw new CStorageException("EvveVex: Failed to Export LUN snaphot (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : (string)null);
+                throw new CStorageException("EvveVex: Failed to Export LUN snaphot (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : null);
             }
             // get the SCSI device ID
             LogicalDiskData logicalDisk;
@@ -2099,7 +2099,7 @@ namespace EvveVex.VeeamPlugin
                 try
                 {
                     // find our Fc adapter by PWWN
-                    var initiatorPort = mPorts.Values.FirstOrDefault(p => p is FcPortData && string.Compare((p as FcPortData).PortName, hostAdapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0) as FcPortData;
+                    var initiatorPort = mPorts.Values.FirstOrDefault(p => p is FcPortData && string.Compare(p.PortName, hostAdapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0) as FcPortData;
                     if (initiatorPort == null)
                     {
                         mLogger.Warning("{0}ExportLunSnapshot cannot find Fc host adapter {1}", CRESTClient.EvveVexMessagePrefix, hostAdapter.PortWWN);
@@ -2438,7 +2438,7 @@ namespace EvveVex.VeeamPlugin
             // read / write  LUN clone snapshot
             if (FindFcHost(fcHost) == null)
             {
-                throw new CStorageException("Failed to Export LUN snaphot clone (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : (string)null);
+                throw new CStorageException("Failed to Export LUN snaphot clone (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : null);
             }
             var canonicalFcHost = CanonizeFcHost(fcHost);
             return ConvertReturnWwnsToColon(ExportLUNSnapshot(lunCloneId, canonicalFcHost, false, null)).Exports;
