@@ -371,20 +371,20 @@ namespace EvveVex.VeeamPlugin
                 if (CheckOwnership(snapshotDestinationVirtualDisk.Id))
                 {
                     CLUNClone lunClone = null;
-                    var isPassthrough = sourceLogicalDisk as PassThroughLogicalDiskData;
+                    var passthroughLD = sourceLogicalDisk as PassThroughLogicalDiskData;
                     // A snapshot whose source LD is a passthrough of a VD served back to the same
                     // server is a plugin clone. The passthrough sits on the destination VD of an
                     // earlier snapshot, so the clone is reported against that snapshot and its
                     // source VD instead of as a plain snapshot.
-                    if (isPassthrough != null)
+                    if (passthroughLD != null)
                     {
                         PhysicalDiskData sourcePhysicalDiskData;
-                        mPhysicalDiskData.TryGetValue(isPassthrough.PhysicalDiskId, out sourcePhysicalDiskData);
+                        mPhysicalDiskData.TryGetValue(passthroughLD.PhysicalDiskId, out sourcePhysicalDiskData);
                         var sourcePhysicalDisk = sourcePhysicalDiskData as EvveVexDiskData;
                         VirtualDiskData passthroughFromVD;
                         if (sourcePhysicalDisk != null && sourcePhysicalDisk.VirtualDiskId != null && mVirtualDisks.TryGetValue(sourcePhysicalDisk.VirtualDiskId, out passthroughFromVD))
                         {
-                            if (passthroughFromVD.FirstHostId == isPassthrough.ServerHostId || passthroughFromVD.SecondHostId == isPassthrough.ServerHostId)
+                            if (passthroughFromVD.FirstHostId == passthroughLD.ServerHostId || passthroughFromVD.SecondHostId == passthroughLD.ServerHostId)
                             {
                                 var passthroughFromLD = mLogicalDisks.Values.FirstOrDefault(p => p.VirtualDiskId == passthroughFromVD.Id);
                                 if (passthroughFromLD != null)
@@ -513,15 +513,15 @@ namespace EvveVex.VeeamPlugin
             var hosts = TryGetFromRest(mRestClient.GetHosts);
             mServers.Clear();
             mClients.Clear();
-            // bStatus holds the error to throw, and an empty value means success. The first
+            // serverError holds the error to throw, and an empty value means success. The first
             // server's result always replaces the initial "offline" text. After that, a non-empty
             // result replaces the current text only while that text is of the offline or invalid
             // kind. So an "unsupported" or "no server groups" message stays until some server
             // validates. Once it is empty, later servers are not checked, and the method throws
             // unless at least one server of our group has a supported build.
-            string bStatus = "Server is offline";
+            string serverError = "Server is offline";
             if (groupID.IsNullOrEmpty())
-                bStatus = "No server groups returned by the SANsymphony server";
+                serverError = "No server groups returned by the SANsymphony server";
             foreach (var hostData in hosts)
             {
                 /* -------------------   COMMENT  -------------------
@@ -547,11 +547,11 @@ namespace EvveVex.VeeamPlugin
                         if (!mServers.ContainsKey(server.Id))
                         {
                             mServers.Add(server.Id, server);
-                            if (!string.IsNullOrEmpty(bStatus))
+                            if (!string.IsNullOrEmpty(serverError))
                             {
-                                string sStatus = ValidateSsvVersion(server);
-                                if (string.IsNullOrEmpty(sStatus) || bStatus.ToUpper().Contains("OFFLINE") || bStatus.ToUpper().Contains("INVALID"))
-                                    bStatus = sStatus;
+                                string versionError = ValidateSsvVersion(server);
+                                if (string.IsNullOrEmpty(versionError) || serverError.ToUpper().Contains("OFFLINE") || serverError.ToUpper().Contains("INVALID"))
+                                    serverError = versionError;
                             }
                         }
 
@@ -560,8 +560,8 @@ namespace EvveVex.VeeamPlugin
                     }
                 }
             }
-            if (!string.IsNullOrEmpty(bStatus))
-                throw new CStorageException(bStatus);
+            if (!string.IsNullOrEmpty(serverError))
+                throw new CStorageException(serverError);
         }
        
 
@@ -1919,8 +1919,8 @@ namespace EvveVex.VeeamPlugin
         {
             var host = RegisterIScsiHost(iscsiHost, isProxyHost);
             var data = new List<CiSCSIExport>();
-            LogicalDiskData unused;
-            var virtualDisk = GetSnapshotVirtualAndLogicalDisks(snapshotId, out unused);
+            LogicalDiskData logicalDisk;
+            var virtualDisk = GetSnapshotVirtualAndLogicalDisks(snapshotId, out logicalDisk);
 
             // find target ports owned by same server
             var targetPorts =
@@ -1951,7 +1951,7 @@ namespace EvveVex.VeeamPlugin
            
             // The LD filled by GetSnapshotVirtualAndLogicalDisks is the one that existing VLUNs
             // are matched against.
-            var exports = ExportGenericSnapshot(portPairs, host, virtualDisk, unused, readOnly, false, null);
+            var exports = ExportGenericSnapshot(portPairs, host, virtualDisk, logicalDisk, readOnly, false, null);
             foreach (var export in exports)
                 data.Add(new CiSCSIExport(export));
             var dataArray = data.ToArray();
@@ -2111,10 +2111,10 @@ namespace EvveVex.VeeamPlugin
                     foreach (var cablesConnectedToAdapterItem in cablesConnectedToAdapter)
                     {
                         var port = (cablesConnectedToAdapterItem.PortAId == initiatorPort.Id) ? cablesConnectedToAdapterItem.PortBId : cablesConnectedToAdapterItem.PortAId;
-                        ScsiPortData data1; // if someone deleted our exports recently we are kind of out of luck
-                        if (port != null && mPorts.TryGetValue(port.ToUpper(CultureInfo.CurrentCulture), out data1) && data1 is ServerFcPortData && data1.HostId == logicalDisk.ServerHostId)
+                        ScsiPortData targetPort; // if someone deleted our exports recently we are kind of out of luck
+                        if (port != null && mPorts.TryGetValue(port.ToUpper(CultureInfo.CurrentCulture), out targetPort) && targetPort is ServerFcPortData && targetPort.HostId == logicalDisk.ServerHostId)
                             // becomes true if the vd migrated
-                            portPairs.Add(new Tuple<ServerScsiPortData, ScsiPortData>(data1 as ServerScsiPortData, initiatorPort));
+                            portPairs.Add(new Tuple<ServerScsiPortData, ScsiPortData>(targetPort as ServerScsiPortData, initiatorPort));
                     }
                 }
                 catch (Exception ex)
@@ -2254,24 +2254,24 @@ namespace EvveVex.VeeamPlugin
                 }
 
                 // create the snapsht of the pt
-                SnapshotData newLunCloneSnapshotData2;
+                SnapshotData cloneSnapshot;
                 // cloneVD is PT of backup vd!!! the snapshot info is cached
-                CreateSnapshot(PTVD.Id, cloneName, "Clone of VEEAM snapshot " + snapshotData.Caption, out newLunCloneSnapshotData2);
+                CreateSnapshot(PTVD.Id, cloneName, "Clone of VEEAM snapshot " + snapshotData.Caption, out cloneSnapshot);
 
                 // The clone is a snapshot of the passthrough VD. Its VD is what the host sees, and
                 // the CLUNClone links it back to the original LUN and snapshot.
-                LogicalDiskData ld2;
-                if (!mLogicalDisks.TryGetValue(newLunCloneSnapshotData2.DestinationLogicalDiskId, out ld2))
+                LogicalDiskData cloneSnapshotLD;
+                if (!mLogicalDisks.TryGetValue(cloneSnapshot.DestinationLogicalDiskId, out cloneSnapshotLD))
                 {
                     throw new CStorageException("Unable to create clone of snapshot '{0}': Create snapshot of passthrough VD failed, internal error 1.", snapshotId);
                 }
-                VirtualDiskData cloneVD2;
-                if (!mVirtualDisks.TryGetValue(ld2.VirtualDiskId, out cloneVD2))
+                VirtualDiskData cloneSnapshotVD;
+                if (!mVirtualDisks.TryGetValue(cloneSnapshotLD.VirtualDiskId, out cloneSnapshotVD))
                 {
                     throw new CStorageException("Unable to create clone of snapshot '{0}': Create snapshot of passthrough VD failed, internal error 2.", snapshotId);
                 }
                 // since we don't delete these VDs create these and store for later defloating.
-                lunClone = new CLUNClone(cloneName, newLunCloneSnapshotData2.Id, cloneVD2.ScsiDeviceId.ScsiDeviceIdToString(), lunId, snapshotId);
+                lunClone = new CLUNClone(cloneName, cloneSnapshot.Id, cloneSnapshotVD.ScsiDeviceId.ScsiDeviceIdToString(), lunId, snapshotId);
                 mVeeamLunClones.Add(lunClone.Id, lunClone);
             }
             catch (CStorageException) // all cases
@@ -3059,8 +3059,8 @@ namespace EvveVex.VeeamPlugin
             foreach (var export in snapshotExport.Exports)
             {
                 var portWWNColon = export.PortWWN.Replace("-", ":");
-                var export2 = new CFCExport(export.NodeWWN.Replace("-", ":"), portWWNColon, export.LUNNumber);
-                data.Add(export2);
+                var colonExport = new CFCExport(export.NodeWWN.Replace("-", ":"), portWWNColon, export.LUNNumber);
+                data.Add(colonExport);
             }
             return new CStorageFibreChannelSnapshotExport(data.ToArray(), snapshotExport.SCSIUniqueId);
         }
