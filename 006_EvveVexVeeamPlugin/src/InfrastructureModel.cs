@@ -614,8 +614,8 @@ namespace EvveVex.VeeamPlugin
             CRESTClient.CheckResult(errorMessage, f.Method.Name);
             return value;
         }
-        private delegate TResult GetDelegate2<out TResult>(string id, out string errorMessage);
-        private T TryGetFromRest2<T>(GetDelegate2<T> f, string id)
+        private delegate TResult GetByIdDelegate<out TResult>(string id, out string errorMessage);
+        private T TryGetFromRest<T>(GetByIdDelegate<T> f, string id)
         {
             string errorMessage;
             var value = f(id, out errorMessage);
@@ -899,7 +899,7 @@ namespace EvveVex.VeeamPlugin
                 int retryCount = RetryTimeoutCount;
                 while (retryCount-- > 0)
                 {
-                    var poolPerfomanceArray = TryGetFromRest2(mRestClient.GetPoolPerformance, pool.Id);
+                    var poolPerfomanceArray = TryGetFromRest(mRestClient.GetPoolPerformance, pool.Id);
                     if (poolPerfomanceArray.Length == 0)
                         break;
                     if (pool.PoolStatus == DiskPoolStatus.Failed && poolPerfomanceArray[0].MaxPoolBytes == 0)
@@ -3043,8 +3043,8 @@ namespace EvveVex.VeeamPlugin
             {
                 canonicalAdapterList.Add(new CFCAdapter(GetCanonicalWWN(adapter.NodeWWN), GetCanonicalWWN(adapter.PortWWN)));
             }
-            var dummy = canonicalAdapterList.ToArray();
             // "-" are replaced by ":" outside for veeam restore
+            var dummy = canonicalAdapterList.ToArray();
             var canonicalFcHost = new CVeeamFibreChannelHost(fcHost.Name.ToUpper(System.Globalization.CultureInfo.CurrentCulture), dummy);
             return canonicalFcHost;
         }
