@@ -1380,7 +1380,7 @@ namespace EvveVex.VeeamPlugin
         {
             PopulateVeeam(false); // to get CDP configuration data
             UpdatePortsFromRest(); // since new host might be added meanwhile
-            var registeredIScsiHost = RegisterIScsiHost(iscsiHost, true);
+            RegisterIScsiHost(iscsiHost, true);
             return GeAllLuns();
         }
 
@@ -1954,8 +1954,7 @@ namespace EvveVex.VeeamPlugin
             var exports = ExportGenericSnapshot(portPairs, host, virtualDisk, logicalDisk, readOnly, false, null);
             foreach (var export in exports)
                 data.Add(new CiSCSIExport(export));
-            var dataArray = data.ToArray();
-            return new CStorageiSCSISnapshotExport(dataArray, virtualDisk.ScsiDeviceId.ScsiDeviceIdToString());
+            return new CStorageiSCSISnapshotExport(data.ToArray(), virtualDisk.ScsiDeviceId.ScsiDeviceIdToString());
         }
 
         /// <summary>
@@ -3044,8 +3043,7 @@ namespace EvveVex.VeeamPlugin
                 canonicalAdapterList.Add(new CFCAdapter(GetCanonicalWWN(adapter.NodeWWN), GetCanonicalWWN(adapter.PortWWN)));
             }
             // "-" are replaced by ":" outside for veeam restore
-            var dummy = canonicalAdapterList.ToArray();
-            var canonicalFcHost = new CVeeamFibreChannelHost(fcHost.Name.ToUpper(System.Globalization.CultureInfo.CurrentCulture), dummy);
+            var canonicalFcHost = new CVeeamFibreChannelHost(fcHost.Name.ToUpper(System.Globalization.CultureInfo.CurrentCulture), canonicalAdapterList.ToArray());
             return canonicalFcHost;
         }
 
@@ -3058,9 +3056,7 @@ namespace EvveVex.VeeamPlugin
             var data = new List<CFCExport>();
             foreach (var export in snapshotExport.Exports)
             {
-                var portWWNColon = export.PortWWN.Replace("-", ":");
-                var colonExport = new CFCExport(export.NodeWWN.Replace("-", ":"), portWWNColon, export.LUNNumber);
-                data.Add(colonExport);
+                data.Add(new CFCExport(export.NodeWWN.Replace("-", ":"), export.PortWWN.Replace("-", ":"), export.LUNNumber));
             }
             return new CStorageFibreChannelSnapshotExport(data.ToArray(), snapshotExport.SCSIUniqueId);
         }
@@ -3100,8 +3096,7 @@ namespace EvveVex.VeeamPlugin
                 {
                     // trim job name
                     var trimLength = newSnapshotName.Length - CRESTClient.EvveVexMaxObjectNameLength;
-                    var jobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
-                    backupJobName = jobName;
+                    backupJobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
                     continue;
                 }
                 // Is this snapshot name unique among VDs
@@ -3115,8 +3110,7 @@ namespace EvveVex.VeeamPlugin
                 {
                     // trim job name
                     var trimLength = newSnapshotName.Length + suffix.Length - CRESTClient.EvveVexMaxObjectNameLength;
-                    var jobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
-                    backupJobName = jobName;
+                    backupJobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
                 }
             }
 
