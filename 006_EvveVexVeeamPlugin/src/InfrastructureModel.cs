@@ -222,22 +222,22 @@ namespace EvveVex.VeeamPlugin
             var cloneVDReadable = false;
             int retryCount = RetryTimeoutCount;
             string errorMessage = "";
-            var pticLD = logicalDisk as PassThroughLogicalDiskData;
-            if (pticLD != null)
+            var passthroughLD = logicalDisk as PassThroughLogicalDiskData;
+            if (passthroughLD != null)
             {
                 while (!cloneVDReadable && retryCount-- > 0)
                 {
                     PhysicalDiskData tmpPt;
-                    if (!mPhysicalDiskData.TryGetValue(pticLD.PhysicalDiskId, out tmpPt))
+                    if (!mPhysicalDiskData.TryGetValue(passthroughLD.PhysicalDiskId, out tmpPt))
                     {
-                        errorMessage = String.Format("Failed to get cloned virtual disk, Internal Error: Disk data not found for physical disk {0} on {1}.", pticLD.PhysicalDiskId, pticLD.Caption);
+                        errorMessage = String.Format("Failed to get cloned virtual disk, Internal Error: Disk data not found for physical disk {0} on {1}.", passthroughLD.PhysicalDiskId, passthroughLD.Caption);
                     }
                     else
                     {
                         var ptPt = tmpPt as EvveVexDiskData;
                         if (ptPt == null)
                             errorMessage =
-                                String.Format("Failed to get cloned virtual disk, Internal Error: Failed to cast disk data for physical disk {0} on {1}.", pticLD.PhysicalDiskId, pticLD.Caption);
+                                String.Format("Failed to get cloned virtual disk, Internal Error: Failed to cast disk data for physical disk {0} on {1}.", passthroughLD.PhysicalDiskId, passthroughLD.Caption);
                         else
                         {
                             VirtualDiskData cloneVd;
@@ -245,7 +245,7 @@ namespace EvveVex.VeeamPlugin
                                 errorMessage = String.Format("Failed to get cloned virtual disk, Internal Error: Virtual disk ID not found for {0}.", ptPt.Caption);
                             else
                             {
-                                if ((cloneVd.FirstHostId == pticLD.ServerHostId || cloneVd.SecondHostId == pticLD.ServerHostId))
+                                if ((cloneVd.FirstHostId == passthroughLD.ServerHostId || cloneVd.SecondHostId == passthroughLD.ServerHostId))
                                     cloneVD = cloneVd;
                                 // Readable ends the retries even when the host test above failed,
                                 // so a passthrough of a disk held elsewhere yields null without
@@ -3018,14 +3018,14 @@ namespace EvveVex.VeeamPlugin
             var wwnTmp = wwn.Replace(":", "-"); // remove : introduced ny VAV Adapter, and veeam reuse the scsi port WWN set by REST
             if (!wwnTmp.Contains("-") && wwnTmp.Length == 16)
             {
-                var colonRemoved = "";
+                var dashedWwn = "";
                 for (var i = 0; i < 8; i++)
                 {
-                    colonRemoved += wwnTmp.Substring(2 * i, 2);
-                    if (i != 7) colonRemoved += "-";
+                    dashedWwn += wwnTmp.Substring(2 * i, 2);
+                    if (i != 7) dashedWwn += "-";
                 }
 
-                wwnTmp = colonRemoved;
+                wwnTmp = dashedWwn;
             }
             return wwnTmp.ToUpper(CultureInfo.CurrentCulture);
         }
