@@ -222,22 +222,22 @@ namespace EvveVex.VeeamPlugin
             var cloneVDReadable = false;
             int retryCount = RetryTimeoutCount;
             string errorMessage = "";
-            var pticLD = logicalDisk as PassThroughLogicalDiskData;
-            if (pticLD != null)
+            var passthroughLD = logicalDisk as PassThroughLogicalDiskData;
+            if (passthroughLD != null)
             {
                 while (!cloneVDReadable && retryCount-- > 0)
                 {
                     PhysicalDiskData tmpPt;
-                    if (!mPhysicalDiskData.TryGetValue(pticLD.PhysicalDiskId, out tmpPt))
+                    if (!mPhysicalDiskData.TryGetValue(passthroughLD.PhysicalDiskId, out tmpPt))
                     {
-                        errorMessage = String.Format("Failed to get cloned virtual disk, Internal Error: Disk data not found for physical disk {0} on {1}.", pticLD.PhysicalDiskId, pticLD.Caption);
+                        errorMessage = String.Format("Failed to get cloned virtual disk, Internal Error: Disk data not found for physical disk {0} on {1}.", passthroughLD.PhysicalDiskId, passthroughLD.Caption);
                     }
                     else
                     {
                         var ptPt = tmpPt as EvveVexDiskData;
                         if (ptPt == null)
                             errorMessage =
-                                String.Format("Failed to get cloned virtual disk, Internal Error: Failed to cast disk data for physical disk {0} on {1}.", pticLD.PhysicalDiskId, pticLD.Caption);
+                                String.Format("Failed to get cloned virtual disk, Internal Error: Failed to cast disk data for physical disk {0} on {1}.", passthroughLD.PhysicalDiskId, passthroughLD.Caption);
                         else
                         {
                             VirtualDiskData cloneVd;
@@ -245,7 +245,7 @@ namespace EvveVex.VeeamPlugin
                                 errorMessage = String.Format("Failed to get cloned virtual disk, Internal Error: Virtual disk ID not found for {0}.", ptPt.Caption);
                             else
                             {
-                                if ((cloneVd.FirstHostId == pticLD.ServerHostId || cloneVd.SecondHostId == pticLD.ServerHostId))
+                                if ((cloneVd.FirstHostId == passthroughLD.ServerHostId || cloneVd.SecondHostId == passthroughLD.ServerHostId))
                                     cloneVD = cloneVd;
                                 // Readable ends the retries even when the host test above failed,
                                 // so a passthrough of a disk held elsewhere yields null without
@@ -371,20 +371,20 @@ namespace EvveVex.VeeamPlugin
                 if (CheckOwnership(snapshotDestinationVirtualDisk.Id))
                 {
                     CLUNClone lunClone = null;
-                    var isPassthrough = sourceLogicalDisk as PassThroughLogicalDiskData;
+                    var passthroughLD = sourceLogicalDisk as PassThroughLogicalDiskData;
                     // A snapshot whose source LD is a passthrough of a VD served back to the same
                     // server is a plugin clone. The passthrough sits on the destination VD of an
                     // earlier snapshot, so the clone is reported against that snapshot and its
                     // source VD instead of as a plain snapshot.
-                    if (isPassthrough != null)
+                    if (passthroughLD != null)
                     {
                         PhysicalDiskData sourcePhysicalDiskData;
-                        mPhysicalDiskData.TryGetValue(isPassthrough.PhysicalDiskId, out sourcePhysicalDiskData);
+                        mPhysicalDiskData.TryGetValue(passthroughLD.PhysicalDiskId, out sourcePhysicalDiskData);
                         var sourcePhysicalDisk = sourcePhysicalDiskData as EvveVexDiskData;
                         VirtualDiskData passthroughFromVD;
                         if (sourcePhysicalDisk != null && sourcePhysicalDisk.VirtualDiskId != null && mVirtualDisks.TryGetValue(sourcePhysicalDisk.VirtualDiskId, out passthroughFromVD))
                         {
-                            if (passthroughFromVD.FirstHostId == isPassthrough.ServerHostId || passthroughFromVD.SecondHostId == isPassthrough.ServerHostId)
+                            if (passthroughFromVD.FirstHostId == passthroughLD.ServerHostId || passthroughFromVD.SecondHostId == passthroughLD.ServerHostId)
                             {
                                 var passthroughFromLD = mLogicalDisks.Values.FirstOrDefault(p => p.VirtualDiskId == passthroughFromVD.Id);
                                 if (passthroughFromLD != null)
@@ -513,15 +513,15 @@ namespace EvveVex.VeeamPlugin
             var hosts = TryGetFromRest(mRestClient.GetHosts);
             mServers.Clear();
             mClients.Clear();
-            // bStatus holds the error to throw, and an empty value means success. The first
+            // serverError holds the error to throw, and an empty value means success. The first
             // server's result always replaces the initial "offline" text. After that, a non-empty
             // result replaces the current text only while that text is of the offline or invalid
             // kind. So an "unsupported" or "no server groups" message stays until some server
             // validates. Once it is empty, later servers are not checked, and the method throws
             // unless at least one server of our group has a supported build.
-            string bStatus = "Server is offline";
+            string serverError = "Server is offline";
             if (groupID.IsNullOrEmpty())
-                bStatus = "No server groups returned by the SANsymphony server";
+                serverError = "No server groups returned by the SANsymphony server";
             foreach (var hostData in hosts)
             {
                 /* -------------------   COMMENT  -------------------
@@ -547,11 +547,11 @@ namespace EvveVex.VeeamPlugin
                         if (!mServers.ContainsKey(server.Id))
                         {
                             mServers.Add(server.Id, server);
-                            if (!string.IsNullOrEmpty(bStatus))
+                            if (!string.IsNullOrEmpty(serverError))
                             {
-                                string sStatus = ValidateSsvVersion(server);
-                                if (string.IsNullOrEmpty(sStatus) || bStatus.ToUpper().Contains("OFFLINE") || bStatus.ToUpper().Contains("INVALID"))
-                                    bStatus = sStatus;
+                                string versionError = ValidateSsvVersion(server);
+                                if (string.IsNullOrEmpty(versionError) || serverError.ToUpper().Contains("OFFLINE") || serverError.ToUpper().Contains("INVALID"))
+                                    serverError = versionError;
                             }
                         }
 
@@ -560,8 +560,8 @@ namespace EvveVex.VeeamPlugin
                     }
                 }
             }
-            if (!string.IsNullOrEmpty(bStatus))
-                throw new CStorageException(bStatus);
+            if (!string.IsNullOrEmpty(serverError))
+                throw new CStorageException(serverError);
         }
        
 
@@ -614,8 +614,8 @@ namespace EvveVex.VeeamPlugin
             CRESTClient.CheckResult(errorMessage, f.Method.Name);
             return value;
         }
-        private delegate TResult GetDelegate2<out TResult>(string id, out string errorMessage);
-        private T TryGetFromRest2<T>(GetDelegate2<T> f, string id)
+        private delegate TResult GetByIdDelegate<out TResult>(string id, out string errorMessage);
+        private T TryGetFromRest<T>(GetByIdDelegate<T> f, string id)
         {
             string errorMessage;
             var value = f(id, out errorMessage);
@@ -899,7 +899,7 @@ namespace EvveVex.VeeamPlugin
                 int retryCount = RetryTimeoutCount;
                 while (retryCount-- > 0)
                 {
-                    var poolPerfomanceArray = TryGetFromRest2(mRestClient.GetPoolPerformance, pool.Id);
+                    var poolPerfomanceArray = TryGetFromRest(mRestClient.GetPoolPerformance, pool.Id);
                     if (poolPerfomanceArray.Length == 0)
                         break;
                     if (pool.PoolStatus == DiskPoolStatus.Failed && poolPerfomanceArray[0].MaxPoolBytes == 0)
@@ -1351,10 +1351,10 @@ namespace EvveVex.VeeamPlugin
                 foreach (ServeriScsiPortData iscsiPort in iscsiPorts)
                 {
                     // only returned targeted ports
-                    if (((iscsiPort as ServerScsiPortData).ServerPortProperties.Role & PortRole.Frontend) != 0)
+                    if ((iscsiPort.ServerPortProperties.Role & PortRole.Frontend) != 0)
                     {
                         if (!iscsiPort.PortConfigInfo.PortalsConfig.IsNullOrEmpty())
-                            targets.Add((string)iscsiPort.PortConfigInfo.PortalsConfig[0].Address);
+                            targets.Add(iscsiPort.PortConfigInfo.PortalsConfig[0].Address);
                     }
 
                 }
@@ -1380,7 +1380,7 @@ namespace EvveVex.VeeamPlugin
         {
             PopulateVeeam(false); // to get CDP configuration data
             UpdatePortsFromRest(); // since new host might be added meanwhile
-            var registeredIScsiHost = RegisterIScsiHost(iscsiHost, true);
+            RegisterIScsiHost(iscsiHost, true);
             return GeAllLuns();
         }
 
@@ -1454,7 +1454,7 @@ namespace EvveVex.VeeamPlugin
             {
                 foreach (var port in mPorts.Values)
                 {
-                    if (port is FcPortData && port.PortType == ScsiPortType.FibreChannel && string.Compare(((FcPortData)port).PortName, adapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0)
+                    if (port is FcPortData && port.PortType == ScsiPortType.FibreChannel && string.Compare(port.PortName, adapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0)
                     {
                         if (!string.IsNullOrEmpty(port.HostId))
                             return mClients[port.HostId];
@@ -1919,8 +1919,8 @@ namespace EvveVex.VeeamPlugin
         {
             var host = RegisterIScsiHost(iscsiHost, isProxyHost);
             var data = new List<CiSCSIExport>();
-            LogicalDiskData unused;
-            var virtualDisk = GetSnapshotVirtualAndLogicalDisks(snapshotId, out unused);
+            LogicalDiskData logicalDisk;
+            var virtualDisk = GetSnapshotVirtualAndLogicalDisks(snapshotId, out logicalDisk);
 
             // find target ports owned by same server
             var targetPorts =
@@ -1951,11 +1951,10 @@ namespace EvveVex.VeeamPlugin
            
             // The LD filled by GetSnapshotVirtualAndLogicalDisks is the one that existing VLUNs
             // are matched against.
-            var exports = ExportGenericSnapshot(portPairs, host, virtualDisk, unused, readOnly, false, null);
+            var exports = ExportGenericSnapshot(portPairs, host, virtualDisk, logicalDisk, readOnly, false, null);
             foreach (var export in exports)
                 data.Add(new CiSCSIExport(export));
-            var dataArray = data.ToArray();
-            return new CStorageiSCSISnapshotExport(dataArray, virtualDisk.ScsiDeviceId.ScsiDeviceIdToString());
+            return new CStorageiSCSISnapshotExport(data.ToArray(), virtualDisk.ScsiDeviceId.ScsiDeviceIdToString());
         }
 
         /// <summary>
@@ -2033,7 +2032,7 @@ namespace EvveVex.VeeamPlugin
                                 var serveriScsiPortData = targetPort as ServeriScsiPortData;
                                 // having an array here does not seem to have any effect to the hosts that already connect to different path
                                 if (!serveriScsiPortData.PortConfigInfo.PortalsConfig.IsNullOrEmpty()) // a port without portals is served but not listed
-                                    exports.Add(new GenericExport((string)serveriScsiPortData.PortConfigInfo.PortalsConfig[0].Address, targetPort.PortName, (int) result[0].Lun.Quad));
+                                    exports.Add(new GenericExport(serveriScsiPortData.PortConfigInfo.PortalsConfig[0].Address, targetPort.PortName, (int) result[0].Lun.Quad));
                             }
                             UpdateNewMapping(result, hostData.Id, virtualDisk.Id);
                         }
@@ -2088,7 +2087,7 @@ namespace EvveVex.VeeamPlugin
             var clientHostData = FindFcHost(fcHost);
             if (clientHostData == null)
             {
-                throw new CStorageException("EvveVex: Failed to Export LUN snaphot (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : (string)null);
+                throw new CStorageException("EvveVex: Failed to Export LUN snaphot (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : null);
             }
             // get the SCSI device ID
             LogicalDiskData logicalDisk;
@@ -2099,7 +2098,7 @@ namespace EvveVex.VeeamPlugin
                 try
                 {
                     // find our Fc adapter by PWWN
-                    var initiatorPort = mPorts.Values.FirstOrDefault(p => p is FcPortData && string.Compare((p as FcPortData).PortName, hostAdapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0) as FcPortData;
+                    var initiatorPort = mPorts.Values.FirstOrDefault(p => p is FcPortData && string.Compare(p.PortName, hostAdapter.PortWWN, StringComparison.CurrentCultureIgnoreCase) == 0) as FcPortData;
                     if (initiatorPort == null)
                     {
                         mLogger.Warning("{0}ExportLunSnapshot cannot find Fc host adapter {1}", CRESTClient.EvveVexMessagePrefix, hostAdapter.PortWWN);
@@ -2111,10 +2110,10 @@ namespace EvveVex.VeeamPlugin
                     foreach (var cablesConnectedToAdapterItem in cablesConnectedToAdapter)
                     {
                         var port = (cablesConnectedToAdapterItem.PortAId == initiatorPort.Id) ? cablesConnectedToAdapterItem.PortBId : cablesConnectedToAdapterItem.PortAId;
-                        ScsiPortData data1; // if someone deleted our exports recently we are kind of out of luck
-                        if (port != null && mPorts.TryGetValue(port.ToUpper(CultureInfo.CurrentCulture), out data1) && data1 is ServerFcPortData && data1.HostId == logicalDisk.ServerHostId)
+                        ScsiPortData targetPort; // if someone deleted our exports recently we are kind of out of luck
+                        if (port != null && mPorts.TryGetValue(port.ToUpper(CultureInfo.CurrentCulture), out targetPort) && targetPort is ServerFcPortData && targetPort.HostId == logicalDisk.ServerHostId)
                             // becomes true if the vd migrated
-                            portPairs.Add(new Tuple<ServerScsiPortData, ScsiPortData>(data1 as ServerScsiPortData, initiatorPort));
+                            portPairs.Add(new Tuple<ServerScsiPortData, ScsiPortData>(targetPort as ServerScsiPortData, initiatorPort));
                     }
                 }
                 catch (Exception ex)
@@ -2254,24 +2253,24 @@ namespace EvveVex.VeeamPlugin
                 }
 
                 // create the snapsht of the pt
-                SnapshotData newLunCloneSnapshotData2;
+                SnapshotData cloneSnapshot;
                 // cloneVD is PT of backup vd!!! the snapshot info is cached
-                CreateSnapshot(PTVD.Id, cloneName, "Clone of VEEAM snapshot " + snapshotData.Caption, out newLunCloneSnapshotData2);
+                CreateSnapshot(PTVD.Id, cloneName, "Clone of VEEAM snapshot " + snapshotData.Caption, out cloneSnapshot);
 
                 // The clone is a snapshot of the passthrough VD. Its VD is what the host sees, and
                 // the CLUNClone links it back to the original LUN and snapshot.
-                LogicalDiskData ld2;
-                if (!mLogicalDisks.TryGetValue(newLunCloneSnapshotData2.DestinationLogicalDiskId, out ld2))
+                LogicalDiskData cloneSnapshotLD;
+                if (!mLogicalDisks.TryGetValue(cloneSnapshot.DestinationLogicalDiskId, out cloneSnapshotLD))
                 {
                     throw new CStorageException("Unable to create clone of snapshot '{0}': Create snapshot of passthrough VD failed, internal error 1.", snapshotId);
                 }
-                VirtualDiskData cloneVD2;
-                if (!mVirtualDisks.TryGetValue(ld2.VirtualDiskId, out cloneVD2))
+                VirtualDiskData cloneSnapshotVD;
+                if (!mVirtualDisks.TryGetValue(cloneSnapshotLD.VirtualDiskId, out cloneSnapshotVD))
                 {
                     throw new CStorageException("Unable to create clone of snapshot '{0}': Create snapshot of passthrough VD failed, internal error 2.", snapshotId);
                 }
                 // since we don't delete these VDs create these and store for later defloating.
-                lunClone = new CLUNClone(cloneName, newLunCloneSnapshotData2.Id, cloneVD2.ScsiDeviceId.ScsiDeviceIdToString(), lunId, snapshotId);
+                lunClone = new CLUNClone(cloneName, cloneSnapshot.Id, cloneSnapshotVD.ScsiDeviceId.ScsiDeviceIdToString(), lunId, snapshotId);
                 mVeeamLunClones.Add(lunClone.Id, lunClone);
             }
             catch (CStorageException) // all cases
@@ -2438,7 +2437,7 @@ namespace EvveVex.VeeamPlugin
             // read / write  LUN clone snapshot
             if (FindFcHost(fcHost) == null)
             {
-                throw new CStorageException("Failed to Export LUN snaphot clone (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : (string)null);
+                throw new CStorageException("Failed to Export LUN snaphot clone (Fc) there is no host with Port WWN {0}.", fcHost != null ? fcHost.Adapters[0].PortWWN : null);
             }
             var canonicalFcHost = CanonizeFcHost(fcHost);
             return ConvertReturnWwnsToColon(ExportLUNSnapshot(lunCloneId, canonicalFcHost, false, null)).Exports;
@@ -3019,14 +3018,14 @@ namespace EvveVex.VeeamPlugin
             var wwnTmp = wwn.Replace(":", "-"); // remove : introduced ny VAV Adapter, and veeam reuse the scsi port WWN set by REST
             if (!wwnTmp.Contains("-") && wwnTmp.Length == 16)
             {
-                var colonRemoved = "";
+                var dashedWwn = "";
                 for (var i = 0; i < 8; i++)
                 {
-                    colonRemoved += wwnTmp.Substring(2 * i, 2);
-                    if (i != 7) colonRemoved += "-";
+                    dashedWwn += wwnTmp.Substring(2 * i, 2);
+                    if (i != 7) dashedWwn += "-";
                 }
 
-                wwnTmp = colonRemoved;
+                wwnTmp = dashedWwn;
             }
             return wwnTmp.ToUpper(CultureInfo.CurrentCulture);
         }
@@ -3043,9 +3042,8 @@ namespace EvveVex.VeeamPlugin
             {
                 canonicalAdapterList.Add(new CFCAdapter(GetCanonicalWWN(adapter.NodeWWN), GetCanonicalWWN(adapter.PortWWN)));
             }
-            var dummy = canonicalAdapterList.ToArray();
             // "-" are replaced by ":" outside for veeam restore
-            var canonicalFcHost = new CVeeamFibreChannelHost(fcHost.Name.ToUpper(System.Globalization.CultureInfo.CurrentCulture), dummy);
+            var canonicalFcHost = new CVeeamFibreChannelHost(fcHost.Name.ToUpper(System.Globalization.CultureInfo.CurrentCulture), canonicalAdapterList.ToArray());
             return canonicalFcHost;
         }
 
@@ -3058,9 +3056,7 @@ namespace EvveVex.VeeamPlugin
             var data = new List<CFCExport>();
             foreach (var export in snapshotExport.Exports)
             {
-                var portWWNColon = export.PortWWN.Replace("-", ":");
-                var export2 = new CFCExport(export.NodeWWN.Replace("-", ":"), portWWNColon, export.LUNNumber);
-                data.Add(export2);
+                data.Add(new CFCExport(export.NodeWWN.Replace("-", ":"), export.PortWWN.Replace("-", ":"), export.LUNNumber));
             }
             return new CStorageFibreChannelSnapshotExport(data.ToArray(), snapshotExport.SCSIUniqueId);
         }
@@ -3100,8 +3096,7 @@ namespace EvveVex.VeeamPlugin
                 {
                     // trim job name
                     var trimLength = newSnapshotName.Length - CRESTClient.EvveVexMaxObjectNameLength;
-                    var jobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
-                    backupJobName = jobName;
+                    backupJobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
                     continue;
                 }
                 // Is this snapshot name unique among VDs
@@ -3115,8 +3110,7 @@ namespace EvveVex.VeeamPlugin
                 {
                     // trim job name
                     var trimLength = newSnapshotName.Length + suffix.Length - CRESTClient.EvveVexMaxObjectNameLength;
-                    var jobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
-                    backupJobName = jobName;
+                    backupJobName = backupJobName.SafeSubstring(0, backupJobName.Length - trimLength);
                 }
             }
 
