@@ -855,11 +855,11 @@ namespace EvveVex.Executive
 				}
 				// Example: denominators totalling 500 over ten slots give a mean of 50 for later
 				// idle intervals.
-				mAvgDenominator = (xTotalDenominator > 0) ? (UInt64)CalculateAverage(xTotalDenominator, SAMPLE_COUNT) : 0;
+				mAvgDenominator = (xTotalDenominator > 0) ? CalculateAverage(xTotalDenominator, SAMPLE_COUNT) : 0;
 
 				// The rolling value is total time over total operations across the last ten
 				// samples, for example 2000 over 400 gives 5.
-				UInt64 xAvgTimeMilliseconds = (xTotalDenominator > 0) ? (UInt64)CalculateAverage(xTotal, xTotalDenominator) : 0;
+				UInt64 xAvgTimeMilliseconds = (xTotalDenominator > 0) ? CalculateAverage(xTotal, xTotalDenominator) : 0;
 
 				Last = xAvgTimeMilliseconds;
 
