@@ -477,13 +477,13 @@ namespace EvveVex.Executive
 
 			if (xQueueLength > 0)
 			{
-				Double xOperationsPerSecond = (mCurrentSample.CollectionTime - mPreviousSample.CollectionTime).TotalSeconds;
-				Double xArrivalRate = xQueueLength / xOperationsPerSecond;
+				Double xSeconds = (mCurrentSample.CollectionTime - mPreviousSample.CollectionTime).TotalSeconds;
+				Double xArrivalRate = xQueueLength / xSeconds;
 				// Example: 20 operations over 2 s with 4000 ms of added time give 10 per second
 				// times 0.2 s, an average queue length of 2.
-				Double xTotalOperationTimeInMilliseconds = (double)GetDifference(xCurrentCounterProp, xPrevCounterProp) / xQueueLength;
+				Double xAvgOperationTimeInMilliseconds = (double)GetDifference(xCurrentCounterProp, xPrevCounterProp) / xQueueLength;
 				// The result is truncated towards zero when cast to an unsigned integer.
-				xAvgQueueLength = (ulong)(xArrivalRate * TimeSpan.FromMilliseconds(xTotalOperationTimeInMilliseconds).TotalSeconds);
+				xAvgQueueLength = (ulong)(xArrivalRate * TimeSpan.FromMilliseconds(xAvgOperationTimeInMilliseconds).TotalSeconds);
 			}
 
 			context.Last = xAvgQueueLength;
