@@ -388,7 +388,7 @@ namespace EvveVex.Executive
 			if (xInfo == null)
 			{
 				throw new ArgumentException(
-					ExtensionMethods.FormatString("The type {0} does not contain the property {1}", new object[] { performanceDataType.ToString(), counter }), "counter");
+					ExtensionMethods.FormatString("The type {0} does not contain the property {1}", performanceDataType, counter), "counter");
 			}
 
 			return xInfo;
