@@ -1264,11 +1264,6 @@ namespace EvveVex.Executive
 		LicenseViolationMissingLicenseSection = 323,
 		/// Server cannot be removed as it has mirrored virtual disks attached.
 		CantRemoveServerWithMirroredVDs = 324,
-		/// <summary>
-		/// The codes from here to 331 carry no summary. Each value is set explicitly so that the
-		/// service and its clients decode the same number to the same member. Renumbering or
-		/// reusing a value would make an older peer report a different outcome.
-		/// </summary>
 		CannotMapWhileReverting		=	325,
 		CannotResizeRollback		=	326,
 		/// <summary>
@@ -1301,11 +1296,6 @@ namespace EvveVex.Executive
 		NonUtcDateTime				=	338,
 		/// Cannot reserve the size if it less than the Storage Allocation Unit, this violates Storage Limit.
 		CantReserveLessThanSAU		=	339,
-		/// <summary>
-		/// The number is fixed even though the member has no summary, because the gaps in the
-		/// sequence are filled in order. A new code must take the next unused value after the
-		/// highest member rather than fill this slot.
-		/// </summary>
 		CantMixMirrorPortTypes		=	340,
 		/// Mapstore pool must be defined.
 		MapstorePoolMustBeDefined	=	341,
@@ -1335,10 +1325,6 @@ namespace EvveVex.Executive
 		/// The replica side logical disk is not in a state that allows it to be forced online.
 		/// This may be due to the disk not being fully synchronized yet, or because there are other errors and inconsistencies with the disk.
 		CantForceLDiskOnlineBecauseNotPresent = 351,
-		/// <summary>
-		/// Values 352 and 353 have no summary. Their meaning to clients depends only on the number,
-		/// so the name can change without breaking the wire, but the value cannot.
-		/// </summary>
 		ReplicationOperationFailedDriverInLogOrRecovery = 352,
 		ReplicationServerNotConnected = 353,
 		/// Rollback is not enabled.
@@ -1400,11 +1386,6 @@ namespace EvveVex.Executive
 		PoolDiskSetTierFailed		=	377,
 		PoolDiskStartRemoveFailed	=	378,
 		PoolDiskCancelRemoveFailed	=	379,
-		/// <summary>
-		/// NoOperationsAvalailableOnEmptyGroup keeps its spelling as written, because callers refer
-		/// to the member by this name. Renaming it would break them, even though the number would
-		/// stay the same.
-		/// </summary>
 		NoOperationsAvalailableOnEmptyGroup = 380,
 		RollbackDiskIsRollbackDestination = 381,
 		RollbackDiskIsSnapshotDestination = 382,
@@ -1412,11 +1393,6 @@ namespace EvveVex.Executive
 		CantResnapOnSnapshotDueToActiveOperation = 383,
 		/// Cannot revert because an operation is in progress.
 		CantRevertOnSnapshotDueToActiveOperation = 384,
-		/// <summary>
-		/// Values 385 to 391 are another group of group and rollback codes with no summaries. They
-		/// are kept distinct from the single-disk forms such as DiskStreamAlreadyAttached at 267
-		/// and GroupDiskStreamAlreadyAttached at 389.
-		/// </summary>
 		InvalidOperationOnRollbackGroup = 385,
 		SnapshotDiskIsSnapshotDestination = 386,
 		RollbackRelationCantRevertDueToInactive = 387,
@@ -1493,10 +1469,6 @@ namespace EvveVex.Executive
 		InvalidHostNameIllegalEndCharacter = 420,
 		/// Pool is not present on the server.
 		SharedPoolNotOnServer		=	421,
-		/// <summary>
-		/// The member name keeps the spelling "Autorized" as written. Callers bind to the name, so
-		/// it cannot change without breaking them.
-		/// </summary>
 		PhysicalDiskIsNotVisibleOnAllAutorized = 422,
 		/// Cannot add disk to a different server.
 		CannotAddDiskToUnauthorizedPool = 423,
@@ -1523,10 +1495,6 @@ namespace EvveVex.Executive
 		RecordingEndpointConnectionFailed = 434,
 		RequestedRecordedPerformanceTooLarge = 435,
 		PerformanceResolutionInvalid = 436,
-		/// <summary>
-		/// Values 437 to 440 have no summary. Their numbers are fixed regardless, because values
-		/// are never derived from position.
-		/// </summary>
 		ServerAuthorizedForDiskPool	=	437,
 		ReplicationCantDuplicateDiskIdForLocalReplication = 438,
 		PoolNeedsImport				=	439,
@@ -1588,10 +1556,6 @@ namespace EvveVex.Executive
 		DualVirtualDiskCantHaveRollback = 468,
 		/// Dual disk cannot have mapped cache.
 		DualVdCannotCache			=	469,
-		/// <summary>
-		/// Values 470 to 474 have no summary. MachineNotFound and PortNotFound are distinct from
-		/// the existence codes ObjectDoesNotExist at 13 and ServerNotFound at 200.
-		/// </summary>
 		CantRemovePhysicalDiskMigration = 470,
 		ServerNotLicensedForReplication = 471,
 		MachineNotFound				=	472,
@@ -1695,20 +1659,12 @@ namespace EvveVex.Executive
 		PurgeSplitMirrorAndDeleteSequentialStorageDisk = 516,
 		/// Cannot delete sequential storage disk in a single action.
 		PurgeDeleteSequentialStorageDisk = 517,
-		/// <summary>
-		/// Values 518 to 521 have no summary. The three LicenseExpired variants here narrow down
-		/// the general LicenseExpired at 308 and LicenseIsExpired at 400 without replacing them.
-		/// </summary>
 		CantMoveNoConnections		=	518,
 		LicenseExpiredSnapshot		=	519,
 		LicenseExpiredRollback		=	520,
 		LicenseExpiredVirtualDisk	=	521,
 		/// The virtual disk which is under synchronization process can not be merged.
 		ReplicationMergeWrongVdisk	=	522,
-		/// <summary>
-		/// OnlyNotPresentPortCanBeDeleted keeps the value 523. New codes are only ever appended
-		/// after the highest value, so 523 is never reassigned.
-		/// </summary>
 		OnlyNotPresentPortCanBeDeleted = 523,
 		MissingSharedPoolCatalogDisk = 524,
 		/// Pool must be offline before removing last group member.
@@ -1723,10 +1679,6 @@ namespace EvveVex.Executive
 		MirrorDiskMustBeFailed		=	527,
 		/// In order to remove disk, pool must be offline or another member must be failed.
 		PoolMustHaveNonFailedDisk	=	528,
-		/// <summary>
-		/// Values 529 to 534 have no summary. IllegalCtrlCharacter at 534 is a general input code
-		/// even though it sits among disk and server codes.
-		/// </summary>
 		CantUnserveDiskUsedInPool	=	529,
 		CantRemoveServerWithVDsUsedInPools = 530,
 		CantSetHypervHostToPhysicalServer = 531,
@@ -1794,10 +1746,6 @@ namespace EvveVex.Executive
 		ServerLicensedReplicationSitesLimitReached = 564,
 		LicenseViolationSequentialStorage = 565,
 		LicenseViolationSequentialStorageServers = 566,
-		/// <summary>
-		/// Values 567 to 585 have no summary. Their numbers are part of the shared contract with
-		/// clients just as much as the documented codes are.
-		/// </summary>
 		ValueOutOfTheLimit = 567,
 		CannotRemoveChargeBackCounter = 568,
 		DiskStreamServerDoesNotSupportRollbackMarkers = 569,
@@ -1957,10 +1905,6 @@ namespace EvveVex.Executive
 		CantServeTrunkToClient		=	634,
 		/// You cannot create a mirrored disk on a trunk server.
 		CantCreateMirrorsForTrunk	=	635,
-		/// <summary>
-		/// TrunkMappingsNotValid sits between the documented trunk codes. Only its number is part
-		/// of the contract.
-		/// </summary>
 		TrunkMappingsNotValid		=	636,
 		/// Operation is not allowed for disks with a trunk mapping.
 		InvalidTrunkOperation		=	637,
@@ -1968,10 +1912,6 @@ namespace EvveVex.Executive
 		RoleNameExists				=	638,
 		/// Role cannot be deleted because it is assigned.
 		RoleIsAssigned				=	639,
-		/// <summary>
-		/// Values 640 to 643 have no summary. RoleIsPredefined at 642 joins RoleNameExists and
-		/// RoleIsAssigned at 638 and 639 as the role management outcomes.
-		/// </summary>
 		CantAddServerWithTemplates	=	640,
 		AuthorizationFailed			=	641,
 		RoleIsPredefined			=	642,
@@ -1994,10 +1934,6 @@ namespace EvveVex.Executive
 		PortDoesNotHaveRequiredRole	=	648,
 		/// ISCSI Target can be replaced only with ISCSI initiators.
 		CantReplaceMappingWithDifferentPortType = 649,
-		/// <summary>
-		/// Values 650 to 654 have no summary. PortGroupTooLong follows the pattern of the other
-		/// too-long codes, such as NameTooLong at 77, but its limit is not stated here.
-		/// </summary>
 		VDiskTPThresholdsNoMonitor	=	650,
 		PortGroupValidOnlyOnServerPorts = 651,
 		PortGroupTooLong			=	652,
@@ -2017,9 +1953,6 @@ namespace EvveVex.Executive
 		ClientPreferredServerWithoutALUA = 657,
 		/// Create failed, ALUA is requires MPIO to be enabled.
 		CannotAluaWithoutMpioEnabled = 658,
-		/// <summary>
-		/// Values 659 and 660 have no summary. The codes from 661 onward return to documented ones.
-		/// </summary>
 		MirrorRoleRequiredForMirroring = 659,
 		DestinationPoolNotOnTheSameServerAsEnabledCdp = 660,
 		/// Create failed, neither primary nor secondary server is available.
@@ -2094,10 +2027,6 @@ namespace EvveVex.Executive
 		FcPortCapabilitiesUnknown	=	690,
 		/// VLUN mask is not supported on the device.
 		FcPortCapabilitiesUnsupported = 691,
-		/// <summary>
-		/// Values 692 to 695 have no summary. InvalidLunForNVMe is distinct from InvalidLunNumber
-		/// at 73, whose summary gives the range 0 to 16382.
-		/// </summary>
 		CantChangeNVMeMappedDisk	=	692,
 		InvalidLunForNVMe			=	693,
 		/// <summary>
@@ -2114,19 +2043,11 @@ namespace EvveVex.Executive
 		KmipEndpointInUse			=	698,
 		/// The path contains a remote (network) drive or external drive. Please check the path again or choose an internal absolute path.
 		ReplicationOfflineInitializationPathInvalid = 699,
-		/// <summary>
-		/// Values 700 to 702 have no summary. ForeignPoolOffline narrows down PoolOffline at 194
-		/// without replacing it.
-		/// </summary>
 		ForeignPoolOffline			=	700,
 		LicenseOutOfCompliance		=	701,
 		CantEnableEncryptionOnPassthroughDisk = 702,
 		/// Invalid KMIP parameters.
 		InvalidKmipParameters		=	703,
-		/// <summary>
-		/// Values 704 to 707 have no summary. CantReplaceLDiskWithSnapshot joins the replacement
-		/// refusals at 118 to 121.
-		/// </summary>
 		CantReplaceLDiskWithSnapshot = 704,
 		WindowsServer2016Required	=	705,
 		SharedPhysicalDisksNotSupported = 706,
@@ -2183,10 +2104,6 @@ namespace EvveVex.Executive
 		/// .Unable to change the metaslab delay because the pool is in use; virtual disks must be removed first.
 		/// .Please collect Technical Support logs to root cause
 		ConfigureMetaSlabDelayFailed = 733,
-		/// <summary>
-		/// Values 734 to 747 have no summary, apart from 737. CantDeleteModifyInternalUser at 735
-		/// extends CantDeleteModifyAdmin at 20.
-		/// </summary>
 		EncryptedVdCannotHaveCapacityOptimization = 734,
 		CantDeleteModifyInternalUser = 735,
 		LoopbackPortsNotPresent		=	736,
@@ -2241,10 +2158,6 @@ namespace EvveVex.Executive
 		DeviceAlreadyInDvaPool		=	761,
 		/// Cannot perform replace or split a failed disk. Please perform force repair first.
 		DvaPoolHasFailedDisk		=	762,
-		/// <summary>
-		/// Values 763 to 765 have no summary. CannotRemoveFailedRAID0Disk is separate from
-		/// CannotRemoveDiskFromRaid5Group at 772.
-		/// </summary>
 		ReplaceForL2ARCNotAllowed	=	763,
 		CannotRemoveFailedRAID0Disk	=	764,
 		RemoveSpecialMirror			=	765,
