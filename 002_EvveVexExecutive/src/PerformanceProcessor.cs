@@ -459,10 +459,10 @@ namespace EvveVex.Executive
 
 			// The dependency holds the accumulated operation time and the counter holds the
 			// operation count.
-			UInt64 xPrevCounterProp = GetPropValue(xDependency, mPreviousSample);
-			UInt64 xCurrentCounterProp = GetPropValue(xDependency, mCurrentSample);
+			UInt64 xPrevDependencyProp = GetPropValue(xDependency, mPreviousSample);
+			UInt64 xCurrentDependencyProp = GetPropValue(xDependency, mCurrentSample);
 
-			if (xPrevCounterProp > xCurrentCounterProp)
+			if (xPrevDependencyProp > xCurrentDependencyProp)
 			{
 				return;
 			}
@@ -481,7 +481,7 @@ namespace EvveVex.Executive
 				Double xArrivalRate = xQueueLength / xSeconds;
 				// Example: 20 operations over 2 s with 4000 ms of added time give 10 per second
 				// times 0.2 s, an average queue length of 2.
-				Double xAvgOperationTimeInMilliseconds = (double)GetDifference(xCurrentCounterProp, xPrevCounterProp) / xQueueLength;
+				Double xAvgOperationTimeInMilliseconds = (double)GetDifference(xCurrentDependencyProp, xPrevDependencyProp) / xQueueLength;
 				// The result is truncated towards zero when cast to an unsigned integer.
 				xAvgQueueLength = (ulong)(xArrivalRate * TimeSpan.FromMilliseconds(xAvgOperationTimeInMilliseconds).TotalSeconds);
 			}
