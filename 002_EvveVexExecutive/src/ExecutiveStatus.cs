@@ -1266,18 +1266,10 @@ namespace EvveVex.Executive
 		CantRemoveServerWithMirroredVDs = 324,
 		CannotMapWhileReverting		=	325,
 		CannotResizeRollback		=	326,
-		/// <summary>
-		/// This code and CantPreserveWhileCollecting, the next value, are a mirrored pair. Both
-		/// must stay, because each one reports the opposite ordering of the same two activities.
-		/// </summary>
 		CantCollectWhilePreserving	=	327,
 		CantPreserveWhileCollecting	=	328,
 		InvalidPerfCounterName		=	329,
 		OperationCommunicationFailed = 330,
-		/// <summary>
-		/// OperationCommunicationFailed and OperationTimeoutError are separate values. A caller
-		/// that checks for only one of them will not match the other.
-		/// </summary>
 		OperationTimeoutError		=	331,
 		/// The server cannot be added to itself as a partner.
 		CantAddSelf					=	332,
@@ -1299,11 +1291,6 @@ namespace EvveVex.Executive
 		CantMixMirrorPortTypes		=	340,
 		/// Mapstore pool must be defined.
 		MapstorePoolMustBeDefined	=	341,
-		/// <summary>
-		/// ReplicationOfflineInitAlreadyStarted and ReplicationOfflineInitNotStarted, the next
-		/// value, are opposite outcomes of the same check. Swapping their numbers would invert what
-		/// a client reports.
-		/// </summary>
 		ReplicationOfflineInitAlreadyStarted = 342,
 		ReplicationOfflineInitNotStarted = 343,
 		/// Operation is valid with replication source during offline initialization only.
@@ -1313,10 +1300,6 @@ namespace EvveVex.Executive
 		ReplicationNotInInitialization = 346,
 		/// Operation cannot be performed while offline initialization is in progress.
 		ReplicationOperationNotAllowedDuringInitialization = 347,
-		/// <summary>
-		/// The number stays explicit so that a peer with a different member list still decodes 348
-		/// to this member.
-		/// </summary>
 		LicenseViolationIncompatibleProductVersions = 348,
 		/// Specified offline replication path is not supported. Please use non-blank format: drive-letter:/folder
 		ReplicationOfflineInitNotSupported = 349,
@@ -1330,54 +1313,29 @@ namespace EvveVex.Executive
 		/// Rollback is not enabled.
 		RollbackNotEnabled			=	354,
 
-		/// <summary>
-		/// Partner licensing has its own code here, separate from LicensePartnerLimitExceeded at
-		/// 311. Callers that group licence failures must list both values.
-		/// </summary>
 		LicenseCantLicensePartnerServer = 355,
 		/// The license retrieval failed with a message. 
 		LicenseActivationFailed		=	356,
-		/// <summary>
-		/// ReplicationDirectoryNotFound and ReplicationDirectoryNotEmpty are distinct codes for two
-		/// separate checks on the directory, so a client can tell them apart.
-		/// </summary>
 		ReplicationDirectoryNotFound = 357,
 		ReplicationDirectoryNotEmpty = 358,
 		/// The configuration versions do not match.
 		ConfigurationVersionMismatch = 359,
 		/// Path Preference is allowed only for Fibre Channel.
 		PathPreferenceRequiresFC	=	360,
-		/// <summary>
-		/// Values 361 to 363 and 365 belong to the test-mode group together with 364, which has a
-		/// summary. Test-mode checks in a client have to include all five numbers.
-		/// </summary>
 		ReplicationTestModeNotSupportedForActiveSide = 361,
 		ReplicationFailedToActivateTestMode = 362,
 		ReplicationOperationNotValidInTestMode = 363,
 		/// Cannot start test mode when offline init is in progress.
 		ReplicationTestModeNotSupportedDuringOfflineInit = 364,
 		ReplicationOfflineInitNotSupportedInTestMode = 365,
-		/// <summary>
-		/// InvalidWeekNumber and InvalidMonthNumber sit beside InvalidDayNumber at 334, whose
-		/// summary gives the range 1 to 31. These two values carry no stated range of their own.
-		/// </summary>
 		InvalidWeekNumber			=	366,
 		InvalidMonthNumber			=	367,
-		/// <summary>
-		/// Values 368 to 372 concern groups and members. A client that maps group errors must list
-		/// each number, because the values do not follow one another by category.
-		/// </summary>
 		InvalidOperationOnSnapshotGroup = 368,
 		SnapshotCantBeAddedToVDGroup = 369,
 		RollbackCantBeAddedToVDGroup = 370,
 		InvalidOperationOnSnapshot	=	371,
 		MemberNotInGroup			=	372,
 		AddPhysicalDiskMirrorDuringRemove = 373,
-		/// <summary>
-		/// PoolDiskSetTierIncorrectState, along with PoolDiskSetTierFailed and
-		/// PoolDiskStartRemoveFailed at 377 and 378, separates an incorrect state from a failed
-		/// call for the same pool-disk operation.
-		/// </summary>
 		PoolDiskSetTierIncorrectState = 374,
 		/// Cannot remove pool disk because it has been marked for removal already.
 		PoolDiskRemovalAlreadyStarted = 375,
@@ -1404,10 +1362,6 @@ namespace EvveVex.Executive
 		ServerDoesNotMatchPoolServer = 392,
 		/// New server is not in update mode.
 		ServerNotInUpdateMode		=	393,
-		/// <summary>
-		/// ServerInUpdateMode is the counterpart of ServerNotInUpdateMode at 393, so each of the
-		/// two states has its own code.
-		/// </summary>
 		ServerInUpdateMode			=	394,
 		/// Cannot attach a server that is older than this one.
 		AddingOlderServer			=	395,
@@ -1416,22 +1370,9 @@ namespace EvveVex.Executive
 
 		/// Virtual disks with duplicate SCSI Device Ids cannot be served to the same client.
 		CantServeDuplicateScsiIds	=	397,
-		/// <summary>
-		/// TaskAliasExists and DuplicateTaskName are separate values. A duplicate check on tasks
-		/// may report either one, so callers need to match both.
-		/// </summary>
 		TaskAliasExists				=	398,
 		DuplicateTaskName			=	399,
-		/// <summary>
-		/// LicenseIsExpired has a different value from LicenseExpired at 308. A test against one of
-		/// them never matches the other.
-		/// </summary>
 		LicenseIsExpired			=	400,
-		/// <summary>
-		/// Values 401 to 410 form one block of Vim and datastore codes. Keeping the block
-		/// contiguous lets range checks on 401 to 410 cover it, although nothing in this enum
-		/// depends on that.
-		/// </summary>
 		VimConnectionError			=	401,
 		VimServiceNotConnected		=	402,
 		VimServiceAlreadyConnected	=	403,
@@ -1446,10 +1387,6 @@ namespace EvveVex.Executive
 		PoolRemoveDiskAutoTieringDisabledError = 411,
 		/// Space cannot be reserved for metadata. Possibly there is not enough free space or the disk is too small.
 		CantDesignateMapstoreNoFreeSpace = 412,
-		/// <summary>
-		/// NoWeekdaySelected belongs with the schedule codes, for example ScheduleIntervalZero at
-		/// 298, even though its number puts it far away from them.
-		/// </summary>
 		NoWeekdaySelected			=	413,
 		/// Cannot change test mode settings after replication is paused. Please enter test mode before pausing.
 		ReplicationCantEnterTestMode = 414,
@@ -1472,19 +1409,10 @@ namespace EvveVex.Executive
 		PhysicalDiskIsNotVisibleOnAllAutorized = 422,
 		/// Cannot add disk to a different server.
 		CannotAddDiskToUnauthorizedPool = 423,
-		/// <summary>
-		/// PoolAuthorizeFailed at 424 and PoolAuthorizeFailedMirroredPhysicalDisks at 466 are both
-		/// authorization failures. Only the second one narrows down the cause.
-		/// </summary>
 		PoolAuthorizeFailed			=	424,
 		/// Can't create a snapshot of a replication disk that has non-empty recovery list
 		SnapshotOnReplicationDestination = 425,
 		CantCreateMirroredOnSharedPool = 426,
-		/// <summary>
-		/// Values 427 to 436 are performance and recording codes. Both
-		/// PerformanceResolutionIsInvalid at 429 and PerformanceResolutionInvalid at 436 exist as
-		/// distinct values, so a resolution check has to match either one.
-		/// </summary>
 		PerformanceTypeDoesNotExist	=	427,
 		PerformanceInvalidTimeInterval = 428,
 		PerformanceResolutionIsInvalid = 429,
@@ -1501,20 +1429,12 @@ namespace EvveVex.Executive
 		ReplicationCantSetSnapshotForRemotePartner = 440,
 		/// When calling SetDiskLogSnapshot database disk id specified for replication.Snapshot property does not belong to the disk
 		ReplicationSnapshotDoesntBelongToDisk = 441,
-		/// <summary>
-		/// LicenseViolationSharedStorage follows the LicenseViolation naming used from 317 onward.
-		/// Callers that collect licence violations by value must add each new number explicitly.
-		/// </summary>
 		LicenseViolationSharedStorage = 442,
 		VirtualDiskIsShared			=	443,
 		ServerUnreachable			=	444,
 		CantRemoveLastDiskPoolNotEmpty = 445,
 		LogicalDiskAlreadyBound		=	446,
 		SnapshotCantDeleteBecauseReplicationSnapshot = 447,
-		/// <summary>
-		/// DuplicateScsiDeviceId at 448 is separate from CantServeDuplicateScsiIds at 397, so the
-		/// two checks stay distinguishable.
-		/// </summary>
 		DuplicateScsiDeviceId		=	448,
 		PoolRenameError				=	449,
 		PoolSetMaxTierError			=	450,
@@ -1532,11 +1452,6 @@ namespace EvveVex.Executive
 		InvalidHistoryLogSize		=	457,
 		/// Shared disks are not supported in replication test mode.
 		ReplicationCantEnableTestModeSharedDisk = 458,
-		/// <summary>
-		/// ReplicationCantEnterTestModeNotEnoughSpace joins the other test-mode refusals at 414,
-		/// 455, 456 and 458. Each one has its own number so that a client can tell the causes
-		/// apart.
-		/// </summary>
 		ReplicationCantEnterTestModeNotEnoughSpace = 459,
 		/// There is no replication defined for the partner server.
 		NoReplicationDefinedForPartner = 460,
@@ -1567,10 +1482,6 @@ namespace EvveVex.Executive
 		InvalidRecoveryPriorityValue = 476,
 		/// Mapstore disk is automatically created by the system and cannot be mapped to hosts.
 		CannotMapMapstoreDisk		=   477,
-		/// <summary>
-		/// VirtualDiskNotFound at 478 and ReplicationVirtualDiskNotFound at 689 are separate values
-		/// for a missing disk in different contexts.
-		/// </summary>
 		VirtualDiskNotFound			=	478,
 		RecordingServerIncorrectVersion = 479,
 		/// Host already in group.
@@ -1590,17 +1501,9 @@ namespace EvveVex.Executive
 		CopyVirtualDisksRequiresPoolDisks = 486,
 		/// One or more pool resources failed to be deleted
 		PoolDeletionError = 487,
-		/// <summary>
-		/// VimHostsNotAllowedInGroup pairs with HostAlreadyInGroup and HostNotInGroup at 480 and
-		/// 481 as the group-membership outcomes for hosts.
-		/// </summary>
 		VimHostsNotAllowedInGroup	=	488,
 		/// Vim clients cannot be renamed from the user interface.
 		CannotRenameVimClients		=	489,
-		/// <summary>
-		/// InvalidPauseRecoveryOperation and InvalidResumeRecoveryOperation are opposite operations
-		/// with their own values. Swapping the numbers would invert the reported direction.
-		/// </summary>
 		VerifyConnectionFailed		=	490,
 		InvalidPauseRecoveryOperation = 491,
 		InvalidResumeRecoveryOperation = 492,
@@ -1672,10 +1575,6 @@ namespace EvveVex.Executive
 		PoolMustBeOffline			=	525,
 		/// When pool is offline, a disk must be marked as failed in order to remove it.
 		DiskMustBeFailed			=	526,
-		/// <summary>
-		/// MirrorDiskMustBeFailed follows DiskMustBeFailed at 526, which carries the summary. The
-		/// two values separate a mirror disk from a plain disk for the same precondition.
-		/// </summary>
 		MirrorDiskMustBeFailed		=	527,
 		/// In order to remove disk, pool must be offline or another member must be failed.
 		PoolMustHaveNonFailedDisk	=	528,
@@ -1719,29 +1618,17 @@ namespace EvveVex.Executive
 		SequentialStorageEnableIncorrectState = 550,
 		/// Data Protection attach incorrect state.
 		DiskStreamAttachIncorrectState = 551,
-		/// <summary>
-		/// Values 552 to 555 are the dual-disk refusals for data protection and sequential storage.
-		/// DualVdCannotHaveDataProtectionOrSequentialStorage at 644 is a separate, combined value.
-		/// </summary>
 		CantCreateDualVdDataProtection = 552,
 		CantCreateDualVdSequentialStorage = 553,
 		DataProtectionCantConvertToDual = 554,
 		SequentialStorageCantConvertToDual = 555,
 		VirtualDiskSourceMoving		=	556,
 		CantEnableSeqWriteNotSupported = 557,
-		/// <summary>
-		/// The four codes at 558 to 561 cover every pairing of data protection or sequential
-		/// storage with a snapshot or rollback destination, one value for each pairing.
-		/// </summary>
 		DataProtectionDiskIsSnapshotDestination = 558,
 		SeqStorageDiskIsSnapshotDestination = 559,
 		DataProtectionDiskIsRollbackDestination = 560,
 		SeqStorageDiskIsRollbackDestination = 561,
 		LogicalDiskUnbound			=	562,
-		/// <summary>
-		/// TotalLicenseStorageLimitViolation is distinct from LicenseStorageLimitViolation at 312,
-		/// so the two storage-limit checks remain separable.
-		/// </summary>
 		TotalLicenseStorageLimitViolation = 563,
 		ServerLicensedReplicationSitesLimitReached = 564,
 		LicenseViolationSequentialStorage = 565,
@@ -1750,9 +1637,6 @@ namespace EvveVex.Executive
 		CannotRemoveChargeBackCounter = 568,
 		DiskStreamServerDoesNotSupportRollbackMarkers = 569,
 		CantUseNonSharedPoolForDual	=	570,
-		/// <summary>
-		/// PoolSuspendError and PoolResumeError are opposite operations, each with its own value.
-		/// </summary>
 		PoolSuspendError			=	571,
 		PoolResumeError				=	572,
 		CantMoveToMirrorServerMachine = 573,
@@ -1770,16 +1654,7 @@ namespace EvveVex.Executive
 		CommonReplicationConsistencyPointNotFound = 585,
 		/// Invalid support bundle relay address.
 		InvalidSupportBundleRelayAddress = 586,
-		/// <summary>
-		/// The support bundle relay address checks use 586 and 588 to 592.
-		/// ConsistencyPointAtRestoreTimeNotFound at 587 sits between them, so a range test over 586
-		/// to 592 would wrongly include it.
-		/// </summary>
 		ConsistencyPointAtRestoreTimeNotFound = 587,
-		/// <summary>
-		/// The address codes mirror the host name checks at 418 to 420: character, length, start
-		/// character and end character. Port is an added case with its own value.
-		/// </summary>
 		InvalidSupportBundleRelayAddressChar = 588,
 		InvalidSupportBundleRelayAddressTooLong = 589,
 		InvalidSupportBundleRelayAddressIllegalStartCharacter = 590,
@@ -1795,17 +1670,9 @@ namespace EvveVex.Executive
 		CannotEditOrRemoveSystemRecordingSession = 595,
 		/// Cannot remove the default recording session.
 		CannotRemoveDefaultSession	=	596,
-		/// <summary>
-		/// RecordingEndpointAlreadyExists at 597 is separate from RecordingEndpointIsSystem at 602,
-		/// so existence and system ownership are reported differently.
-		/// </summary>
 		RecordingEndpointAlreadyExists = 597,
 		/// Recording endpoint that is created by the system cannot be renamed.
 		CannotRenameAutoCreatedRecordingEndpoint = 598,
-		/// <summary>
-		/// The endpoint and session forms of each rename and naming rule are paired: 598 and 599,
-		/// then 600 and 601.
-		/// </summary>
 		CannotRenameAutoCreatedRecordingSession = 599,
 		RecordingEndpointNameCannotStartWith = 600,
 		RecordingSessionNameCannotStartWith = 601,
@@ -1816,10 +1683,6 @@ namespace EvveVex.Executive
 		/// .To change retention period for this recording point, 
 		/// .you must disable the "Use Global Recording Settings" setting first.
 		DiskStreamUpdateIncorrectRetentionPeriod = 603,
-		/// <summary>
-		/// Values 604 to 606 report missing inputs. The VVOL binding codes at 607 to 610 follow
-		/// them.
-		/// </summary>
 		ProtocolEndpointNotDefined	=	604,
 		MustSupplyVVOL				=	605,
 		MustSupplyProtocolEndpoint	=	606,
@@ -1831,17 +1694,9 @@ namespace EvveVex.Executive
 		CantRenameVvolPool			=	609,
 		/// The VVOL is already bound to the specified client.
 		VvolAlreadyBoundToClient	=	610,
-		/// <summary>
-		/// FailedToFlushCache at 611 and CacheFlushFailed at 576 are distinct values. A cache flush
-		/// failure check must match both.
-		/// </summary>
 		FailedToFlushCache			=	611,
 		/// Cannot connect to the specified address. Please verify that the Support Bundle Relay service is running on the other server.
 		CantConnectToSupportBundleRelayAddress = 612,
-		/// <summary>
-		/// Values 613 to 616 are virtual disk template codes. VirtualDiskTemplateReadOnly at 624
-		/// and CantRemoveServerWithPoolsInTemplate at 618 belong with them.
-		/// </summary>
 		VirtualDiskTemplateAliasExists = 613,
 		CantCreateMirroredOnSameServer = 614,
 		CantDeletePoolWithVirtualDiskTemplates = 615,
@@ -1861,15 +1716,7 @@ namespace EvveVex.Executive
 		LicenseViolationNoPassThroughOnBulkServer = 621,
 		/// The pool is used by data[core] disk or CD&P disk. You cannot delete the pool.
 		CantDeletePoolInuse			=	622,
-		/// <summary>
-		/// InvalidMaxActiveITCommands is distinct from the initiator and target forms at 184 and
-		/// 185, whose summaries state the range 1 to 65535.
-		/// </summary>
 		InvalidMaxActiveITCommands	=	623,
-		/// <summary>
-		/// VirtualDiskTemplateReadOnly is grouped by meaning with the template codes at 613 to 616,
-		/// not by its number.
-		/// </summary>
 		VirtualDiskTemplateReadOnly	=	624,
 		/// Format must begin with server.sdffile, for example, %servername%%date%.sdffile.
 		FailedToSetBackUpFolderInvalidFormat = 625,
@@ -1877,29 +1724,13 @@ namespace EvveVex.Executive
 		FailedToSetBackUpFolderInstallationFolder = 626,
 		/// Backup path cannot be the same as the backup file.
 		FailedToSetBackUpFolderFile	=	627,
-		/// <summary>
-		/// FailedToSetBackUpFolderWrongRoot completes the backup folder checks at 625 to 627, each
-		/// of which reports its own reason.
-		/// </summary>
 		FailedToSetBackUpFolderWrongRoot = 628,
-		/// <summary>
-		/// ThresholdPerfMonitorMaxValueConstraintExceeded pairs with
-		/// ThresholdPerfMonitorInconsistentLevels at 287 as a second threshold rule.
-		/// </summary>
 		ThresholdPerfMonitorMaxValueConstraintExceeded = 629,
 		/// A data[core] disk cannot be detached when a rollback exists. Please delete rollback first.
 		DiskStreamDetachRollback	=	630,
-		/// <summary>
-		/// CantDeleteVirtualDiskIsLogStore has the same shape as CantDeleteVirtualDiskIsMapStore at
-		/// 465, with a value of its own.
-		/// </summary>
 		CantDeleteVirtualDiskIsLogStore = 631,
 		/// Mirror mappings cannot be created for a VD with Trunk mappings.
 		VdContainsTrunkMappings		=	632,
-		/// <summary>
-		/// The trunk codes run from 632 to 637 and again at 655. A check for trunk errors has to
-		/// include both stretches.
-		/// </summary>
 		CantCreateMirrorMappingsWhileUsingTrunk = 633,
 		/// Trunk mappings can only have one destination.
 		CantServeTrunkToClient		=	634,
@@ -1927,10 +1758,6 @@ namespace EvveVex.Executive
 		VirtualDiskIsNotSnapshotDesination = 646,
 		/// One of the servers is not licensed for mirroring.
 		MirroringNotLicensed		=	647,
-		/// <summary>
-		/// PortDoesNotHaveRequiredRole at 648 and MirrorRoleRequiredForMirroring at 659 are both
-		/// role precondition codes with separate values.
-		/// </summary>
 		PortDoesNotHaveRequiredRole	=	648,
 		/// ISCSI Target can be replaced only with ISCSI initiators.
 		CantReplaceMappingWithDifferentPortType = 649,
@@ -1939,10 +1766,6 @@ namespace EvveVex.Executive
 		PortGroupTooLong			=	652,
 		/// Cannot create logical disk on the initiator server.
 		LogicalDiskOnSameServerAsTheInitiator = 653,
-		/// <summary>
-		/// FailedToMove is a general move failure, distinct from
-		/// MoveFailedActiveOperationInProgress at 744, which names a cause.
-		/// </summary>
 		FailedToMove				=	654,
 
 		/// Cannot unserve VD, trunk mapping in use.
@@ -1957,10 +1780,6 @@ namespace EvveVex.Executive
 		DestinationPoolNotOnTheSameServerAsEnabledCdp = 660,
 		/// Create failed, neither primary nor secondary server is available.
 		ServersNotAvailable			=	661,
-		/// <summary>
-		/// Values 662 to 665 cover disk moves and mirror additions.
-		/// CannotAddMirrorToADualVirtualDisk extends the dual-disk refusals at 552 to 555 and 644.
-		/// </summary>
 		MoveLogicalDiskNotAllowed	=	662,
 		IncorrectSourceLogicalDisk	=	663,
 		CannotAddMoreMirrors		=	664,
@@ -1970,10 +1789,6 @@ namespace EvveVex.Executive
 		NumberOfDataCopiesLessThanOne = 666,
 		/// Number of data copies must be less than the maximum value of 3.
 		NumberOfDataCopiesMoreThanThree = 667,
-		/// <summary>
-		/// ReplicationStandbyNotSupportedOnBackup sits beside the standby demotion codes at 669 to
-		/// 671.
-		/// </summary>
 		ReplicationStandbyNotSupportedOnBackup = 668,
 		/// Unable to deactivate the replication side.
 		ReplicationCantDemoteStandby = 669,
@@ -1993,46 +1808,26 @@ namespace EvveVex.Executive
 		NotEnoughServingDetails		=	676,
 		/// No communication between the target server and the nonparent server.
 		NoConnectionBetweenBackupAndNonParent = 677,
-		/// <summary>
-		/// Values 678 to 681 concern redundancy and server availability. They pair with
-		/// InvalidRedundancyRestorationDelay at 672, whose summary requires a value greater than
-		/// zero.
-		/// </summary>
 		RestoreRedundancyFailed		=	678,
 		NoMatchingActiveDiskForBind	=	679,
 		CannotDeleteVirtualDiskOnPurgingServer = 680,
 		OneOrMoreServersNotPresentAndOnline = 681,
 		/// Cannot delete the witness as one or more active virtual disks are associated with it.
 		CantDeleteWitnessUsedByVirtualDisks = 682,
-		/// <summary>
-		/// The witness codes at 683 to 686 follow CantDeleteWitnessUsedByVirtualDisks at 682. Each
-		/// one is a separate refusal.
-		/// </summary>
 		CantDeleteDefaultServerGroupWitness = 683,
 		InvalidWitnessCombination	=	684,
 		WitnessExists				=	685,
 		WitnessNotAllowed			=	686,
 		/// No servers were found to be valid to store the selected option. Options for No Storage or Unallocated only.
 		NoAvailableServersWithStorage = 687,
-		/// <summary>
-		/// InvalidBackupLdOperation joins the backup disk codes at 673 and 674.
-		/// </summary>
 		InvalidBackupLdOperation	=	688,
 		/// Replication snapshot disk not found. It is required when snapshot function is selected for Target Application.
 		ReplicationVirtualDiskNotFound = 689,
-		/// <summary>
-		/// FcPortCapabilitiesUnknown and FcPortCapabilitiesUnsupported at 691 separate an unknown
-		/// capability from an unsupported one.
-		/// </summary>
 		FcPortCapabilitiesUnknown	=	690,
 		/// VLUN mask is not supported on the device.
 		FcPortCapabilitiesUnsupported = 691,
 		CantChangeNVMeMappedDisk	=	692,
 		InvalidLunForNVMe			=	693,
-		/// <summary>
-		/// InvalidParameter at 694 and InvalidArgument at 294 are separate values. A general
-		/// input-error check must match both.
-		/// </summary>
 		InvalidParameter			=	694,
 		EncryptionNotSupported		=	695,
 		/// Encryption settings don't match between the redundant parents or siblings, which is not allowed.
@@ -2051,10 +1846,6 @@ namespace EvveVex.Executive
 		CantReplaceLDiskWithSnapshot = 704,
 		WindowsServer2016Required	=	705,
 		SharedPhysicalDisksNotSupported = 706,
-		/// <summary>
-		/// The DVA pool and volume codes run from 707 to 723 and again from 761 onward. Pool-level
-		/// handling has to cover both stretches.
-		/// </summary>
 		CantDeleteDvaPoolWithVols	=	707,
 		/// The disk is part of a shared disk pool that belongs to another server. Please move the pool before attempting to use the disk.
 		SharedDiskPoolsNotSupported	=	708,
@@ -2069,10 +1860,6 @@ namespace EvveVex.Executive
 		CantDisablePoolDeduplicationNoSpace = 712,
 		/// Deduplicated pools are not licensed.
 		CantAddServerWithDeduplication = 713,
-		/// <summary>
-		/// The DVA create, delete, repair, import, add, replace and remove failures at 714 to 723
-		/// each have their own value, so a client can see which step failed.
-		/// </summary>
 		CantAddServerWithDvaPools	=	714,
 		CreateDvaVolFailed			=	715,
 		DeleteDvaVolFailed			=	716,
@@ -2084,10 +1871,6 @@ namespace EvveVex.Executive
 		AddDvaPoolDiskFailed		=	721,
 		ReplaceDvaPoolDiskFailed	=	722,
 		RemoveDvaPoolDiskFailed		=	723,
-		/// <summary>
-		/// Values 724 to 729 concern capacity optimization and licensing. LicenseViolationILDC at
-		/// 728 is also a prerequisite for stale data, see 781.
-		/// </summary>
 		DualVdCannotHaveCapacityOptimization = 724,
 		CantRemoveLoopbackifPassthrough = 725,
 		CannotAddSharedDiskToCapacityOptimizedPool = 726,
@@ -2113,10 +1896,6 @@ namespace EvveVex.Executive
 		CapacityOptimizationConfigLocked = 739,
 		SystemManagedMirrorsNotEnabled = 740,
 		VimHostRequired				=	741,
-		/// <summary>
-		/// ProxySettingsInvalid and ProxySettingsInvalidRestart are separate codes for the same
-		/// settings.
-		/// </summary>
 		ProxySettingsInvalid		=	742,
 		ProxySettingsInvalidRestart	=	743,
 		MoveFailedActiveOperationInProgress = 744,
@@ -2125,10 +1904,6 @@ namespace EvveVex.Executive
 		PreferredOrDefaultOrDestinationPoolMustSet = 747,
 		/// Data[core] syslog service failed to initialize. Please check syslog settings.
 		MissingSyslogSetting = 748,
-		/// <summary>
-		/// The RAID codes run from 749 to 760, then 764 and 772. NotRaid at 755 is the general case
-		/// and 753 and 754 are the specific levels.
-		/// </summary>
 		InvalidNumberOfDisks		=	749,
 		DisksCountNotMatch			=	750,
 		/// Multiple disks share the same serial number. Disks serial numbers must be unique in order to create the RAID.
@@ -2138,22 +1913,10 @@ namespace EvveVex.Executive
 		NotRaid5Type				=	754,
 		/// The pool is not a RAID.
 		NotRaid						=	755,
-		/// <summary>
-		/// SizeTooSmall at 756 is distinct from the other size codes: DiskTooSmall at 158,
-		/// LogicalDiskSizeTooSmall at 123 and DiskTooSmallForCO at 768.
-		/// </summary>
 		SizeTooSmall				=	756,
-		/// <summary>
-		/// The special mirror codes at 757 to 759 are joined by RemoveSpecialMirror at 765 and the
-		/// documented code at 771.
-		/// </summary>
 		InvalidSpecialMirrorInput	=	757,
 		MultipleSpecialMirrorNotSupported = 758,
 		MirrorNotExist				=	759,
-		/// <summary>
-		/// ReplaceForMultipleDiskFailureNotAllowed and ReplaceForL2ARCNotAllowed at 763 are two
-		/// separate refusals of the same replace operation.
-		/// </summary>
 		ReplaceForMultipleDiskFailureNotAllowed = 760,
 		DeviceAlreadyInDvaPool		=	761,
 		/// Cannot perform replace or split a failed disk. Please perform force repair first.
@@ -2163,56 +1926,28 @@ namespace EvveVex.Executive
 		RemoveSpecialMirror			=	765,
 		/// Please disable capacity optimization before clearing the foreign status.
 		RepairCapacityOptimizationNotAllowed = 766,
-		/// <summary>
-		/// RepairDvaPoolOperationFailed at 767 and RepairDvaPoolFailed at 719 are distinct values
-		/// for the same repair area.
-		/// </summary>
 		RepairDvaPoolOperationFailed = 767,
 		DiskTooSmallForCO			=	768,
-		/// <summary>
-		/// DisableCOFailedDuringDvaPoolDeletion pairs with CantDeleteDvaPoolWithDisablingCO at 770,
-		/// whose summary asks for optimization to be disabled first.
-		/// </summary>
 		DisableCOFailedDuringDvaPoolDeletion = 769,
 		/// Please disable capacity optimization first before deleting DVA Pool.
 		CantDeleteDvaPoolWithDisablingCO = 770,
 		/// Cannot remove the special mirror disk as it has a single data disk. To remove, try replacing the special mirror disk with a data disk.
 		RemoveSingleSpecialMirrorDiskNotSupported = 771,
 		CannotRemoveDiskFromRaid5Group = 772,
-		/// <summary>
-		/// SnapshotFailedToResnapSourceBusy narrows down SnapshotFailedToResnap at 244 and mirrors
-		/// SnapshotFailedToRevertSourceBusy at 246.
-		/// </summary>
 		SnapshotFailedToResnapSourceBusy = 773,
-		/// <summary>
-		/// InvalidFeatureFlag and FeatureFlagNotEnabled at 778 separate a flag that is not
-		/// recognised from one that is disabled.
-		/// </summary>
 		InvalidFeatureFlag			=	774,
-		/// <summary>
-		/// The compression refusals for snapshots at 775 to 777 are mirrored for rollbacks at 784
-		/// to 786. Each pairing keeps its own value.
-		/// </summary>
 		EncryptedSnapshotCannotHaveCompression = 775,
 		CannotEnableCompressionWithDestinationPoolCODisabled = 776,
 		CantCreateSnapWithDiskPoolCODisabled = 777,
 		FeatureFlagNotEnabled		=	778,
 		SnapshotGroupCreationDataCountNotMatch = 779,
 		DestinationPoolCantbeNullForVD = 780,
-		/// <summary>
-		/// Values 781 to 783 are the stale data rules. Enabling stale data depends on the ILDC
-		/// licence code at 728, and weight and step are checked separately.
-		/// </summary>
 		CannotEnableStaleDatawithoutILDC = 781,
 		InvalidStaleDataWeight		=	782,
 		InvalidStaleDataStep		=	783,
 		CantCreateRollbackWithDiskPoolCODisabled = 784,
 		EncryptedRollbackCannotHaveCompression = 785,
 		CantCreateCompressedRollbackGroupDueToEncVD = 786,
-		/// <summary>
-		/// The last two values are opposite state checks for capacity optimization on a pool. A new
-		/// code takes 789, the next number after the highest value.
-		/// </summary>
 		CannotEnableCOOnPoolItsNotDisabled = 787,
 		CannotDisableCOOnPoolItsNotEnabled = 788,
 	}
