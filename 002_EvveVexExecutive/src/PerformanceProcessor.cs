@@ -459,10 +459,10 @@ namespace EvveVex.Executive
 
 			// The dependency holds the accumulated operation time and the counter holds the
 			// operation count.
-			UInt64 xPrevCounterProp = GetPropValue(xDependency, mPreviousSample);
-			UInt64 xCurrentCounterProp = GetPropValue(xDependency, mCurrentSample);
+			UInt64 xPrevDependencyProp = GetPropValue(xDependency, mPreviousSample);
+			UInt64 xCurrentDependencyProp = GetPropValue(xDependency, mCurrentSample);
 
-			if (xPrevCounterProp > xCurrentCounterProp)
+			if (xPrevDependencyProp > xCurrentDependencyProp)
 			{
 				return;
 			}
@@ -477,13 +477,13 @@ namespace EvveVex.Executive
 
 			if (xQueueLength > 0)
 			{
-				Double xOperationsPerSecond = (mCurrentSample.CollectionTime - mPreviousSample.CollectionTime).TotalSeconds;
-				Double xArrivalRate = xQueueLength / xOperationsPerSecond;
+				Double xSeconds = (mCurrentSample.CollectionTime - mPreviousSample.CollectionTime).TotalSeconds;
+				Double xArrivalRate = xQueueLength / xSeconds;
 				// Example: 20 operations over 2 s with 4000 ms of added time give 10 per second
 				// times 0.2 s, an average queue length of 2.
-				Double xTotalOperationTimeInMilliseconds = (double)GetDifference(xCurrentCounterProp, xPrevCounterProp) / xQueueLength;
+				Double xAvgOperationTimeInMilliseconds = (double)GetDifference(xCurrentDependencyProp, xPrevDependencyProp) / xQueueLength;
 				// The result is truncated towards zero when cast to an unsigned integer.
-				xAvgQueueLength = (ulong)(xArrivalRate * TimeSpan.FromMilliseconds(xTotalOperationTimeInMilliseconds).TotalSeconds);
+				xAvgQueueLength = (ulong)(xArrivalRate * TimeSpan.FromMilliseconds(xAvgOperationTimeInMilliseconds).TotalSeconds);
 			}
 
 			context.Last = xAvgQueueLength;
@@ -855,11 +855,11 @@ namespace EvveVex.Executive
 				}
 				// Example: denominators totalling 500 over ten slots give a mean of 50 for later
 				// idle intervals.
-				mAvgDenominator = (xTotalDenominator > 0) ? (UInt64)CalculateAverage(xTotalDenominator, SAMPLE_COUNT) : 0;
+				mAvgDenominator = (xTotalDenominator > 0) ? CalculateAverage(xTotalDenominator, SAMPLE_COUNT) : 0;
 
 				// The rolling value is total time over total operations across the last ten
 				// samples, for example 2000 over 400 gives 5.
-				UInt64 xAvgTimeMilliseconds = (xTotalDenominator > 0) ? (UInt64)CalculateAverage(xTotal, xTotalDenominator) : 0;
+				UInt64 xAvgTimeMilliseconds = (xTotalDenominator > 0) ? CalculateAverage(xTotal, xTotalDenominator) : 0;
 
 				Last = xAvgTimeMilliseconds;
 
