@@ -6,10 +6,13 @@ namespace EvveVex.VeeamPlugin
     internal sealed class GenericExport
     {
         /// <summary>
-        /// Private setters mean every value is fixed by the constructor.
+        /// Gets the target's node WWN (Fibre Channel) or portal address (iSCSI).
         /// </summary>
         public string NodeAddress { get; private set; }
 
+        /// <summary>
+        /// Gets the target port's name: its port WWN (Fibre Channel) or IQN (iSCSI).
+        /// </summary>
         public string PortName { get; private set; }
 
         /// <summary>
