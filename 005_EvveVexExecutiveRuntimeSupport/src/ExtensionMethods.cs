@@ -68,7 +68,15 @@ namespace EvveVex.Executive {
 			return method.GetCustomAttributes(typeof(CallbackOperationIntroducedOnDateAttribute), true)
 				.Cast<CallbackOperationIntroducedOnDateAttribute>()
 				.Select(attribute => attribute.ContractVersion)
-				.Aggregate(CallbackOperationIntroducedOnDateAttribute.MinValue.ContractVersion, (max, v) => max.CompareTo(v) < 0 ? v : max);
+				.Aggregate(CallbackOperationIntroducedOnDateAttribute.MinValue.ContractVersion, Later);
+		}
+
+		/// <summary>
+		/// The later of two versions, for aggregating to the newest.
+		/// </summary>
+		private static ContractVersionData Later(ContractVersionData max, ContractVersionData version)
+		{
+			return max.CompareTo(version) < 0 ? version : max;
 		}
 
 		/// <summary>
@@ -78,7 +86,7 @@ namespace EvveVex.Executive {
 		{
 			return callbackType.GetMethodsWithOperationContractAttribute()
 				.Select(method => method.GetMaxOperationIntroducedInContractVersion())
-				.Aggregate(ContractVersionData.None, (max, v) => max.CompareTo(v) < 0 ? v : max);
+				.Aggregate(ContractVersionData.None, Later);
 		}
 
 		/// <summary>
@@ -91,7 +99,7 @@ namespace EvveVex.Executive {
 				.SelectMany(t => t.GetCustomAttributes(typeof(ServiceContractAttribute), true).Cast<ServiceContractAttribute>())
 				.Where(contract => contract.CallbackContract != null)
 				.Select(contract => contract.CallbackContract.GetCallbackVersion())
-				.Aggregate(serviceType.GetCallbackVersion(), (max, v) => max.CompareTo(v) < 0 ? v : max);
+				.Aggregate(serviceType.GetCallbackVersion(), Later);
 		}
 
 		/// <summary>

@@ -31,6 +31,9 @@ namespace EvveVex.Executive.RuntimeSupport
 		private static readonly String[] MESSAGE_COLUMNS = { "MachineId", "SequenceNumber", "MachineName", "[TimeStamp]", "[Level]", "Visibility",
 			"HighPriority", "MessageText", "MessageData", "UserId", "UserName", "Caller", "Sources" };
 
+		/// <summary>Reads every message column, for <see cref="ReadMessage"/>.</summary>
+		private static readonly String SELECT_MESSAGES = "SELECT " + String.Join( ", ", MESSAGE_COLUMNS ) + " FROM Messages";
+
 		private static readonly String[] SCHEMA =
 		{
 			"CREATE TABLE Messages (MachineId nvarchar(64) NOT NULL, SequenceNumber bigint NOT NULL, MachineName nvarchar(256), [TimeStamp] bigint NOT NULL, " +
@@ -274,13 +277,13 @@ namespace EvveVex.Executive.RuntimeSupport
 				? "[TimeStamp]"
 				: String.Join( ", ", sortingBy.Select( s => "[" + GetColumn( s.Field ) + "]" + ( s.Descending ? " DESC" : String.Empty ) ) );
 			// Machine and number last, so equal keys keep one order from page to page.
-			String sql = "SELECT " + String.Join( ", ", MESSAGE_COLUMNS ) + " FROM Messages" + where + " ORDER BY " + orderBy + ", MachineId, SequenceNumber";
+			String sql = SELECT_MESSAGES + where + " ORDER BY " + orderBy + ", MachineId, SequenceNumber";
 			return Query( sql, ReadMessage, values.ToArray( ) ).Skip( startIndex ).Take( limit ).ToArray( );
 		}
 
 		protected override LogMessage[] GetMessageSequenceInternal( String forMachineId, UInt64 firstSequenceNumber, UInt64 lastSequenceNumber )
 		{
-			return Query( "SELECT " + String.Join( ", ", MESSAGE_COLUMNS ) + " FROM Messages WHERE MachineId = @p0 AND SequenceNumber >= @p1 AND SequenceNumber <= @p2 ORDER BY SequenceNumber",
+			return Query( SELECT_MESSAGES + " WHERE MachineId = @p0 AND SequenceNumber >= @p1 AND SequenceNumber <= @p2 ORDER BY SequenceNumber",
 				ReadMessage, forMachineId, (Int64)firstSequenceNumber, (Int64)lastSequenceNumber ).ToArray( );
 		}
 
@@ -439,7 +442,7 @@ namespace EvveVex.Executive.RuntimeSupport
 		/// <summary>The messages of a machine, or of all machines for a null or empty id, in the given order.</summary>
 		private IEnumerable<LogMessage> GetMessagesOf( String forMachineId, String orderBy )
 		{
-			return Query( "SELECT " + String.Join( ", ", MESSAGE_COLUMNS ) + " FROM Messages" + MachineCondition( "MachineId", forMachineId ) + " ORDER BY " + orderBy,
+			return Query( SELECT_MESSAGES + MachineCondition( "MachineId", forMachineId ) + " ORDER BY " + orderBy,
 				ReadMessage, forMachineId );
 		}
 
